@@ -7,7 +7,6 @@ internal sealed record MsaaCapabilityProbeResult(
     string? RejectionReason,
     MsaaCapabilityObservation Observation);
 
-internal enum MsaaCapabilityProbeDisposition { Completed, TimedOut, Busy }
 internal sealed record MsaaCapabilityProbeRead(
     MsaaCapabilityProbeDisposition Disposition,
     MsaaCapabilityProbeResult? Result,

@@ -1,5 +1,4 @@
 using System.Text;
-using Galdeto.IntelliSense.LocalAi;
 
 namespace Galdeto.IntelliSense.Host;
 

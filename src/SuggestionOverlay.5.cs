@@ -20,7 +20,6 @@ using WpfColor = System.Windows.Media.Color;
 using WpfListBox = System.Windows.Controls.ListBox;
 using WpfPanel = System.Windows.Controls.Panel;
 using WpfPoint = System.Windows.Point;
-using WpfShadowDepth = System.Windows.Media.Effects.ShadowDepth;
 using WpfSize = System.Windows.Size;
 using WpfStackPanel = System.Windows.Controls.StackPanel;
 using WpfTextBox = System.Windows.Controls.TextBox;

@@ -54,27 +54,27 @@ internal sealed partial class SuggestionOverlay : Window
         double ViewportHeight,
         double ExtentHeight);
 
-    internal sealed partial record RecallSourceVisualStateForSelfTest(
-        bool Active,
-        string LaneId,
-        string CommittedParagraph,
-        bool PreviousParagraphButtonEnabled,
-        IReadOnlyList<string> SegmentTexts,
-        IReadOnlyList<bool> AcceptedSegments,
-        IReadOnlyList<bool> TerseSegments,
-        IReadOnlyList<string> GapTexts,
-        int ChoiceCount,
-        string CountText,
-        string EmptyText,
-        bool FrameVisible,
-        bool LaneVisible,
-        bool SourceTextVisible,
-        IReadOnlyList<Rect> HairlineRects,
-        IReadOnlyList<double> GlyphLeftEdges,
-        double MarkerLeftEdge,
-        bool ChoicesVisible,
-        bool FooterVisible,
-        bool FrameOverlapsEditor,
-        bool FeedbackVisible,
-        bool CommandFooterVisible);
+    internal sealed partial record RecallSourceVisualStateForSelfTest
+    {
+        internal string LaneId { get; init; } = "";
+        internal string CommittedParagraph { get; init; } = "";
+        internal bool PreviousParagraphButtonEnabled { get; init; }
+        internal IReadOnlyList<bool> AcceptedSegments { get; init; } = [];
+        internal IReadOnlyList<bool> TerseSegments { get; init; } = [];
+        internal IReadOnlyList<string> GapTexts { get; init; } = [];
+        internal int ChoiceCount { get; init; }
+        internal string CountText { get; init; } = "";
+        internal string EmptyText { get; init; } = "";
+        internal bool FrameVisible { get; init; }
+        internal bool LaneVisible { get; init; }
+        internal bool SourceTextVisible { get; init; }
+        internal IReadOnlyList<Rect> HairlineRects { get; init; } = [];
+        internal IReadOnlyList<double> GlyphLeftEdges { get; init; } = [];
+        internal double MarkerLeftEdge { get; init; }
+        internal bool ChoicesVisible { get; init; }
+        internal bool FooterVisible { get; init; }
+        internal bool FrameOverlapsEditor { get; init; }
+        internal bool FeedbackVisible { get; init; }
+        internal bool CommandFooterVisible { get; init; }
+    }
 }

@@ -13,7 +13,7 @@ internal sealed partial class SuggestionOverlay : Window
     /// by reference, so snapshots with equal contents differ unless they share list instances;
     /// compare lists element by element.
     /// </summary>
-    internal sealed record RecallSourceVisualStateForSelfTest(
+    internal sealed partial record RecallSourceVisualStateForSelfTest(
         bool Active,
         string Title,
         string Metadata,

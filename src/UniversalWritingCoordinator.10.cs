@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using Galdeto.WritingCore;
 
 namespace Galdeto.IntelliSense.Host;
 
@@ -10,7 +9,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
     /// <summary>
     /// A value type with member-wise equality over Kind and Bounds.
     /// </summary>
-    internal readonly record struct CaretPopupPlacement(
+    internal readonly partial record struct CaretPopupPlacement(
         CaretPopupPlacementKind Kind,
         PhysicalBounds Bounds);
 

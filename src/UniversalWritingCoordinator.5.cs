@@ -1,4 +1,3 @@
-using Galdeto.WritingAssistance.LanguageServices;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Windows;

@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using Galdeto.IntelliSense.Core;
 
 namespace Galdeto.IntelliSense.Host;
 
