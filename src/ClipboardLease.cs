@@ -7,6 +7,19 @@ namespace Galdeto.IntelliSense.Host;
 /// sequence number is still current, so later clipboard writes by others are kept.
 /// </summary>
 internal sealed class ClipboardLease {
+    /// <summary>
+    /// Any data in this format asks clipboard monitors to leave the contents alone.
+    /// </summary>
+    internal const string ExcludeMonitorFormatName = "ExcludeClipboardContentFromMonitorProcessing";
+    /// <summary>
+    /// A DWORD 0 in this format keeps the contents out of clipboard history.
+    /// </summary>
+    internal const string CanIncludeInHistoryFormatName = "CanIncludeInClipboardHistory";
+    /// <summary>
+    /// A DWORD 0 in this format keeps the contents off the cloud clipboard.
+    /// </summary>
+    internal const string CanUploadToCloudFormatName = "CanUploadToCloudClipboard";
+
     private readonly DataObject? previous;
     private readonly uint ownedSequence;
     /// <summary>

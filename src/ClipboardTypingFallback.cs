@@ -81,14 +81,14 @@ internal static class ClipboardTypingFallbackSelfTest
         {
             ExpectedCaret = prefix.Length, ExpectedSelectionStart = prefix.Length,
             ExpectedSelectionEnd = prefix.Length,
-            Candidates = new(template.Selected with
+            Candidates = [template.Selected with
             {
                 ExactCandidate = text, ExactReplacement = text, ExpectedPrefix = prefix,
                 ExpectedReplacedText = prefix, RemainingSuffix = text[prefix.Length..],
                 ReplacementStart = 0,
                 ReplacementEnd = prefix.Length, ExpectedPostCaret = text.Length,
                 AppendOnlySafe = true
-            })
+            }]
         };
         var suffix = Insertion("", "https://example.invalid/a-path?probe=12345678");
         var replacement = Insertion("https://", "https://example.invalid/a-path?probe=12345678");
@@ -110,19 +110,19 @@ internal static class ClipboardTypingFallbackSelfTest
             suffix with { TypingPresentation = "COMPACT" },
             suffix with { ProviderKind = "UNKNOWN" },
             suffix with { ExpectedSelectionEnd = 1 },
-            suffix with { Candidates = new(suffix.Selected with { AppendOnlySafe = false }) },
+            suffix with { Candidates = [suffix.Selected with { AppendOnlySafe = false }] },
             replacement with
             {
-                Candidates = new(replacement.Selected with
+                Candidates = [replacement.Selected with
                 {
                     ExpectedPrefix = "http://"
-                })
+                }]
             },
             suffix with
             {
-                Candidates = new(suffix.Selected with { ReplacementEnd = 1 })
+                Candidates = [suffix.Selected with { ReplacementEnd = 1 }]
             },
-            suffix with { Candidates = new(suffix.Selected with { RemainingSuffix = "different" }) }
+            suffix with { Candidates = [suffix.Selected with { RemainingSuffix = "different" }] }
         })
         {
             if (ClipboardTypingFallback.Supports(refused, refused.Selected))
