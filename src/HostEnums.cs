@@ -25,7 +25,9 @@ namespace Galdeto.IntelliSense.Host
         NoEpoch = 0,
         Provisional = 1,
         Grounded = 2,
-        AwaitingReground = 3
+        AwaitingReground = 3,
+        ExactGroundRequested = 4,
+        ExactGroundReady = 5
     }
 
     internal enum KeyboardExactLeftBoundary
@@ -91,20 +93,30 @@ namespace Galdeto.IntelliSense.Host
     {
         End = 0,
         Divergence = 1,
-        More = 2
+        More = 2,
+        Selected = 3,
+        Exhausted = 4,
+        ExcerptComplete = 5,
+        None = 6
     }
 
     internal enum SuccessorPassageTermination
     {
         End = 0,
         Divergence = 1,
-        Limit = 2
+        Limit = 2,
+        WordBoundary = 3
     }
 
     internal enum SuggestionPresentationMode
     {
         CaretPopup = 0,
-        PhoneStrip = 1
+        PhoneStrip = 1,
+        /// <summary>
+        /// Caret and CaretHint name the caret popup mode; they share its value.
+        /// </summary>
+        Caret = CaretPopup,
+        CaretHint = CaretPopup
     }
 
     internal enum WritingInsertionMode

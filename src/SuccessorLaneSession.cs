@@ -16,6 +16,10 @@ internal sealed class SuccessorLaneSession(
     internal string? BoundarySuggestionId { get; private set; }
     internal bool TabReleaseObserved { get; private set; }
     internal bool WaitingForMore { get; private set; }
+    /// <summary>
+    /// The generation of the latest more-wait; zero until the first wait or boundary change.
+    /// </summary>
+    internal long WaitGeneration => moreWaitGeneration;
     internal bool BoundaryTransitionQueued { get; private set; }
     /// <summary>
     /// Once every segment is accepted, CurrentSuggestionId is null and Owns is always false.

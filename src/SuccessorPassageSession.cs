@@ -56,7 +56,7 @@ sealed record SuccessorPassagePlan(
                 Termination == SuccessorPassageTermination.Divergence
                     ? 2
                     : 0,
-                Composed: true);
+                SelectionOnly: true);
         }
     }
 

@@ -1,0 +1,78 @@
+using System.IO;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Galdeto.IntelliSense.Host;
+
+namespace Galdeto.IntelliSense.Host.Tests;
+
+public sealed class ProgramTests
+{
+    private const string FullTrayState =
+        "{\"autocorrectMode\":\"OFF\",\"contextualIntellisenseEnabled\":true,\"rememberShortcut\":\"ALT+CTRL+M\"," +
+        "\"summonShortcut\":\"CTRL+SHIFT+SPACE\",\"paused\":false,\"onboardingCompleted\":true,\"providerStatus\":\"READY\"," +
+        "\"persistenceStatus\":\"READY\",\"appVersion\":\"1.0.0\",\"licenseMode\":\"REQUIRED\",\"licenseState\":\"TRIAL_ACTIVE\"," +
+        "\"licenseUsable\":true,\"licenseEntitlementEndsAt\":1700000000,\"licenseGraceEndsAt\":0,\"licenseDiagnostic\":\"NONE\",\"theme\":\"DARK\"}";
+
+    private static JsonObject? Line(string text) => Program.ReadInitialStateLine(new StringReader(text));
+
+    [Fact]
+    public void LauncherStateKeepsTheDefaultForMissingOrNullValues()
+    {
+        var state = Program.ParseInitialState(
+            Line("{\"theme\":\"DARK\",\"licenseUsable\":false,\"licenseGraceEndsAt\":42,\"betaUrl\":null,\"notAParameter\":1}"),
+            IntellisenseLauncherInitialState.Default);
+
+        Assert.Equal(IntellisenseLauncherInitialState.Default with { Theme = "DARK", LicenseUsable = false, LicenseGraceEndsAt = 42 }, state);
+        Assert.Same(IntellisenseLauncherInitialState.Default,
+            Program.ParseInitialState(Line(""), IntellisenseLauncherInitialState.Default));
+    }
+
+    [Fact]
+    public void TrayStateWithoutDefaultsTakesEveryValueFromTheLine()
+    {
+        var state = Program.ParseInitialState<TrayControlInitialState>(Line(FullTrayState), null);
+
+        Assert.Equal(new TrayControlInitialState("OFF", true, "ALT+CTRL+M", "CTRL+SHIFT+SPACE", false, true, "READY", "READY",
+            "1.0.0", "REQUIRED", "TRIAL_ACTIVE", true, 1700000000, 0, "NONE"), state);
+        Assert.Equal("DARK", Program.RequestedTheme(Line(FullTrayState)));
+        Assert.Equal("SYSTEM", Program.RequestedTheme(Line("{\"theme\":3}")));
+        Assert.Equal("SYSTEM", Program.RequestedTheme(null));
+    }
+
+    [Theory]
+    [InlineData("{\"paused\":false}", false)]
+    [InlineData("", false)]
+    [InlineData("{\"welcomeCompleted\":\"true\"}", true)]
+    [InlineData("{\"theme\":5}", true)]
+    [InlineData("{\"licenseEntitlementEndsAt\":1.5}", true)]
+    public void InvalidOrIncompleteStateIsRejected(string text, bool launcher)
+    {
+        Assert.ThrowsAny<JsonException>(() => launcher
+            ? Program.ParseInitialState(Line(text), IntellisenseLauncherInitialState.Default)
+            : Program.ParseInitialState<TrayControlInitialState>(Line(text), null));
+    }
+
+    [Theory]
+    [InlineData("[1]")]
+    [InlineData("not json")]
+    [InlineData("\"DARK\"")]
+    public void FirstLineMustBeAJsonObject(string text)
+    {
+        Assert.ThrowsAny<JsonException>(() => Line(text));
+    }
+
+    [Fact]
+    public void SelectionLineUsesCamelCaseNamesOnOneLine()
+    {
+        var selection = new IntellisenseLauncherSelection("LICENSED", true, false, "ACTIVE", "PROMOTION_FUZZY", "DARK", true, false,
+            "SUGGESTIONS_ONLY", true, false, "ALT+CTRL+M", "CTRL+SHIFT+SPACE", true, "NONE", "", "KEEP");
+
+        string line = Program.SelectionLine(selection);
+
+        Assert.DoesNotContain('\n', line);
+        using var document = JsonDocument.Parse(line);
+        Assert.Equal("DARK", document.RootElement.GetProperty("theme").GetString());
+        Assert.True(document.RootElement.GetProperty("openControlCenter").GetBoolean());
+        Assert.Equal(17, document.RootElement.EnumerateObject().Count());
+    }
+}
