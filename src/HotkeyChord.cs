@@ -27,6 +27,28 @@ internal sealed record HotkeyChord(int Key, bool Control, bool Alt, bool Shift, 
         => key == Key && NativeMethods.Modifier(0x11) == Control && NativeMethods.Modifier(0x12) == Alt
         && NativeMethods.Modifier(0x10) == Shift && (NativeMethods.Modifier(0x5B) || NativeMethods.Modifier(0x5C)) == Windows;
 
+    /// <summary>
+    /// Valid is one key (a letter A–Z, a digit, Space or F1–F12) with at least one of Ctrl, Alt,
+    /// Shift and Win, each part once, joined by '+' in any order and case. Blank text, an empty,
+    /// unknown or repeated part, or no key is invalid, although Parse reads those with defaults.
+    /// </summary>
+    internal static bool IsValid(string value)
+    {
+        var tokens = value.ToUpperInvariant().Split('+', StringSplitOptions.TrimEntries);
+        if (tokens.Any(part => part.Length == 0) || tokens.Distinct(StringComparer.Ordinal).Count() != tokens.Length)
+        {
+            return false;
+        }
+        var keys = tokens.Where(part => part is not ("CTRL" or "ALT" or "SHIFT" or "WIN")).ToArray();
+        if (keys.Length != 1 || (keys[0].Length == 1 && !char.IsAsciiLetterOrDigit(keys[0][0])))
+        {
+            return false;
+        }
+        // Parse reads an unknown key as Space, so a key read as Space must have been written so.
+        var chord = Parse(value);
+        return (chord.Key != 0x20 || keys[0] == "SPACE") && (chord.Control || chord.Alt || chord.Shift || chord.Windows);
+    }
+
     internal static HotkeyChord Parse(string value)
     {
         // Blank input means Ctrl+Shift+Space; tokens ignore case and order, and the last

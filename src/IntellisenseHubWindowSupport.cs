@@ -521,6 +521,27 @@ internal static partial class IntellisenseHubWindowSupport
     }
 
     /// <summary>
+    /// The search starts at the element itself. Visuals climb the visual tree; content elements
+    /// such as a Run, which have no visual parent, climb the logical tree until they reach a visual.
+    /// </summary>
+    internal static T? FindVisualAncestor<T>(DependencyObject element)
+        where T : DependencyObject
+    {
+        for (DependencyObject? current = element; current != null;
+            current = current is Visual or System.Windows.Media.Media3D.Visual3D
+                ? VisualTreeHelper.GetParent(current)
+                : LogicalTreeHelper.GetParent(current))
+        {
+            if (current is T match)
+            {
+                return match;
+            }
+        }
+
+        return null;
+    }
+
+    /// <summary>
     /// Gradient, image and other non-solid brushes count as visible whatever their alpha.
     /// </summary>
     private static bool HasVisibleBrush(Brush? brush) =>

@@ -242,6 +242,15 @@ internal sealed class MotionCard : Border
     }
 }
 
+/// <summary>
+/// Caret offsets at which the self-test publishes a typing hold. An inline hold carries no
+/// literal text, so its caret is expected at offset 0, where the hold begins.
+/// </summary>
+internal static class PublishedPresentation
+{
+    internal const int Inline = 0;
+}
+
 internal static class OverlayMotionSelfTest
 {
     // 95th percentile of the repositioning times in the last self-test run, so
@@ -323,7 +332,7 @@ internal static class OverlayMotionSelfTest
         Require(expanded.Height > first.Height && expanded.Width > first.Width, "expanded_dimensions");
         Require(overlay.ShowSuggestion(h.suggestion, 0, 3, animateOpen: true), "shrink");
         var collapsed = overlay.CardSizeForSelfTest();
-        Require(collapsed.target.Height > collapsed.destination.Height, "outline_shrinks_instead_of_jumping");
+        Require(collapsed.Painted.Height > collapsed.Rendered.Height, "outline_shrinks_instead_of_jumping");
         Require(overlay.DisplaysSuggestion(h.suggestion.SuggestionId), "new_word_immediately_actionable_during_resize");
         Pump(180);
         var settled = overlay.NativeBoundsForSelfTest();
@@ -347,7 +356,7 @@ internal static class OverlayMotionSelfTest
         };
         var whiteAnchor = overlay.CatalogBoundsForSelfTest();
         Require(overlay.ShowRecallSource(h.Session(white)), "white_source_open");
-        Require(overlay.InteractiveReaderForSelfTest!.BlockColors.All(pair => pair.background == "#ffffff"), "white_source_preserved");
+        Require(overlay.InteractiveReaderForSelfTest!.BlockColors.All(pair => pair.Background == "#ffffff"), "white_source_preserved");
         Require(IntellisenseVisualTheme.IsLight(overlay.MotionStateForSelfTest().source)
             && !IntellisenseVisualTheme.IsLight(overlay.MotionStateForSelfTest().suggestions), "mixed_frame_palette");
         Pump(180);
@@ -361,7 +370,7 @@ internal static class OverlayMotionSelfTest
         Pump(180);
         Require(overlay.InteractiveReaderForSelfTest is not null && !overlay.MotionStateForSelfTest().closing
             && !IntellisenseVisualTheme.IsLight(overlay.MotionStateForSelfTest().source), "old_close_cannot_remove_new_source");
-        Require(overlay.InteractiveReaderForSelfTest!.BlockColors.All(pair => pair.background == "#18191b"), "dark_source_preserved");
+        Require(overlay.InteractiveReaderForSelfTest!.BlockColors.All(pair => pair.Background == "#18191b"), "dark_source_preserved");
         Require(overlay.ShowSuggestion(h.suggestion, 0, 3, animateOpen: true), "close_again");
         Pump(220);
         Require(!overlay.MotionStateForSelfTest().closing && overlay.InteractiveReaderForSelfTest is null
@@ -424,7 +433,7 @@ internal static class OverlayMotionSelfTest
         // Cancellation becomes authoritative after preparation but before the
         // native and visual transaction. No popup, source, or hold can remain.
         h.presentationChecks = 0;
-        Require(!overlay.ShowSuggestion(h.suggestion, 0, 3, animateOpen: false, isCurrent: h.Current)
+        Require(!overlay.ShowSuggestion(h.suggestion, 0, 3, animateOpen: false, canPresent: h.Current)
                 && !overlay.IsVisible,
             "cancel_during_preparation_never_shows_popup");
         Require(overlay.ShowSuggestion(fresh, 0, 3, animateOpen: false), "fresh_prepare_after_cancellation");

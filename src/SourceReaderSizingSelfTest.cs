@@ -251,7 +251,7 @@ internal static class SourceReaderSizingSelfTest
                     "rapid_resize_settles_at_latest_size");
                 surface.ClearNow();
                 Pump(160);
-                Require(!surface.IsVisible && !surface.MotionStateForSelfTest().Resizing,
+                Require(!surface.IsVisible && !surface.MotionStateForSelfTest().motion,
                     "clear_cancels_resize");
             }
             finally

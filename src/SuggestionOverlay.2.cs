@@ -13,8 +13,8 @@ namespace Galdeto.IntelliSense.Host;
 internal sealed partial class SuggestionOverlay : Window
 {
     internal bool ShowSuggestion(PreparedSuggestion suggestion, int selectedIndex, int visibleRowCount,
-        UiaSnapshot? current, bool preserveCurrentPosition = false, bool preserveRecallSource = false,
-        Func<bool>? canPresent = null)
+        UiaSnapshot? current = null, bool preserveCurrentPosition = false, bool preserveRecallSource = false,
+        Func<bool>? canPresent = null, bool animateOpen = true)
     {
         // canPresent is checked before any state changes, so a refused call leaves the current
         // popup, menu and timers exactly as they were.
@@ -52,7 +52,7 @@ internal sealed partial class SuggestionOverlay : Window
                     ? ProjectCandidateDisplay(suggestion.Candidates[m]) : null,
                 suggestion.SuggestionId, suggestion.SurfaceId, suggestion.FieldEpoch,
                 suggestion.CaretBounds, suggestion.FieldBounds, suggestion.WindowBounds,
-                current, preserveCurrentPosition, canPresent);
+                current, preserveCurrentPosition, canPresent, animateOpen: animateOpen);
         }
 
         typingAssistActive = false;
@@ -90,12 +90,12 @@ internal sealed partial class SuggestionOverlay : Window
         {
             motion.Stop();
             popup.ResetMotion();
-            ExitSuccessorLaneMode(clearDisplayedSuggestion: true);
+            ExitSuccessorLaneMode(restoreCatalogBody: true);
         }
         motionOwner = owner;
         if (!preserveRecallSource)
         {
-            ExitSuccessorLaneMode(clearDisplayedSuggestion: true, restorePlacement: true);
+            ExitSuccessorLaneMode(restoreCatalogBody: true, animateSourceClose: animateOpen);
         }
 
         var transitionMemory = suggestion.TypingPresentation is "MEMORY" or "MEMORY_PREVIEW";
@@ -108,7 +108,7 @@ internal sealed partial class SuggestionOverlay : Window
         var placement = preserveTransitionGeometry
             ? null
             : PreparePlacement(suggestion.CaretBounds, suggestion.FieldBounds,
-                suggestion.WindowBounds, current, preferSmallSelectionGap: true);
+                suggestion.WindowBounds, current, attestCaptureSafety: true);
         // Returning here leaves the previously rendered rows untouched, because the rows are
         // cleared only after placement succeeds.
         if (!preserveTransitionGeometry && placement == null)
@@ -235,12 +235,12 @@ internal sealed partial class SuggestionOverlay : Window
         return placed;
     }
 
-    internal bool ShowTypingHold(TypingHold hold, UiaSnapshot? current,
-        bool preserveCurrentPosition = false)
+    internal bool ShowTypingHold(TypingHold hold, UiaSnapshot? current = null,
+        bool preserveCurrentPosition = false, bool animateOpen = true)
         => ShowTypingAssist(hold.LiteralText, null, null, null,
             hold.SurfaceId, hold.FieldEpoch, hold.CaretBounds, hold.FieldBounds,
             hold.WindowBounds, current, preserveCurrentPosition,
-            memoryShell: hold.TypingPresentation is "MEMORY" or "MEMORY_PREVIEW");
+            memoryShell: hold.TypingPresentation is "MEMORY" or "MEMORY_PREVIEW", animateOpen: animateOpen);
 
     /// <summary>
     /// Shared by typing suggestions and typing holds. Holds pass no suggestion id, which makes the
@@ -250,7 +250,7 @@ internal sealed partial class SuggestionOverlay : Window
         string? suggestionId, string surfaceId, string fieldEpoch,
         PhysicalBounds caret, PhysicalBounds field, PhysicalBounds window,
         UiaSnapshot? current, bool preserveCurrentPosition, Func<bool>? canPresent = null,
-        bool memoryShell = false)
+        bool memoryShell = false, bool animateOpen = false)
     {
         ExitFieldRecallPresentation();
         SetMemoryStyle(memoryShell);
@@ -264,7 +264,7 @@ internal sealed partial class SuggestionOverlay : Window
         // shell kind. Otherwise the existing text blocks are updated in place.
         if (!typingAssistActive || successorLaneActive || IsMemoryShell != memoryShell)
         {
-            ExitSuccessorLaneMode(clearDisplayedSuggestion: true);
+            ExitSuccessorLaneMode(restoreCatalogBody: true, animateSourceClose: animateOpen);
             rows.Children.Clear();
             rows.Children.Add(TypingRow(typingWriting, writingKey));
             // The memory shell has a single row, which matches the rendered row count of 1 set
@@ -396,7 +396,7 @@ internal sealed partial class SuggestionOverlay : Window
             return false;
         }
 
-        ExitSuccessorLaneMode();
+        ExitSuccessorLaneMode(restoreCatalogBody: false);
         SetMemoryStyle(false);
         successorLaneId = plan.LaneId;
         successorLanePageStart = 0;
@@ -459,7 +459,7 @@ internal sealed partial class SuggestionOverlay : Window
         {
             // If placement fails, lane mode is left and the displayed id cleared, so no part stays
             // actionable.
-            ExitSuccessorLaneMode(clearDisplayedSuggestion: true);
+            ExitSuccessorLaneMode(restoreCatalogBody: true);
             return false;
         }
 

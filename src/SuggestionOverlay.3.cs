@@ -36,7 +36,7 @@ sealed partial class SuggestionOverlay : Window
             !TryGetPopupPhysicalRect(out var physicalRect))
         { return false; }
 
-        ExitSuccessorLaneMode(resetGeometry: true, raiseEvent: false);
+        ExitSuccessorLaneMode(restoreCatalogBody: true);
         recallSourceActive = true;
         recallSourceLeadingTruncated = view.LeadingTruncated;
         successorLaneSelectionOnly = true;
@@ -143,7 +143,7 @@ sealed partial class SuggestionOverlay : Window
         // If placement fails, the mode is unwound so no half-built card stays visible.
         if (!ApplyRecallSourcePlacement(placement, physicalRect, false))
         {
-            ExitSuccessorLaneMode(resetGeometry: true, raiseEvent: false);
+            ExitSuccessorLaneMode(restoreCatalogBody: true);
             return false;
         }
         PublishPrivateDebugState("recall_source_shown", new
@@ -247,7 +247,7 @@ sealed partial class SuggestionOverlay : Window
         AutomationProperties.SetName(recallSourcePopup, "Remembered source. Drag to select and copy exact source text.");
         UpdateLayout();
         if (!ApplyRecallSourcePlacement(placement, physicalRect, false))
-        { ExitSuccessorLaneMode(resetGeometry: true, raiseEvent: false); return false; }
+        { ExitSuccessorLaneMode(restoreCatalogBody: true); return false; }
         // The card slides in 4 units from its own side. Moving within the same source skips the
         // slide.
         if (motion.Enabled && !sameSource) OverlayMotion.Reveal(recallSourcePopup, onLeft ? 4 : -4, 0);
@@ -270,7 +270,7 @@ sealed partial class SuggestionOverlay : Window
         readerHintsKey = null; readerTheme = memoryStyle ? MemoryPopupPalette.ReaderTheme(theme) : IntellisenseVisualTheme.ForSource(background, theme);
         recallSourcePopup.Background = memoryStyle ? memoryVisuals.Background : Brush(readerTheme.Surface);
         recallSourcePopup.BorderBrush = Brush(readerTheme.Border);
-        recallSourceTitle.SetTheme(readerTheme, emphasized: true);
+        recallSourceTitle.SetTheme(readerTheme, prominent: true);
         recallSourceMeta.Foreground = recallSourceInstructions.Foreground = Brush(readerTheme.MutedText);
     }
 
@@ -444,4 +444,205 @@ sealed partial class SuggestionOverlay : Window
         // only when its separator is replaced.
         recallSourceSeparatorOwnedWhenSelected.Add(replaceExact || index > view.AnchorIndex);
     }
+
+    /// <summary>
+    /// Lays the source out as one wrapped text: every segment in order, then a trailing separator
+    /// as its own selectable slot. The parallel lane lists gain one entry per display segment,
+    /// and the first selectedEndIndex runs start in the accepted colour.
+    /// </summary>
+    private void RebuildRecallSourceLinearLayout(RecallSourceView view, int selectedEndIndex)
+    {
+        ClearRecallSourceLayout();
+        successorLaneText.FontSize = RecallSourceBodyFontSize;
+        successorLaneText.LineHeight = RecallSourceBodyLineHeight;
+        for (var index = 0; index < view.Segments.Count; index++)
+        {
+            AppendRecallSourceSegment(successorLaneText, view, index, false);
+        }
+        AppendRecallSourceTrailingSeparator(successorLaneText, view);
+        for (var index = 0; index < successorLaneRuns.Count; index++)
+        {
+            successorLaneRuns[index].Foreground = index < selectedEndIndex ? successorLaneAcceptedBrush : successorLanePendingBrush;
+        }
+    }
+
+    /// <summary>
+    /// Places the source's layout blocks on the canvas, scaled from physical source pixels into
+    /// maxWidth. Consecutive blocks share a row when each starts right of the previous one and
+    /// their source spans overlap by at least 40% of the smaller height. Rows keep the source's
+    /// vertical gap up to one body line, a row's indent is capped at RecallSourceMaximumIndent,
+    /// and a block reaches to the next block in its row less RecallSourceCardGap, or to maxWidth.
+    /// Returns false before touching the lane when the blocks do not cover every segment once and
+    /// in order, or when a block would be narrower than 40.
+    /// </summary>
+    private bool RebuildRecallSourceSpatialLayout(RecallSourceView view, int selectedEndIndex, double maxWidth, double scaleX)
+    {
+        if (view.Layout is not { Width: > 0, Height: > 0, Blocks.Count: > 0 } layout)
+        {
+            return false;
+        }
+        var nextSegment = 0;
+        var visualRows = new List<RecallSourceVisualRow>();
+        foreach (var block in layout.Blocks)
+        {
+            if (block.StartSegment != nextSegment || block.SegmentCount < 1 || block.Width < 1 || block.Height < 1)
+            {
+                return false;
+            }
+            nextSegment += block.SegmentCount;
+            if (visualRows.Count > 0 && visualRows[^1] is var row &&
+                block.X >= row.Blocks[^1].X + row.Blocks[^1].Width &&
+                Math.Min(row.SourceBottom, block.Y + block.Height) - Math.Max(row.SourceTop, block.Y) >=
+                Math.Min(block.Height, row.SourceBottom - row.SourceTop) * 0.4)
+            {
+                visualRows[^1] = new RecallSourceVisualRow(
+                    Math.Min(row.SourceTop, block.Y),
+                    Math.Max(row.SourceBottom, block.Y + block.Height),
+                    [.. row.Blocks, block]);
+                continue;
+            }
+            visualRows.Add(new RecallSourceVisualRow(block.Y, block.Y + block.Height, [block]));
+        }
+        if (nextSegment != view.Segments.Count)
+        {
+            return false;
+        }
+        // Source pixels become device-independent units, shrunk further when the source is wider
+        // than the card.
+        var scale = Math.Min(1 / scaleX, maxWidth / layout.Width);
+        var columns = new List<(double Left, double Width)>();
+        foreach (var row in visualRows)
+        {
+            var indent = Math.Min(RecallSourceMaximumIndent, row.Blocks[0].X * scale);
+            for (var index = 0; index < row.Blocks.Count; index++)
+            {
+                var left = indent + (row.Blocks[index].X - row.Blocks[0].X) * scale;
+                var right = index + 1 < row.Blocks.Count
+                    ? indent + (row.Blocks[index + 1].X - row.Blocks[0].X) * scale - RecallSourceCardGap
+                    : maxWidth;
+                var width = Math.Min(maxWidth, right) - left;
+                if (width < 40)
+                {
+                    return false;
+                }
+                columns.Add((left, width));
+            }
+        }
+        ClearRecallSourceLayout();
+        double top = 0;
+        double? previousSourceBottom = null;
+        var column = 0;
+        foreach (var row in visualRows)
+        {
+            if (previousSourceBottom is { } sourceBottom)
+            {
+                top += Math.Clamp((row.SourceTop - sourceBottom) * scale, 0, RecallSourceBodyLineHeight);
+            }
+            previousSourceBottom = row.SourceBottom;
+            var rowBottom = top + RecallSourceBodyLineHeight;
+            foreach (var block in row.Blocks)
+            {
+                var (left, width) = columns[column++];
+                var text = SourceLayoutTextBlock();
+                text.Width = width;
+                var firstRun = successorLaneRuns.Count;
+                for (var index = block.StartSegment; index < block.StartSegment + block.SegmentCount; index++)
+                {
+                    // A block edge stands for the separator between blocks, so a block's first
+                    // segment does not draw it.
+                    AppendRecallSourceSegment(text, view, index, index == block.StartSegment);
+                }
+                if (block.StartSegment + block.SegmentCount == view.Segments.Count)
+                {
+                    AppendRecallSourceTrailingSeparator(text, view);
+                }
+                text.Measure(new Size(width, double.PositiveInfinity));
+                var height = Math.Max(RecallSourceBodyLineHeight, text.DesiredSize.Height);
+                // Arranged once here so each part's wrapped line can be read; a part whose line
+                // cannot be read scrolls to the top of its block.
+                text.Arrange(new Rect(0, 0, width, height));
+                for (var index = firstRun; index < successorLaneRuns.Count; index++)
+                {
+                    var line = successorLaneRuns[index].ContentStart.GetCharacterRect(LogicalDirection.Forward);
+                    recallSourceSegmentTops.Add(top + (line.IsEmpty ? 0 : Math.Max(0, line.Top)));
+                }
+                Canvas.SetLeft(text, left);
+                Canvas.SetTop(text, top);
+                recallSourceCanvas.Children.Add(text);
+                recallSourceSpatialBlocks.Add(new Rect(left, top, width, height));
+                recallSourceBodyFontSizes.Add(text.FontSize);
+                rowBottom = Math.Max(rowBottom, top + height);
+            }
+            top = rowBottom;
+        }
+        for (var index = 0; index < successorLaneRuns.Count; index++)
+        {
+            successorLaneRuns[index].Foreground = index < selectedEndIndex ? successorLaneAcceptedBrush : successorLanePendingBrush;
+        }
+        recallSourceCanvas.Width = maxWidth;
+        recallSourceCanvas.Height = top;
+        successorLaneViewport.Content = recallSourceCanvas;
+        recallSourceLayoutActive = true;
+        return true;
+    }
+
+    /// <summary>
+    /// Empties the lane lists, the lane text and the source canvas, and puts the lane text back in
+    /// the viewport.
+    /// </summary>
+    private void ClearRecallSourceLayout()
+    {
+        successorLaneRuns.Clear();
+        successorLaneSegmentInlines.Clear();
+        successorLaneDisplayBreaks.Clear();
+        successorLaneSuggestionIds.Clear();
+        recallSourceReconstructedSeparators.Clear();
+        recallSourceSeparatorOwnedWhenSelected.Clear();
+        recallSourceSegmentTops.Clear();
+        recallSourceSpatialBlocks.Clear();
+        recallSourceBodyFontSizes.Clear();
+        successorLaneText.Inlines.Clear();
+        recallSourceCanvas.Children.Clear();
+        recallSourceCanvas.Width = double.NaN;
+        recallSourceCanvas.Height = double.NaN;
+        recallSourceLayoutActive = false;
+        successorLaneViewport.Content = successorLaneText;
+    }
+
+    /// <summary>
+    /// The trailing separator is the slot after the last segment. It is drawn as visible marks,
+    /// since selecting it would otherwise highlight nothing, and it owns itself when selected.
+    /// </summary>
+    private void AppendRecallSourceTrailingSeparator(TextBlock target, RecallSourceView view)
+    {
+        if (!view.HasTrailingSeparator)
+        {
+            return;
+        }
+        var run = new Run(VisibleSourceSeparator(view.TrailingSeparator));
+        target.Inlines.Add(run);
+        successorLaneRuns.Add(run);
+        successorLaneSegmentInlines.Add([run]);
+        successorLaneDisplayBreaks.Add(SuccessorLaneDisplayBreak.None);
+        successorLaneSuggestionIds.Add($"{view.SourceViewHandle}:{view.Segments.Count}");
+        recallSourceReconstructedSeparators.Add(view.TrailingSeparatorAuthority ==
+            RecallSeparatorAuthority.GeometryReconstructed);
+        recallSourceSeparatorOwnedWhenSelected.Add(true);
+    }
+
+    /// <summary>
+    /// One block of the spatial source layout: body font and line height, wrapped, never trimmed,
+    /// unselected colour until painted, and no mouse input.
+    /// </summary>
+    private TextBlock SourceLayoutTextBlock() => new()
+    {
+        FontFamily = new FontFamily("Segoe UI Variable Text, Segoe UI"),
+        FontSize = RecallSourceBodyFontSize,
+        LineHeight = RecallSourceBodyLineHeight,
+        LineStackingStrategy = LineStackingStrategy.MaxHeight,
+        TextWrapping = TextWrapping.Wrap,
+        TextTrimming = TextTrimming.None,
+        Foreground = recallSourceUnselectedBrush,
+        IsHitTestVisible = false
+    };
 }

@@ -428,7 +428,7 @@ internal sealed partial class SuggestionOverlay : Window
         PhysicalBounds? caretBounds,
         PhysicalBounds? fieldBounds,
         PhysicalBounds? windowBounds,
-        UiaSnapshot? current)
+        UiaSnapshot? current = null)
     {
         if (successorLaneActive || PointerInteracting)
         {

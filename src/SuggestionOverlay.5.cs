@@ -57,7 +57,7 @@ internal sealed partial class SuggestionOverlay : WpfWindow
         return new PhysicalBounds(r.Left, r.Top, r.Right - r.Left, r.Bottom - r.Top);
     }
     internal PhysicalBounds NativeBoundsForSelfTest() => NativeBoundsForDiagnostic();
-    internal (bool Running, int Frames, bool SourceClosing, WpfColor CatalogSurface, WpfColor SourceSurface) MotionStateForSelfTest() =>
+    internal (bool motion, int frames, bool closing, WpfColor suggestions, WpfColor source) MotionStateForSelfTest() =>
         (motion.IsRunning, motion.FrameCount, sourceClosing, theme.Surface, readerTheme.Surface);
     internal void AdvanceMotionForSelfTest(double elapsedMilliseconds)
     {

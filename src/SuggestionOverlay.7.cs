@@ -21,7 +21,7 @@ internal sealed partial class SuggestionOverlay : Window
         row.Children.Add(memoryVisuals.Header());
 
         var options = PopupButton("⋯", "Pause suggestions or open Settings", TogglePopupMenu);
-        var dismiss = PopupButton("×", "Dismiss · Esc", () => PopupActionRequested?.Invoke("dismiss", displayedSuggestionId));
+        var dismiss = PopupButton("×", "Dismiss · Esc", () => PopupActionRequested?.Invoke("dismiss", displayedSuggestionId, -1));
         options.Width = dismiss.Width = 28;
         options.Height = dismiss.Height = 28;
         options.FontSize = dismiss.FontSize = 18;
@@ -107,9 +107,9 @@ internal sealed partial class SuggestionOverlay : Window
         // opened.
         string? id = displayedSuggestionId;
         OpenPopupMenu([
-            ("Pause in this field", () => PopupActionRequested?.Invoke("pause_field", id)),
-            ("Pause for 30 minutes", () => PopupActionRequested?.Invoke("pause_timed", id)),
-            ("Settings…", () => PopupActionRequested?.Invoke("settings", id))
+            ("Pause in this field", () => PopupActionRequested?.Invoke("pause_field", id, -1)),
+            ("Pause for 30 minutes", () => PopupActionRequested?.Invoke("pause_timed", id, -1)),
+            ("Settings…", () => PopupActionRequested?.Invoke("settings", id, -1))
         ]);
         // "Pause in this field" needs a displayed suggestion, so it is disabled without one.
         if (id is null)
@@ -270,7 +270,7 @@ internal sealed partial class SuggestionOverlay : Window
 
         if (!PopupMenuOpen && displayedSuggestionId is not null && delta != 0)
         {
-            PopupActionRequested?.Invoke(delta > 0 ? "previous" : "next", displayedSuggestionId);
+            PopupActionRequested?.Invoke(delta > 0 ? "previous" : "next", displayedSuggestionId, -1);
         }
 
         // The wheel is consumed whenever the pointer is over the popup; a positive delta goes to
@@ -298,7 +298,7 @@ internal sealed partial class SuggestionOverlay : Window
         });
         if (status == "HIDDEN" && !string.IsNullOrEmpty(undoId))
         {
-            interactionPanel.Children.Add(PopupButton("Undo", "Restore this suggestion", () => PopupActionRequested?.Invoke("restore", undoId)));
+            interactionPanel.Children.Add(PopupButton("Undo", "Restore this suggestion", () => PopupActionRequested?.Invoke("restore", undoId, -1)));
         }
 
         if (nonActionableShell)
@@ -481,6 +481,167 @@ internal sealed partial class SuggestionOverlay : Window
             Math.Min(expanded ? 720 : 420, workArea * (expanded ? .85 : .65) - 80)));
     }
 
+    /// <summary>
+    /// The lane viewport shows whole lines: as many as fit in SuccessorLaneWorkAreaHeightFraction
+    /// of the work area's height in device-independent units, held between
+    /// SuccessorLaneCompactLines and SuccessorLaneMaximumLines. A 1040 px work area at scale 1
+    /// fits 23 lines and gets the cap of 10, 200; 300 px at scale 1.5 fits 4, 80.
+    /// </summary>
+    internal static double SuccessorLaneViewportHeightLimit(double workAreaPhysicalHeight, double scaleY) =>
+        Math.Clamp(Math.Floor(workAreaPhysicalHeight / scaleY * SuccessorLaneWorkAreaHeightFraction / SuccessorLaneLineHeight),
+            SuccessorLaneCompactLines, SuccessorLaneMaximumLines) * SuccessorLaneLineHeight;
+
+    /// <summary>
+    /// Maximum is SuccessorLaneWorkAreaFraction of the work area's width in device-independent
+    /// units, never above SuccessorLaneMaximumWidth. Preferred is SuccessorLanePreferredWidth held
+    /// under that maximum. A 1920 px work area at scale 1.5 is 1280 units wide, which gives a
+    /// maximum of 1049.6 and a preferred width of 720; at 800 px and scale 2 both are 328.
+    /// </summary>
+    internal static (double Preferred, double Maximum) SuccessorLaneWidthLimits(double workAreaPhysicalWidth, double scaleX)
+    {
+        var maximum = Math.Min(SuccessorLaneMaximumWidth, workAreaPhysicalWidth / scaleX * SuccessorLaneWorkAreaFraction);
+        return (Math.Min(SuccessorLanePreferredWidth, maximum), maximum);
+    }
+
+    /// <summary>
+    /// The width the source card asks for before its side limits it: the source geometry's width
+    /// in device-independent units or, without geometry, the widest source line measured in the
+    /// body font, plus the chrome around the text. The result stays between
+    /// RecallSourceMinimumWidth and SuccessorLanePreferredWidth, or RecallSourceMaximumWidth
+    /// once the reader is expanded.
+    /// </summary>
+    private static double RecallSourceDesiredWidth(RecallSourceView view, double scaleX, bool expanded = false)
+    {
+        // 28 for the card padding, card border and reader margin (the reader is given the card
+        // width less 28), and 31 for the reader's padding, scrollbar and spare pixels.
+        const double chrome = 28 + 31;
+        var maximum = expanded ? RecallSourceMaximumWidth : SuccessorLanePreferredWidth;
+        double content = 0;
+        if (view.Layout is { Width: > 0 } layout)
+        {
+            content = layout.Width / scaleX;
+        }
+        else
+        {
+            var typeface = new Typeface(new FontFamily("Segoe UI Variable Text, Segoe UI"), FontStyles.Normal,
+                FontWeights.Normal, FontStretches.Normal);
+            foreach (var line in view.ExactText.Split(["\r\n", "\n", "\r"], StringSplitOptions.None))
+            {
+                content = Math.Max(content, new FormattedText(line, System.Globalization.CultureInfo.CurrentCulture,
+                    FlowDirection.LeftToRight, typeface, RecallSourceBodyFontSize, Brushes.Black, scaleX)
+                    .WidthIncludingTrailingWhitespace);
+                // Once a line reaches the maximum, no later line can change the result.
+                if (content + chrome >= maximum)
+                {
+                    break;
+                }
+            }
+        }
+        return Math.Clamp(content + chrome, RecallSourceMinimumWidth, maximum);
+    }
+
+    /// <summary>
+    /// Picks the side of the catalog card for the source card. The room on a side runs from the
+    /// catalog to the work area's edge less 4 px, converted to device-independent units, less
+    /// RecallSourceCardGap. The right side is kept whenever the desired width fits there;
+    /// otherwise the roomier side wins and a tie stays right. ForcedRight is true when the card
+    /// goes left, its right edge held against the catalog. Width is the desired width cut to the
+    /// chosen side's room, but never below 150.
+    /// </summary>
+    internal static (bool ForcedRight, double Width) RecallSourceSidePlacement(
+        NativeMethods.Rect catalog, NativeMethods.Rect work, double scaleX, double desiredWidth)
+    {
+        double right = (work.Right - catalog.Right - 4) / scaleX - RecallSourceCardGap;
+        double left = (catalog.Left - work.Left - 4) / scaleX - RecallSourceCardGap;
+        var onLeft = right < desiredWidth && left > right;
+        return (onLeft, Math.Min(desiredWidth, Math.Max(150, onLeft ? left : right)));
+    }
+
+    /// <summary>
+    /// The catalog card's screen rectangle in physical pixels as painted now, a running slide
+    /// included. False without a handle, while the window or card is hidden, or when the card
+    /// has no area.
+    /// </summary>
+    private bool TryGetPopupPhysicalRect(out NativeMethods.Rect rect)
+    {
+        rect = default;
+        if (hwnd == IntPtr.Zero || !IsVisible || !popup.IsVisible || PresentationSource.FromVisual(popup) is null)
+        {
+            return false;
+        }
+        var topLeft = popup.PointToScreen(new Point(0, 0));
+        var bottomRight = popup.PointToScreen(new Point(popup.ActualWidth, popup.ActualHeight));
+        rect = new NativeMethods.Rect
+        {
+            Left = (int)Math.Round(topLeft.X),
+            Top = (int)Math.Round(topLeft.Y),
+            Right = (int)Math.Round(bottomRight.X),
+            Bottom = (int)Math.Round(bottomRight.Y)
+        };
+        return rect.Right > rect.Left && rect.Bottom > rect.Top;
+    }
+
+    /// <summary>
+    /// Puts the source card beside the catalog card, RecallSourceCardGap apart. Above the caret
+    /// both cards hang from their bottom edges, so a taller source card grows upward, away from
+    /// the text; below it they hang from their top edges.
+    /// </summary>
+    private void AttachRecallSourceCard(bool onLeft)
+    {
+        overlayCards.Children.Clear();
+        recallSourcePopup.Margin = onLeft
+            ? new Thickness(0, 0, RecallSourceCardGap, 0)
+            : new Thickness(RecallSourceCardGap, 0, 0, 0);
+        popup.VerticalAlignment = recallSourcePopup.VerticalAlignment =
+            lastPlacementAbove ? VerticalAlignment.Bottom : VerticalAlignment.Top;
+        if (onLeft)
+        {
+            overlayCards.Children.Add(recallSourcePopup);
+        }
+        overlayCards.Children.Add(popup);
+        if (!onLeft)
+        {
+            overlayCards.Children.Add(recallSourcePopup);
+        }
+    }
+
+    /// <summary>
+    /// Sizes the window to both cards and moves it so the catalog card stays on popupRect, where it
+    /// was painted, with the window pulled inward where it would cross the work area's 4 px
+    /// margin. False when both cards together do not fit inside that margin, or when the window
+    /// cannot be moved or kept out of capture.
+    /// </summary>
+    private bool ApplyRecallSourcePlacement(Placement placement, NativeMethods.Rect popupRect, bool animate)
+    {
+        if (!recallSourceActive || !IsVisible || hwnd == IntPtr.Zero || !captureSafe)
+        {
+            return false;
+        }
+        var work = placement.Work;
+        var width = (int)Math.Ceiling(ContentSize.Width * placement.ScaleX);
+        var height = (int)Math.Ceiling(ContentSize.Height * placement.ScaleY);
+        if (width > work.Right - work.Left - 8 || height > work.Bottom - work.Top - 8)
+        {
+            return false;
+        }
+        // The card's offset inside the window is in DIPs; scaled to physical pixels it gives the
+        // window origin that keeps the card still.
+        var offset = popup.TranslatePoint(new Point(0, 0), this);
+        var x = Math.Clamp(popupRect.Left - (int)Math.Round(offset.X * placement.ScaleX), work.Left + 4, work.Right - width - 4);
+        var y = Math.Clamp(popupRect.Top - (int)Math.Round(offset.Y * placement.ScaleY), work.Top + 4, work.Bottom - height - 4);
+        if (!motion.Place(x, y, width, height, work, animate))
+        {
+            return false;
+        }
+        captureSafe = ApplyCaptureSafety();
+        if (!captureSafe)
+        {
+            return false;
+        }
+        successorLanePlacementCount++;
+        return true;
+    }
+
     private void ToggleSourceReaderSize()
     {
         if (!recallSourceActive || interactiveRecallSession is not { } session ||
@@ -524,7 +685,7 @@ internal sealed partial class SuggestionOverlay : Window
         AutomationProperties.SetName(button, description);
     }
 
-    internal (bool, Size, Size) ReaderSizeForSelfTest()
+    internal (bool Expanded, Size Animated, Size Target) ReaderSizeForSelfTest()
     {
         return (sourceReaderExpanded, recallSourcePopup.PaintedSize, recallSourcePopup.RenderSize);
     }

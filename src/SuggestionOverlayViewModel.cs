@@ -255,7 +255,7 @@ internal static class SourceReaderChromeSelfTest
                     // Source colors win for exact descendants while the host
                     // theme remains the containing reader.
                     Require(reader.BlockColors.All(colors => colors.Background == "#17191f"), "dark_source_preserved");
-                    Require(overlay.MotionStateForSelfTest().SurfaceBrush == MemoryPopupPalette.SurfaceColor, "stable_branded_frame");
+                    Require(overlay.MotionStateForSelfTest().source == MemoryPopupPalette.SurfaceColor, "stable_branded_frame");
                     var previous = Elements(overlay).OfType<Button>()
                         .Single(item => AutomationProperties.GetName(item) == "Previous source");
                     var next = Elements(overlay).OfType<Button>()

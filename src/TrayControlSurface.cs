@@ -297,6 +297,13 @@ internal sealed class TrayControlSurface : IDisposable
             .Select(item => item.Text ?? "")
             .ToArray();
 
+    /// <summary>
+    /// The floating button's menu asks through these, as the tray menu's own items do.
+    /// </summary>
+    internal void RequestPauseToggle() => Emit(window.Paused ? "resume" : "pause");
+
+    internal void RequestExit() => Emit("exit");
+
     private void Emit(string command, object? settings = null)
     {
         if (disposed)

@@ -11,6 +11,17 @@ static class UiaSnapshotReader
 {
     private const int MaximumWritingCharacters = 16_000;
     private const int MaximumOwnerAncestryDepth = 64;
+    /// <summary>
+    /// A focused read that has not finished after this long no longer holds up its caller; the
+    /// read itself is not abandoned. Same bound as the post-insertion readback.
+    /// </summary>
+    internal static readonly TimeSpan FocusedAutomationTimeout = TimeSpan.FromMilliseconds(500);
+    /// <summary>
+    /// Rejection reasons for a visual verification challenge whose pixel discovery or pixel
+    /// placement receipt did not arrive before the challenge expired.
+    /// </summary>
+    internal const string ApplicationVisualPixelDiscoveryTimeoutReason = "APPLICATION_VISUAL_PIXEL_DISCOVERY_TIMEOUT";
+    internal const string ApplicationVisualPixelPlacementTimeoutReason = "APPLICATION_VISUAL_PIXEL_PLACEMENT_TIMEOUT";
     internal sealed record WorkSurfaceAncestryEvidence(
         string RuntimeId,
         string ControlType,
@@ -1252,7 +1263,7 @@ static class UiaSnapshotReader
             .ToArray(), StringSplitOptions.RemoveEmptyEntries)
             .Contains(token, StringComparer.OrdinalIgnoreCase);
 
-    private static string ApplicationId(int processId)
+    internal static string ApplicationId(int processId)
     {
         try
         {

@@ -64,7 +64,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         inputSequence++;
         CancelCorrectionFeedback(); ClearCaretShellTabHold(); successorReplay.CancelTerminalGuard();
         InvalidateReversal("native_object_focus_change", restorePreview: true);
-        ClearPrepared(cancelSession: true);
+        ClearPrepared();
         HostProtocol.Write("keyboard_epoch", new
         {
             phase = "AWAITING_REGROUND",

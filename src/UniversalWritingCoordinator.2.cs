@@ -75,7 +75,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
 			InvalidateReversal("pause", clearVisual: true);
 			InvalidateKeyboardEpoch("pause");
 			CloseField();
-			predictionStrip.SetPaused(paused: true);
+			predictionStrip.SetPaused(true);
 			HostProtocol.Write("lifecycle", new
 			{
 				state = "PAUSED"
@@ -90,7 +90,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
 			}
 			Interlocked.Increment(ref presentationGeneration);
 			paused = false;
-			predictionStrip.SetPaused(paused: false);
+			predictionStrip.SetPaused(false);
 			HostProtocol.Write("lifecycle", new
 			{
 				state = "ACTIVE"
@@ -221,11 +221,11 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
 				Interlocked.Increment(ref presentationGeneration);
 				if (preservesPostAcceptHint)
 				{
-					ReleasePreparedForRefresh(releaseStrip: false, releaseShell: false, suppressCaretHint: false, releaseAutomatic: false);
+					ReleasePreparedForRefresh(false, false, false, false);
 				}
 				else
 				{
-					ClearPrepared(preserveState: false);
+					ClearPrepared();
 				}
 			}
 			return;
@@ -262,7 +262,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
 			Interlocked.Increment(ref presentationGeneration);
 			if (hold.TypingPresentation is not null)
 			{
-				ReleasePreparedForRefresh(releaseStrip: true, releaseShell: true, suppressCaretHint: false, releaseAutomatic: false);
+				ReleasePreparedForRefresh(true, true, false, false);
 				CaretPopupPlacement placement = PreferredCaretPlacement(hold.ProviderKind, hold.FieldEpoch, hold.CaretBounds);
 				if (!overlay.ShowTypingHold(hold with { CaretBounds = placement.Bounds }, current, placement.Kind == CaretPopupPlacementKind.PreservePainted))
 				{
@@ -275,7 +275,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
 			// recall using the caret popup.
 			bool preserveCaret = HoldPreservesCaretPresentation(hold.PreservePresentation, presentationMode)
 				|| (hold.PreservePresentation && prepared is { } heldCandidate && RecallUsesCaretPopup(heldCandidate));
-			ReleasePreparedForRefresh(releaseStrip: preserveCaret, releaseShell: preserveCaret, suppressCaretHint: false, releaseAutomatic: false);
+			ReleasePreparedForRefresh(preserveCaret, preserveCaret, false, false);
 			if (preserveCaret)
 			{
 				CaretPopupPlacement placement = PreferredCaretPlacement(hold.ProviderKind, hold.FieldEpoch, hold.CaretBounds);
@@ -421,7 +421,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
 		lastPresentedSuggestionId = candidate.SuggestionId;
 		Volatile.Write(ref lastPresentedSuggestionGeneration, generation);
 		InvalidateReversal("new_prepared_action", clearVisual: true);
-		ReleasePreparedForRefresh(releaseStrip: true, releaseShell: true, suppressCaretHint: false, releaseAutomatic: false);
+		ReleasePreparedForRefresh(true, true, false, false);
 		if (tapesForAdmission is not null)
 		{
 			ReplaceCachedSuccessorTapes(candidate.SuggestionId, tapesForAdmission, replaceExisting: true);

@@ -80,7 +80,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable {
         // A later BeginWaitingForMore issues a new generation. A timer armed for an earlier wait
         // then finds a mismatch and does nothing.
         if (disposed || paused || !ReferenceEquals(successorLane, lane) ||
-            lane.IsWaitingForMore || lane.WaitGeneration != waitGeneration) return;
+            !lane.WaitingForMore || lane.WaitGeneration != waitGeneration) return;
         overlay.ClearNow();
         predictionStrip.ClearNow();
         QueueSuccessorLaneRetirement(lane);
@@ -725,7 +725,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable {
     }
   }
 
-  private void CancelRecallSelection(string reason, bool clearPrepared) {
+  private void CancelRecallSelection(string reason, bool clearPrepared = true) {
     RecallFollowSession? followingRecall = recallFollow;
     // Only a follow-up that was dispatched and is still awaiting confirmation under a keyboard
     // epoch forces that epoch to be invalidated.

@@ -105,7 +105,7 @@ namespace Galdeto.IntelliSense.Host
                     if (replacement.Status == NativeEditReplacementStatus.Applied)
                     {
                         if (!(successorTarget != null &&
-                              TryBeginSuccessorPassage(candidate, selected, successorTarget, verified: true, inputTime) != null))
+                              TryBeginSuccessorPassage(candidate, selected, successorTarget, rootInsertionCommitted: true, inputTime) != null))
                             FinishUnactivatedSuccessorPassage(selected);
                         Receipt(candidate, "inserted", null, replacement.Caret, selected.LiteralId, null, "native_edit", null, null);
                         QueueRead("post_native_edit");
@@ -129,7 +129,7 @@ namespace Galdeto.IntelliSense.Host
             // is finished at once so it does not linger.
             if (insertionMode == WritingInsertionMode.Clipboard || candidate.TypingPresentation == "MEMORY" || candidate.IsFieldValueSelection)
             {
-                var passage = successorTarget != null ? TryBeginSuccessorPassage(candidate, selected, successorTarget, verified: false, inputTime) : null;
+                var passage = successorTarget != null ? TryBeginSuccessorPassage(candidate, selected, successorTarget, rootInsertionCommitted: false, inputTime) : null;
                 if (selected.SuccessorPassage != null && passage == null)
                     FinishUnactivatedSuccessorPassage(selected);
                 BeginClipboardInsertion(candidate, selected, inputOwnerId,
@@ -151,7 +151,7 @@ namespace Galdeto.IntelliSense.Host
             // batch was accepted. Passive focused-UIA verification continues to decide
             // whether a foreground editor actually accepted the committed text.
             if (!(successorTarget != null &&
-                  TryBeginSuccessorPassage(candidate, selected, successorTarget, verified: true, inputTime) != null))
+                  TryBeginSuccessorPassage(candidate, selected, successorTarget, rootInsertionCommitted: true, inputTime) != null))
                 FinishUnactivatedSuccessorPassage(selected);
             VerifyInsertion(candidate, selected, inputOwnerId,
                 inputForegroundSnapshot, inputFocusSnapshot,

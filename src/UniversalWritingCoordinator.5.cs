@@ -919,7 +919,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
                 // The publication is captured and enqueued under the gate but finished after the
                 // lock is released.
                 publication = CaptureKeyboardShadowSurfaceLocked(
-                    challengeOverride: null,
+                    null,
                     "PIXEL_TRACKED_TYPING",
                     applicationId,
                     $"hwnd-{target.ForegroundHwnd:X}");
@@ -1083,7 +1083,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             target,
             bounds,
             capability.CaretSource ?? "ACCESSIBILITY_CARET",
-            authoritative: true);
+            exactCaret: true);
     }
 
     /// <summary>

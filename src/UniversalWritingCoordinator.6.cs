@@ -492,7 +492,7 @@ sealed partial class UniversalWritingCoordinator : IDisposable
             try
             {
                 StaGrounding.EnsureMta();
-                var snapshotTask = UiaSnapshotReader.ReadFocusedAsync();
+                var snapshotTask = uiaWorker.ReadFocused();
                 var completed = await Task.WhenAny(
                     snapshotTask,
                     Task.Delay(UiaSnapshotReader.FocusedAutomationTimeout)).ConfigureAwait(false);

@@ -209,11 +209,11 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             // on it.
             var suggestion = prepared;
             string? reason = PrepareGuardReason(suggestion);
-            if (reason is not null) { ClearPrepared(); Receipt(suggestion, "stale", rejectionReason: reason); }
+            if (reason is not null) { ClearPrepared(); Receipt(suggestion, "stale", reason: reason); }
             else if (successorLane is null && !overlay.IsSuccessorLaneActive
                 && !successorReplay.DefersPresentation(suggestion.SuggestionId)
                 && !ShowSuggestion(suggestion, snapshot))
-            { ClearPrepared(); Receipt(suggestion, "failed", rejectionReason: "presentation_refresh_failed"); }
+            { ClearPrepared(); Receipt(suggestion, "failed", reason: "presentation_refresh_failed"); }
         }
     }
 

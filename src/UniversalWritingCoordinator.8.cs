@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using System.Windows.Threading;
 
@@ -88,7 +89,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             {
                 laneSession.TrySetBoundarySuggestion(boundarySuggestionId);
             }
-            else if (laneSession.Plan.Ending == SuccessorPassageTermination.WordBoundary)
+            else if (laneSession.Plan.Ending == SuccessorLaneEnding.Exhausted)
             {
                 // A word-boundary passage must not silently discover an
                 // independent second cached branch.
@@ -352,12 +353,12 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         var candidate = prepared;
         if (candidate is not null)
         {
-            if (ShowSuggestion(candidate, current!, preformattedContext: null))
+            if (ShowSuggestion(candidate, current!))
             {
                 MarkSuggestionPresented(candidate, Volatile.Read(ref presentationGeneration));
                 return;
             }
-            ClearPrepared(disarmOverlay: true);
+            ClearPrepared();
             Receipt(candidate, "failed", reason: "successor_lane_presentation_failed");
         }
         else
@@ -465,10 +466,10 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         // Failure completes the chain before clearing, since
         // CompletePreparedKeyboardSuccessorAtCurrentTarget reads the suggestion's epoch against
         // the live one.
-        if (!ShowSuggestion(candidate, current!, preformattedContext: null))
+        if (!ShowSuggestion(candidate, current!))
         {
             CompletePreparedKeyboardSuccessorAtCurrentTarget(candidate);
-            ClearPrepared(disarmOverlay: true);
+            ClearPrepared();
             Receipt(
                 candidate,
                 "failed",
@@ -589,7 +590,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         // The shell rejected the strip move after its local state changed.
         // Immediately retire both the prediction and receipt rather than acting
         // through stale controls or leaving the observer gesture waiting.
-        ClearPrepared(disarmOverlay: true);
+        ClearPrepared();
         Receipt(failed, "failed", reason: "presentation_move_failed");
     }
 
@@ -634,7 +635,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         void ReleaseFocusedUiaPostAcceptFenceCore()
         {
             // A newer fence replaced this one, and only the newest may release.
-            if (focusedUiaPostAcceptFence?.Token != token)
+            if (focusedUiaPostAcceptFence?.Generation != token)
             {
                 return;
             }
@@ -648,46 +649,25 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             if (prepared?.SuggestionId != fence.SuggestionId ||
                 prepared.SurfaceId != fence.SurfaceId ||
                 prepared.FieldEpoch != fence.FieldEpoch ||
-                prepared.BaseWritingRevision != fence.BaseWritingRevision ||
+                prepared.BaseWritingRevision != fence.AcceptedWritingRevision ||
                 currentSurfaceId != fence.SurfaceId ||
                 fieldEpoch != fence.FieldEpoch ||
                 current is null ||
-                current.StateSignature != fence.BaseStateSignature)
+                current.StateSignature != fence.AcceptedStateSignature)
             {
                 return;
             }
 
-            preparedForeground = current.ForegroundWindow;
-            preparedFocus = current.NativeWindow;
+            preparedForeground = new IntPtr(current.ForegroundHwnd);
+            preparedFocus = new IntPtr(current.NativeFocusHwnd);
             if (presentationMode == SuggestionPresentationMode.Caret)
             {
-                ComputedCaretPresentation? caretPresentation = null;
-                var refreshApplication = current.RefreshEditorClass();
-                try
-                {
-                    ShowCaretSuggestion(
-                        prepared,
-                        caretVisibleRows,
-                        current,
-                        null,
-                        requireComputedCaret: true,
-                        refreshApplication: refreshApplication,
-                        computedCaretPresentation: out caretPresentation);
-                }
-                finally
-                {
-                    // The editor-class refresh is cleared even if presentation throws.
-                    service.ClearEditorClassRefresh(refreshApplication);
-                }
-                if (caretPresentation is not null)
-                {
-                    current.AcceptAmortizedComputedCaret(caretPresentation);
-                }
+                ShowCaretSuggestion(prepared, caretVisibleRows, current);
                 CancelComputedCaretFallback();
             }
             else
             {
-                ShowStripSuggestion(prepared, current, preformattedContext: null);
+                ShowStripSuggestion(prepared, current);
             }
             if (prepared is not null && prepared.SuggestionId == fence.SuggestionId)
             {
@@ -767,7 +747,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             var resourceId = Text(value, "resourceId", 512);
             var surfaceId = Text(value, "surfaceId", 512);
             var fieldEpoch = Text(value, "fieldEpoch", MaximumApplicationIdUtf16);
-            var literalText = Text(value, "literalText", 128, emptyAllowed: true);
+            var literalText = Text(value, "literalText", 128, true);
             if (new[] { providerKind, applicationId, resourceId, surfaceId, fieldEpoch, literalText }.Any(item => item is null) ||
                 providerKind is not ("KEYBOARD_SHADOW" or "FOCUSED_UIA") ||
                 !value.TryGetProperty("baseWritingRevision", out var baseRevisionElement) ||
@@ -891,7 +871,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         var view = ParseRecallSourceView(
             viewElement,
             selectedCandidate,
-            includeWordCompletionAlternatives: prepared.IsWordCompletion);
+            wordCompletion: prepared.IsWordCompletion);
         // A view that parses but names different handles or identity, or whose destination is no
         // longer owned, is handled as unavailable.
         if (view is null ||
@@ -938,7 +918,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
                     -1
             };
             selectionNavigated = false;
-            ShowCaretSuggestion(prepared, caretVisibleRows, current!, preformattedContext: null);
+            ShowCaretSuggestion(prepared, caretVisibleRows, current!);
             HostProtocol.Write("recall_source", new
             {
                 source_view_handle = view.SourceViewHandle,

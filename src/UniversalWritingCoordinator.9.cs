@@ -356,7 +356,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             termination.Value);
     }
 
-    private static bool PassageTextSafe(string value, bool allowEmpty)
+    private static bool PassageTextSafe(string value, bool allowEmpty = false)
     {
         if (!allowEmpty && value.Length == 0) return false;
         for (var index = 0; index < value.Length; index++)
@@ -378,13 +378,13 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         return true;
     }
 
-    private static bool RecallSeparatorSafe(string value, bool allowEmpty)
+    private static bool RecallSeparatorSafe(string value, bool allowEmpty = true)
         => PassageTextSafe(value, allowEmpty) && value.All(char.IsWhiteSpace);
 
     private void Receipt(PreparedSuggestion suggestion, string status,
         long? postRevision = null, int? postCaret = null, string? acceptedLiteralId = null,
-        string? guardReason = null, string? editMechanism = null, bool? reversalAvailable = null,
-        string? optimisticSuccessorId = null)
+        string? reason = null, string? editMechanism = null, bool? reversalAvailable = null,
+        string? optimisticSuccessorId = null, string? compactionId = null)
     {
         var receiptCandidate = suggestion.HasSelectedCandidate ? suggestion.Selected : null;
         var acceptedPresentationGeneration = suggestion.SuggestionId == lastPresentedSuggestionId
@@ -403,7 +403,8 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             postCaret,
             replacementStart = status is "inserted" or "applied" ? receiptCandidate?.ReplacementStart : null,
             replacementEnd = status is "inserted" or "applied" ? receiptCandidate?.ExpectedPostCaret : null,
-            guardReason,
+            guardReason = reason,
+            compactionId,
             editMechanism,
             reversalAvailable,
             optimisticSuccessorId,

@@ -527,13 +527,13 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
     }
 
     internal static bool PrepareTransportExpired(
-        bool initialAdmission,
+        bool includeTransportDeadline,
         double now,
         double expiresAt)
     {
         // Expiry is strict, so now == expiresAt still admits. Only the initial admission is ever
         // expired here.
-        return initialAdmission && now > expiresAt;
+        return includeTransportDeadline && now > expiresAt;
     }
 
     internal static double PrepareTransportMinimumLifetimeMs(bool postBoundaryAutomatic)
