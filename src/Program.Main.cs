@@ -46,14 +46,14 @@ internal static partial class Program
         TrayControlInitialState? trayState = null;
         try
         {
-            line = ReadInitialStateLine(Console.In);
+            line = HostStartLine.ReadInitialStateLine(Console.In);
             if (window)
             {
-                windowState = ParseInitialState(line, IntellisenseLauncherInitialState.Default);
+                windowState = HostStartLine.ParseInitialState(line, IntellisenseLauncherInitialState.Default);
             }
             else
             {
-                trayState = ParseInitialState<TrayControlInitialState>(line, null);
+                trayState = HostStartLine.ParseInitialState<TrayControlInitialState>(line, null);
             }
         }
         catch (JsonException)
@@ -70,7 +70,7 @@ internal static partial class Program
                 ? RunWindow(application, new IntellisenseLauncherWindow(windowState), shown => shown.Selection)
                 : RunWindow(application, new IntellisenseProductSetupWindow(windowState, restorePurchase: HasArgument(args, "--restore-purchase")), shown => shown.Selection);
         }
-        return RunHost(application, trayState!, RequestedTheme(line), HasArgument(args, "--debug"));
+        return RunHost(application, trayState!, HostStartLine.RequestedTheme(line), HasArgument(args, "--debug"));
     }
 
     /// <summary>
@@ -84,7 +84,7 @@ internal static partial class Program
         {
             if (selection(window) is { } chosen)
             {
-                Console.Out.WriteLine(SelectionLine(chosen));
+                Console.Out.WriteLine(HostStartLine.SelectionLine(chosen));
                 Console.Out.Flush();
             }
             application.Shutdown(0);

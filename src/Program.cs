@@ -64,7 +64,7 @@ internal sealed record IntellisenseLauncherInitialState(
 /// input: one JSON object whose property names are the record's parameters in camelCase. A window
 /// hands its choice back the same way, as one JSON line on standard output.
 /// </summary>
-internal static partial class Program
+internal static class HostStartLine
 {
     private static readonly JsonSerializerOptions LineOptions = new()
     {

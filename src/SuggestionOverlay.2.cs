@@ -471,4 +471,95 @@ internal sealed partial class SuggestionOverlay : Window
             plan.TerminalCandidateCount));
         return true;
     }
+
+    /// <summary>
+    /// Holds only while the shown lane is completedLaneId. The next page is appended below the
+    /// finished one, which stays painted as accepted history within the retention limits, and
+    /// counts and the actionable id follow the same rule as ShowSuccessorLane, relative to the new
+    /// page. The viewport grows to its content once per lane, at the first page boundary; later
+    /// pages keep that height and scroll. The accessible names follow with the next progress paint.
+    /// </summary>
+    internal bool ContinueSuccessorLane(string completedLaneId, SuccessorLanePlan nextPlan,
+        int acceptedSegmentCount, string? actionableSuggestionId)
+    {
+        if (!successorLaneActive || recallSourceActive || successorLaneId != completedLaneId ||
+            nextPlan.Segments.Count < 2 || acceptedSegmentCount < 0 ||
+            acceptedSegmentCount > nextPlan.Segments.Count ||
+            actionableSuggestionId != (acceptedSegmentCount < nextPlan.Segments.Count
+                ? nextPlan.Segments[acceptedSegmentCount].SuggestionId : null) ||
+            !IsVisible || hwnd == IntPtr.Zero || !captureSafe || lastPlacement is not { } placement)
+        {
+            return false;
+        }
+
+        // A paint queued for the finished page belongs to the old lane id.
+        Interlocked.Increment(ref successorLaneGeneration);
+        Interlocked.Exchange(ref successorLaneRenderQueuedGeneration, 0);
+        for (var index = successorLanePaintedAcceptedCount; index < successorLaneRuns.Count; index++)
+            successorLaneRuns[index].Foreground = successorLaneAcceptedBrush;
+        RemoveSuccessorLaneMarker();
+        TrimSuccessorLaneHistory(nextPlan.Segments.Count);
+        successorLaneId = nextPlan.LaneId;
+        successorLanePageStart = successorLaneRuns.Count;
+        successorLanePageSegmentCount = nextPlan.Segments.Count;
+        AppendSuccessorLaneSegments(nextPlan.Segments, acceptedSegmentCount);
+        SetSuccessorLaneMarker(nextPlan.Ending);
+        successorLanePaintedAcceptedCount = successorLanePageStart + acceptedSegmentCount;
+        Volatile.Write(ref successorLaneDesiredAcceptedCount, successorLanePaintedAcceptedCount);
+        successorLaneSelectionOnly = nextPlan.SelectionOnly;
+        nonActionableShell = !nextPlan.SelectionOnly && actionableSuggestionId == null;
+        displayedSuggestionId = actionableSuggestionId;
+        if (!successorLaneBoundaryExpansionUsed)
+        {
+            successorLaneBoundaryExpansionUsed = true;
+            var maximumViewportHeight = SuccessorLaneViewportHeightLimit(
+                placement.Work.Bottom - placement.Work.Top, placement.ScaleY);
+            successorLaneViewport.Height = double.NaN;
+            successorLaneViewport.MaxHeight = maximumViewportHeight;
+            UpdateLayout();
+            successorLaneViewport.Height = successorLaneViewport.MaxHeight = Math.Clamp(Math.Max(
+                successorLaneText.DesiredSize.Height, successorLaneViewport.ExtentHeight), 20, maximumViewportHeight);
+        }
+        UpdateLayout();
+        RebuildSuccessorLaneScrollStops(); ScrollSuccessorLaneToAcceptedCount(successorLanePaintedAcceptedCount); successorLaneLayoutCount++;
+        if (!ApplySuccessorLanePlacement(placement))
+        {
+            ExitSuccessorLaneMode(restoreCatalogBody: true);
+            return false;
+        }
+
+        PublishPrivateDebugState("successor_lane_continued", (
+            completedLaneId,
+            nextPlan.LaneId,
+            successorLanePageStart,
+            nextPlan.Segments.Count,
+            acceptedSegmentCount,
+            nextPlan.Ending.ToString().ToUpperInvariant(),
+            nextPlan.TerminalCandidateCount));
+        // The progress paint names the new page for assistive technology.
+        QueueSuccessorLaneProgressPaint(Volatile.Read(ref successorLaneGeneration));
+        return true;
+    }
+
+    /// <summary>
+    /// Applies only to the shown lane laneId. acceptedSegmentCount counts within the current page,
+    /// and the actionable id must be the page's next unaccepted segment id, or null once the page
+    /// is accepted. The arming takes effect at once; the runs are repainted by the queued
+    /// progress paint.
+    /// </summary>
+    internal void AdvanceSuccessorLane(string laneId, int acceptedSegmentCount, string? actionableSuggestionId)
+    {
+        if (!successorLaneActive || recallSourceActive || successorLaneId != laneId ||
+            acceptedSegmentCount < 0 || acceptedSegmentCount > successorLanePageSegmentCount ||
+            actionableSuggestionId != (acceptedSegmentCount < successorLanePageSegmentCount
+                ? successorLaneSuggestionIds[successorLanePageStart + acceptedSegmentCount] : null))
+        {
+            return;
+        }
+
+        nonActionableShell = !successorLaneSelectionOnly && actionableSuggestionId == null;
+        displayedSuggestionId = actionableSuggestionId;
+        Volatile.Write(ref successorLaneDesiredAcceptedCount, successorLanePageStart + acceptedSegmentCount);
+        QueueSuccessorLaneProgressPaint(Volatile.Read(ref successorLaneGeneration));
+    }
 }

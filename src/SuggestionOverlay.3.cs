@@ -319,7 +319,24 @@ sealed partial class SuggestionOverlay : Window
         recallTextReader.SetKeyboardSelection(session.SourceView, session.SelectedSegmentCount);
         SetReaderBrowsingHints(session.Candidate.EffectiveRecallSources.Count);
     }
-    internal void UpdateRecallFollow(RecallFollowSession follow, bool nextReady = true)
+    /// <summary>
+    /// Applies only while the fixed source lane shows sourceViewHandle from anchorIndex. The
+    /// selection covers selectedSegmentCount parts from the anchor and is repainted by the queued
+    /// progress paint, which also retracts.
+    /// </summary>
+    internal void UpdateRecallSourceSelection(string sourceViewHandle, int anchorIndex, int selectedSegmentCount)
+    {
+        if (!recallSourceActive || interactiveRecallSession is not null || successorLaneId != sourceViewHandle ||
+            anchorIndex + 1 != successorLaneMinimumAcceptedCount || selectedSegmentCount < 1 ||
+            anchorIndex + selectedSegmentCount > successorLaneRuns.Count) return;
+        Volatile.Write(ref successorLaneDesiredAcceptedCount, anchorIndex + selectedSegmentCount);
+        QueueSuccessorLaneProgressPaint(Volatile.Read(ref successorLaneGeneration));
+    }
+    /// <summary>
+    /// forcePatternExposure announces the follow display through the source card's live region
+    /// once the card has loaded, so its description of inserted and next words is read out.
+    /// </summary>
+    internal void UpdateRecallFollow(RecallFollowSession follow, bool nextReady = true, bool forcePatternExposure = false)
     {
         if (interactiveRecallSession is null) return;
         recallTextReader.SetProgress(follow.View, follow.NextIndex, follow.AcceptedCount, nextReady);
@@ -327,6 +344,8 @@ sealed partial class SuggestionOverlay : Window
         else if (!nextReady) SetReaderHints($"{follow.AcceptedCount} inserted · Preparing next word…", ("Esc", "Back"));
         else SetReaderHints($"{follow.AcceptedCount} inserted", ("Tab", "Insert next"), ("↑ ↓", "Suggestions"), ("Esc", "Back"));
         AutomationProperties.SetHelpText(recallSourcePopup, "Inserted words are underlined. The highlighted word is next. Tab accepts one word. Up or Down returns to suggestions.");
+        if (forcePatternExposure)
+            Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () => IntellisenseHubWindowSupport.RaiseLiveRegionChanged(recallSourcePopup));
     }
     /// <summary>
     /// While loading, the reader is dimmed and stops taking mouse input.

@@ -137,6 +137,7 @@ internal sealed partial class SuggestionOverlay : Window
             successorLaneRuns.RemoveAt(0);
             successorLaneSegmentInlines.RemoveAt(0);
             successorLaneDisplayBreaks.RemoveAt(0);
+            successorLaneSuggestionIds.RemoveAt(0);
         }
         if (!trimmed || successorLaneSegmentInlines.Count == 0)
         {

@@ -26,6 +26,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
 				predictionStrip.SetCompanionVisible(companionElement.GetBoolean(), true);
 			}
 			TrayControlSurface.Current?.ApplyState(command);
+			ApplyExcludedApplications(command);
 			string? preferenceStatus = Text(command, "suggestionPreferenceStatus", 16);
 			if (preferenceStatus is "HIDDEN" or "RESTORED" or "FAILED" && preferenceNoticeOwner is var (noticePrepared, noticeForeground, noticeFocus, noticePresentation, noticeLifecycle))
 			{

@@ -407,6 +407,24 @@ internal sealed partial class UniversalWritingCoordinator
     }
 
     /// <summary>
+    /// The popup's field recall button asks the parent to open the remembered values, and its close
+    /// button withdraws the entry. Actions for an entry that is no longer shown are dropped.
+    /// </summary>
+    private void OnFieldRecallAction(string action, string recallId)
+    {
+        if (disposed || stopping || fieldRecall?.Id != recallId || action is not ("open" or "close"))
+        {
+            return;
+        }
+        if (action == "close")
+        {
+            fieldRecall = null;
+            overlay.SetFieldRecall(null);
+        }
+        HostProtocol.Write("field_recall_action", new { action, recallId });
+    }
+
+    /// <summary>
     /// Publishes a recall commit that did not reach the field, both as the recall source's failure
     /// and as the suggestion's receipt for the selected literal.
     /// </summary>
@@ -999,11 +1017,12 @@ internal sealed partial class UniversalWritingCoordinator
 
     /// <summary>
     /// Tab-driven replay of cached successors. A single-candidate successor is staged without
-    /// paint while the accepting Tab is held, so its repeats walk the chain; the staged successor
-    /// is owed one frame when Tab is released. A Tab that must not act again is blocked until its
-    /// key-up, and a chain that ends under a held Tab leaves a terminal lease on its target and
-    /// epoch so the still-held key and its focus noise do not reach the application as new input.
-    /// It is touched from the hook thread and the dispatcher, so all state is under one lock.
+    /// paint, so the next Tab accepts it and the chain walks on; a successor still staged when Tab
+    /// is released is owed one frame. A Tab that must not act again is blocked until its key-up; a
+    /// Tab that is already up needs no block. A chain that ends leaves a terminal lease on its
+    /// target and epoch until a new suggestion is prepared or focus moves, so the replay's focus
+    /// noise is not taken for a new field. It is touched from the hook thread and the dispatcher,
+    /// so all state is under one lock.
     /// </summary>
     private sealed class SuccessorReplay
     {
@@ -1011,7 +1030,7 @@ internal sealed partial class UniversalWritingCoordinator
         private string? linearSuggestionId;
         private string? pendingPresentationId;
         private bool chainActive;
-        private bool tabHeld;
+        private bool tabDown;
         private bool tabBlocked;
         private KeyboardEpochTarget? terminalTarget;
         private string? terminalEpochId;
@@ -1022,11 +1041,14 @@ internal sealed partial class UniversalWritingCoordinator
         internal bool LinearReplayActive { get { lock (gate) return chainActive; } }
 
         /// <summary>
-        /// A staged successor can take the next repeat of the held Tab.
+        /// A staged successor can take the next Tab.
         /// </summary>
         internal bool HasLinearContinuation { get { lock (gate) return linearSuggestionId is not null; } }
 
-        internal bool OwnsActiveLinearHold { get { lock (gate) return tabHeld && linearSuggestionId is not null; } }
+        /// <summary>
+        /// A staged successor is held unpainted.
+        /// </summary>
+        internal bool OwnsActiveLinearHold { get { lock (gate) return linearSuggestionId is not null; } }
 
         internal bool OwnsPendingPresentation { get { lock (gate) return pendingPresentationId is not null; } }
 
@@ -1035,6 +1057,34 @@ internal sealed partial class UniversalWritingCoordinator
         /// </summary>
         internal bool TabBlocked { get { lock (gate) return tabBlocked; } }
 
+        internal void ObserveTabKeyDown()
+        {
+            lock (gate) tabDown = true;
+        }
+
+        /// <summary>
+        /// The Tab release ends the block and the chain. A successor still staged becomes owed one
+        /// frame; its id is returned so the caller can present it, and MarkPresented settles it.
+        /// </summary>
+        internal string? ObserveTabKeyUp()
+        {
+            lock (gate)
+            {
+                tabDown = false;
+                tabBlocked = false;
+                chainActive = false;
+                if (linearSuggestionId is null) return null;
+                pendingPresentationId = linearSuggestionId;
+                linearSuggestionId = null;
+                return pendingPresentationId;
+            }
+        }
+
+        internal void BlockUntilTabKeyUp()
+        {
+            lock (gate) tabBlocked = tabDown;
+        }
+
         internal void ActivateLinear(string suggestionId)
         {
             lock (gate)
@@ -1042,7 +1092,6 @@ internal sealed partial class UniversalWritingCoordinator
                 linearSuggestionId = suggestionId;
                 pendingPresentationId = null;
                 chainActive = true;
-                tabHeld = true;
             }
         }
 
@@ -1074,8 +1123,8 @@ internal sealed partial class UniversalWritingCoordinator
 
         /// <summary>
         /// Drops the chain and its staged successor. With restoreOneFrame an owed presentation is
-        /// dropped too, so the next ordinary frame paints; otherwise it stays owed. A Tab block or
-        /// terminal lease lasts until the key-up either way.
+        /// dropped too, so the next ordinary frame paints; otherwise it stays owed. A Tab block
+        /// lasts until the key-up and a terminal lease until it is cancelled, either way.
         /// </summary>
         internal void Reset(bool restoreOneFrame)
         {
@@ -1087,18 +1136,8 @@ internal sealed partial class UniversalWritingCoordinator
             }
         }
 
-        internal void BlockUntilTabKeyUp()
-        {
-            lock (gate)
-            {
-                tabHeld = true;
-                tabBlocked = true;
-            }
-        }
-
         /// <summary>
-        /// Ends the chain on its target and epoch. The held Tab is blocked and the lease keeps that
-        /// target's focus noise owned until the key-up.
+        /// Ends the chain on its target and epoch and leaves the terminal lease there.
         /// </summary>
         internal void CompleteChain(KeyboardEpochTarget target, string epochId)
         {
@@ -1106,8 +1145,6 @@ internal sealed partial class UniversalWritingCoordinator
             {
                 linearSuggestionId = null;
                 chainActive = false;
-                tabHeld = true;
-                tabBlocked = true;
                 terminalTarget = target;
                 terminalEpochId = epochId;
             }
@@ -1131,27 +1168,6 @@ internal sealed partial class UniversalWritingCoordinator
                     currentTarget == terminalTarget &&
                     epochId is not null &&
                     epochId == terminalEpochId;
-            }
-        }
-
-        /// <summary>
-        /// The Tab release ends the block, the hold and the terminal lease, and ends the chain. A
-        /// successor still staged becomes owed one frame; its id is returned so the caller can
-        /// present it, and MarkPresented settles it.
-        /// </summary>
-        internal string? ObserveTabKeyUp()
-        {
-            lock (gate)
-            {
-                tabHeld = false;
-                tabBlocked = false;
-                terminalTarget = null;
-                terminalEpochId = null;
-                chainActive = false;
-                if (linearSuggestionId is null) return null;
-                pendingPresentationId = linearSuggestionId;
-                linearSuggestionId = null;
-                return pendingPresentationId;
             }
         }
     }

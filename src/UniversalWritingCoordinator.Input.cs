@@ -93,6 +93,11 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
     private const int CaretGeometryRefreshDelayMs = 120;
 
     /// <summary>
+    /// How long a host edit can still be undone by its reversal lease.
+    /// </summary>
+    private const double ReversalLeaseLifetimeMs = 10_000;
+
+    /// <summary>
     /// Who may swallow the Enter that confirms a composition on one surface, and the revision,
     /// operation and input it was published for. Serialized into the surface event as
     /// suppressionOwner.
@@ -137,7 +142,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         foregroundEventHook = NativeMethods.SetWinEventHook(
             NativeMethods.EventSystemForeground, NativeMethods.EventSystemForeground, IntPtr.Zero, nativeFocusEventProc,
             0, 0, NativeMethods.WineventOutOfContext | NativeMethods.WineventSkipOwnProcess);
-        HostProtocol.Write("input_hooks", new
+        QueuePrivateDebug("input_hooks", new
         {
             keyboard = keyboardHook != IntPtr.Zero,
             mouse = mouseHook != IntPtr.Zero,
@@ -254,6 +259,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
     {
         DrainPendingNativeObjectFocusBeforeInput();
         var virtualKey = key.VirtualKey;
+        if (virtualKey == 9) successorReplay.ObserveTabKeyDown();
         // A Tab that already acted stays blocked, repeats included, until it is released.
         if (virtualKey == 9 && successorReplay.TabBlocked)
             return ConsumeSuccessorPassageKeyDown(virtualKey);
@@ -261,15 +267,31 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             return recallResult;
         if (IsModifierKey(virtualKey))
             return NativeMethods.CallNextHookEx(keyboardHook, code, message, data);
+        if (HandleSuccessorPassageKeyDown(virtualKey) is { } passageResult)
+            return passageResult;
         var suggestion = prepared;
         var commandModifier = NativeMethods.CommandModifierDown();
-        if (virtualKey == 9 && suggestion is not null && !commandModifier && !NativeMethods.Modifier(16) &&
-            !KeyboardFocusCheckPending())
+        var shift = NativeMethods.Modifier(16);
+        if (virtualKey == 9 && suggestion is not null && !commandModifier && !KeyboardFocusCheckPending())
         {
-            Interlocked.Increment(ref insertionInputGeneration);
-            StartWritingSession();
-            return AcceptPreparedCandidate(suggestion, key.Time, virtualKey);
+            // On the phone strip Tab takes the first rendered candidate and Shift+Tab the second;
+            // in the caret popup Shift+Tab is the application's.
+            if (presentationMode == SuggestionPresentationMode.PhoneStrip &&
+                PhoneStripTabCandidateIndex(shift, suggestion.EffectiveDisplayCandidateIndices) is { } index)
+            {
+                suggestion = suggestion with { SelectedIndex = index };
+                prepared = suggestion;
+                shift = false;
+            }
+            if (!shift)
+            {
+                Interlocked.Increment(ref insertionInputGeneration);
+                StartWritingSession();
+                return AcceptPreparedCandidate(suggestion, key.Time, virtualKey);
+            }
         }
+        if (virtualKey == 9 && suggestion is null && !commandModifier && CaretShellOwnsTab())
+            return ConsumeSuccessorPassageKeyDown(virtualKey);
         if (virtualKey == 27 && suggestion is not null)
         {
             pendingPreparations.CancelAll();
@@ -297,9 +319,101 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         if (virtualKey == 8)
             ObserveKeyboardEdit(target, null, key.Time);
         else if (KeyboardText.Translate(virtualKey, key.ScanCode, target) is { Length: > 0 } typed)
+        {
+            BeginFocusedAutomaticBoundary(typed);
             ObserveKeyboardEdit(target, typed, key.Time);
+        }
         ScheduleTrailingPulse();
         return NativeMethods.CallNextHookEx(keyboardHook, code, message, data);
+    }
+
+    /// <summary>
+    /// Keys while a successor passage is offered: Tab selects one more segment and, with all
+    /// selected, commits; Shift+Tab gives one back; Enter commits the selection; Escape cancels the
+    /// passage. Any other key ends the passage and goes on as ordinary input (null). While a commit
+    /// is being pasted, Tab, Enter and Escape are swallowed.
+    /// </summary>
+    private IntPtr? HandleSuccessorPassageKeyDown(uint virtualKey)
+    {
+        if (Volatile.Read(ref pendingSuccessorPassageCommit) is not null && successorPassage is null)
+            return virtualKey is 9 or 13 or 27 ? ConsumeSuccessorPassageKeyDown(virtualKey) : null;
+        if (successorPassage is not { } passage) return null;
+        var command = NativeMethods.CommandModifierDown();
+        if (virtualKey == 9 && !command)
+        {
+            var changed = NativeMethods.Modifier(16) ? passage.Retract() : passage.SelectNext();
+            if (changed)
+                dispatcher.BeginInvoke(() => PresentSuccessorPassage(passage), DispatcherPriority.Send);
+            else if (!NativeMethods.Modifier(16) && passage.AtEnd)
+                TryStartSuccessorPassageCommit(passage);
+            return ConsumeSuccessorPassageKeyDown(virtualKey);
+        }
+        if (virtualKey == 13 && !command && !NativeMethods.Modifier(16))
+        {
+            TryStartSuccessorPassageCommit(passage);
+            return ConsumeSuccessorPassageKeyDown(virtualKey);
+        }
+        if (virtualKey == 27)
+        {
+            CancelSuccessorPassage(passage, "escape");
+            HostProtocol.Write("successor_passage", new
+            {
+                passage_id = passage.Plan.PassageId,
+                status = "CANCELED",
+                reason = "ESCAPE"
+            });
+            return ConsumeSuccessorPassageKeyDown(virtualKey);
+        }
+        CancelSuccessorPassage(passage, "physical_input");
+        return null;
+    }
+
+    /// <summary>
+    /// A painted keyboard shell between two suggestions takes the Tab meant for it: the first Tab
+    /// is shielded when the shell belongs to the live epoch on the current target, and the same
+    /// Tab held down stays owned until it is released.
+    /// </summary>
+    private bool CaretShellOwnsTab()
+    {
+        var target = CurrentKeyboardTarget();
+        string epochId;
+        bool ownsTarget;
+        lock (keyboardEpochGate)
+        {
+            epochId = keyboardEpoch.EpochId;
+            ownsTarget = keyboardEpoch.SameTarget(target);
+        }
+        if (CaretShellTabHoldOwned(consumedKeyDowns.Contains(9), caretShellTabHoldTarget, target,
+                caretShellTabHoldEpochId, epochId, ownsTarget))
+            return true;
+        if (!CaretShellTabShieldOwned(overlay.IsVisible, caretShellOwnerId, caretShellOwnerProviderKind,
+                caretShellOwnerFieldEpoch, caretShellOwnerTarget, target, epochId, ownsTarget))
+            return false;
+        caretShellTabHoldTarget = target;
+        caretShellTabHoldEpochId = epochId;
+        return true;
+    }
+
+    /// <summary>
+    /// A typed word boundary (one to three spaces or punctuation marks) right after the token an
+    /// automatic focused-UIA correction replaces starts that correction: the boundary goes to the
+    /// application first, and the correction is applied once the boundary is seen in the field.
+    /// </summary>
+    private void BeginFocusedAutomaticBoundary(string typed)
+    {
+        if (typed.Length is < 1 or > 3 || !typed.All(c => char.IsWhiteSpace(c) || char.IsPunctuation(c)) ||
+            preparedAutomatic is not { ProviderKind: "FOCUSED_UIA" } action || !action.HasSelectedCandidate ||
+            !action.Selected.IsAutomaticSpelling || current is not { FullWriting: true } snapshot ||
+            action.FieldEpoch != fieldEpoch || !RangeMatches(snapshot, action.Selected, action.ExpectedCaret) ||
+            action.Selected.ReplacementEnd != snapshot.Caret)
+            return;
+        var foreground = NativeMethods.GetForegroundWindow();
+        var focus = NativeMethods.ForegroundFocus(foreground);
+        if (foreground.ToInt64() != snapshot.ForegroundHwnd || focus.ToInt64() != snapshot.NativeFocusHwnd) return;
+        automaticTransactionInProgress = true;
+        var boundaryInput = Interlocked.Read(ref inputSequence);
+        var boundaryGeneration = Volatile.Read(ref insertionInputGeneration);
+        _ = ApplyAutomaticAfterBoundary(action, snapshot, foreground, focus, typed, boundaryInput, boundaryGeneration);
     }
 
     /// <summary>
@@ -533,23 +647,33 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
     {
         bool committed;
         long revision;
+        long operation;
+        string epochId;
         lock (keyboardEpochGate)
         {
             committed = keyboardEpoch.SameTarget(target) && keyboardEpoch.CommitSynthetic(projection);
             revision = keyboardEpoch.BaseRevision;
+            operation = keyboardEpoch.OperationSequence;
+            epochId = keyboardEpoch.EpochId;
         }
         Interlocked.Increment(ref inputSequence);
         BeginPostAcceptanceHandoff(candidate, successor is not null);
         string? successorId = null;
+        var reversible = committed && KeyboardShadowReversalAvailable;
         if (committed)
         {
-            lock (keyboardEpochGate)
-                successorId = ActivateSuccessorAfterKeyboardCommit(
-                    candidate, selected, RebaseCachedSuccessorAfterExact(successor), target);
+            // Successor activation takes nativeObjectFocusGate, so it runs outside keyboardEpochGate.
+            successorId = ActivateSuccessorAfterKeyboardCommit(
+                candidate, selected, RebaseCachedSuccessorAfterExact(successor), target);
+            if (reversible)
+                keyboardReversalLease = new KeyboardShadowReversalLease(
+                    candidate.SuggestionId, epochId, operation, target.ForegroundHwnd, target.NativeFocusHwnd,
+                    selected.ExpectedReplacedText, selected.ExactReplacement, "", selected.ReplacementStart,
+                    MonotonicMs() + ReversalLeaseLifetimeMs);
         }
         Receipt(candidate, committed ? "inserted" : "attempted_unverified", revision, projection.Length,
             selected.LiteralId, committed ? null : "keyboard_target_changed", editMechanism ?? "unicode",
-            committed && KeyboardShadowReversalAvailable, successorId);
+            reversible, successorId);
         QueuePrivateDebug("keyboard_apply", new
         {
             candidate.SuggestionId,
@@ -608,7 +732,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             action.FieldEpoch, expectedForeground.ToInt64(), expectedFocus.ToInt64(),
             selected.ExpectedReplacedText, selected.ExactReplacement, boundary, selected.ReplacementStart,
             state.CorrectedEnd, state.CorrectedCaret, state.CorrectedText, postBoundary.StateSignature,
-            "unicode", Volatile.Read(ref inputSequence), MonotonicMs() + 10_000);
+            "unicode", Volatile.Read(ref inputSequence), MonotonicMs() + ReversalLeaseLifetimeMs);
         Receipt(action, "applied", postCaret: state.CorrectedCaret, acceptedLiteralId: selected.LiteralId,
             editMechanism: "unicode", reversalAvailable: true);
     }
@@ -998,7 +1122,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
                 dispatcher.BeginInvoke(() => QueueRead("uia_circuit_recovered"), DispatcherPriority.Background);
         });
         if (held)
-            HostProtocol.Write("verifier_circuit", new { state = "OPEN", focusedProbeCount });
+            QueuePrivateDebug("verifier_circuit_open", new { focusedProbeCount });
     }
 
     /// <summary>

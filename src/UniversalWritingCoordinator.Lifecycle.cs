@@ -44,6 +44,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         overlay.PopupActionRequested += OnPopupAction;
         overlay.RecallSourceNavigationRequested += NavigateRecallSource;
         overlay.RecallSourceDismissRequested += DismissRecallSource;
+        overlay.FieldRecallActionRequested += OnFieldRecallAction;
         overlay.RecallTextSelectionChanged += (start, end) =>
         {
             if (recallSelection is not { } selection) return;

@@ -64,7 +64,7 @@ internal partial class WritingControlWindow : Window
         FloatingButtonCard.Visibility = companionControlsAvailable ? Visibility.Visible : Visibility.Collapsed;
         StartAtSignInCard.Visibility = startupCommand is null ? Visibility.Collapsed : Visibility.Visible;
         ReadStartAtSignIn();
-        // Shown again each time the window appears, since Windows settings can change it meanwhile.
+        // Read again each time the window appears, since the same setting can be changed in Windows.
         IsVisibleChanged += (_, _) =>
         {
             if (IsVisible)
@@ -73,7 +73,7 @@ internal partial class WritingControlWindow : Window
             }
         };
         VersionText.Text = $"Version {initial.AppVersion}";
-        UpdateStatusText.Text = "Update status will appear here shortly.";
+        UpdateStatusText.Text = "Update settings are loading…";
         ApplyState(
             initial.Paused,
             initial.AutocorrectMode,
@@ -271,7 +271,7 @@ internal partial class WritingControlWindow : Window
             "TRIAL_ACTIVE" => ("Free trial",
                 ends is null ? "No automatic charge." : $"Your trial ends on {ends}. No automatic charge.",
                 "Buy Galdeto", "Buy Galdeto in your browser"),
-            "SUBSCRIPTION_ACTIVE" => ("Galdeto is yours to use",
+            "SUBSCRIPTION_ACTIVE" => ("Your Galdeto access is active",
                 ends is null ? "" : $"Your access runs until {ends}.",
                 null, null),
             "OFFLINE_GRACE" => ("Connect to the internet soon",

@@ -5,7 +5,7 @@ using Galdeto.IntelliSense.Host;
 
 namespace Galdeto.IntelliSense.Host.Tests;
 
-public sealed class ProgramTests
+public sealed class HostStartLineTests
 {
     private const string FullTrayState =
         "{\"autocorrectMode\":\"OFF\",\"contextualIntellisenseEnabled\":true,\"rememberShortcut\":\"ALT+CTRL+M\"," +
@@ -13,30 +13,30 @@ public sealed class ProgramTests
         "\"persistenceStatus\":\"READY\",\"appVersion\":\"1.0.0\",\"licenseMode\":\"REQUIRED\",\"licenseState\":\"TRIAL_ACTIVE\"," +
         "\"licenseUsable\":true,\"licenseEntitlementEndsAt\":1700000000,\"licenseGraceEndsAt\":0,\"licenseDiagnostic\":\"NONE\",\"theme\":\"DARK\"}";
 
-    private static JsonObject? Line(string text) => Program.ReadInitialStateLine(new StringReader(text));
+    private static JsonObject? Line(string text) => HostStartLine.ReadInitialStateLine(new StringReader(text));
 
     [Fact]
     public void LauncherStateKeepsTheDefaultForMissingOrNullValues()
     {
-        var state = Program.ParseInitialState(
+        var state = HostStartLine.ParseInitialState(
             Line("{\"theme\":\"DARK\",\"licenseUsable\":false,\"licenseGraceEndsAt\":42,\"betaUrl\":null,\"notAParameter\":1}"),
             IntellisenseLauncherInitialState.Default);
 
         Assert.Equal(IntellisenseLauncherInitialState.Default with { Theme = "DARK", LicenseUsable = false, LicenseGraceEndsAt = 42 }, state);
         Assert.Same(IntellisenseLauncherInitialState.Default,
-            Program.ParseInitialState(Line(""), IntellisenseLauncherInitialState.Default));
+            HostStartLine.ParseInitialState(Line(""), IntellisenseLauncherInitialState.Default));
     }
 
     [Fact]
     public void TrayStateWithoutDefaultsTakesEveryValueFromTheLine()
     {
-        var state = Program.ParseInitialState<TrayControlInitialState>(Line(FullTrayState), null);
+        var state = HostStartLine.ParseInitialState<TrayControlInitialState>(Line(FullTrayState), null);
 
         Assert.Equal(new TrayControlInitialState("OFF", true, "ALT+CTRL+M", "CTRL+SHIFT+SPACE", false, true, "READY", "READY",
             "1.0.0", "REQUIRED", "TRIAL_ACTIVE", true, 1700000000, 0, "NONE"), state);
-        Assert.Equal("DARK", Program.RequestedTheme(Line(FullTrayState)));
-        Assert.Equal("SYSTEM", Program.RequestedTheme(Line("{\"theme\":3}")));
-        Assert.Equal("SYSTEM", Program.RequestedTheme(null));
+        Assert.Equal("DARK", HostStartLine.RequestedTheme(Line(FullTrayState)));
+        Assert.Equal("SYSTEM", HostStartLine.RequestedTheme(Line("{\"theme\":3}")));
+        Assert.Equal("SYSTEM", HostStartLine.RequestedTheme(null));
     }
 
     [Theory]
@@ -48,8 +48,8 @@ public sealed class ProgramTests
     public void InvalidOrIncompleteStateIsRejected(string text, bool launcher)
     {
         Assert.ThrowsAny<JsonException>(() => launcher
-            ? Program.ParseInitialState(Line(text), IntellisenseLauncherInitialState.Default)
-            : Program.ParseInitialState<TrayControlInitialState>(Line(text), null));
+            ? HostStartLine.ParseInitialState(Line(text), IntellisenseLauncherInitialState.Default)
+            : HostStartLine.ParseInitialState<TrayControlInitialState>(Line(text), null));
     }
 
     [Theory]
@@ -67,7 +67,7 @@ public sealed class ProgramTests
         var selection = new IntellisenseLauncherSelection("LICENSED", true, false, "ACTIVE", "PROMOTION_FUZZY", "DARK", true, false,
             "SUGGESTIONS_ONLY", true, false, "ALT+CTRL+M", "CTRL+SHIFT+SPACE", true, "NONE", "", "KEEP");
 
-        string line = Program.SelectionLine(selection);
+        string line = HostStartLine.SelectionLine(selection);
 
         Assert.DoesNotContain('\n', line);
         using var document = JsonDocument.Parse(line);
