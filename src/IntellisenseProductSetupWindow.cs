@@ -25,14 +25,14 @@ internal partial class IntellisenseProductSetupWindow
     /// Non-null only while a sign-in is running. It blocks a second sign-in and lets Closed cancel
     /// the running one.
     /// </summary>
-    private System.Threading.CancellationTokenSource? signInCancellation;
+    private System.Threading.CancellationTokenSource signInCancellation;
     private bool welcomeCompleted;
 
     /// <summary>
     /// Left unset when the window closes without a choice, such as Escape, the close button or
     /// Exit.
     /// </summary>
-    internal IntellisenseLauncherSelection? Selection { get; private set; }
+    internal IntellisenseLauncherSelection Selection { get; private set; }
 
     internal IntellisenseProductSetupWindow()
         : this(IntellisenseLauncherInitialState.Default)

@@ -93,8 +93,8 @@ internal sealed class KeyboardShadowEpoch
     /// Appends typed text to the tail as one operation. Past MaximumTailLength the tail keeps its
     /// newest part, cut at a text-element boundary (Rebased); the dropped text then names the left
     /// boundary and feeds the context words. A text element too long to fit the bound alone cannot
-    /// be shadowed: the epoch is invalidated and OversizedTextElement returned. Only a live epoch
-    /// takes input.
+    /// be shadowed: the epoch is left as it was and OversizedTextElement returned, so that the
+    /// caller invalidates it. Only a live epoch takes input.
     /// </summary>
     internal KeyboardTailAppendResult Append(string text)
     {
@@ -104,11 +104,7 @@ internal sealed class KeyboardShadowEpoch
         if (combined.Length > MaximumTailLength)
         {
             var cut = TextElementStartAtOrAfter(combined, combined.Length - MaximumTailLength);
-            if (cut < 0)
-            {
-                Invalidate("oversized_text_element");
-                return KeyboardTailAppendResult.OversizedTextElement;
-            }
+            if (cut < 0) return KeyboardTailAppendResult.OversizedTextElement;
             var dropped = combined.AsSpan(0, cut);
             ExactLeftBoundary = ClassifyLeftBoundary(dropped);
             LeftContextWords = LastWords(

@@ -26,11 +26,6 @@ internal static partial class NativeMethods
     internal const int WmMbuttondown = 0x0207;
     internal const int WmMousewheel = 0x020A;
 
-    /// <summary>
-    /// KBDLLHOOKSTRUCT flag: the event was injected by SendInput or keybd_event.
-    /// </summary>
-    internal const uint LlkhfInjected = 0x10;
-
     internal const uint WineventOutOfContext = 0x0000;
     internal const uint WineventSkipOwnProcess = 0x0002;
 

@@ -88,20 +88,28 @@ internal static class HostStartLine
     }
 
     /// <summary>
-    /// A value that is missing or null keeps the one in defaults; with no defaults every value is
-    /// required. With no line at all the defaults are the state. A value of the wrong JSON kind,
-    /// or a required value that is missing, throws JsonException. Unknown properties are ignored.
+    /// A value that is missing or null keeps the one in defaults, except the values named in
+    /// parentOnly, which only the line can give; with no defaults every value is required. With no
+    /// line at all the defaults are the state, unless some values are parentOnly. A value of the
+    /// wrong JSON kind, or a required value that is missing, throws JsonException. Unknown
+    /// properties are ignored.
     /// </summary>
-    internal static T ParseInitialState<T>(JsonObject? line, T? defaults)
+    internal static T ParseInitialState<T>(JsonObject? line, T? defaults, params string[] parentOnly)
         where T : class
     {
         if (line is null)
         {
-            return defaults ?? throw new JsonException("initial_state_missing");
+            return defaults is not null && parentOnly.Length == 0
+                ? defaults
+                : throw new JsonException("initial_state_missing");
         }
         JsonObject merged = defaults is null
             ? new JsonObject()
             : JsonSerializer.SerializeToNode(defaults, LineOptions)!.AsObject();
+        foreach (string name in parentOnly)
+        {
+            merged.Remove(name);
+        }
         foreach ((string name, JsonNode? value) in line)
         {
             if (value is not null)

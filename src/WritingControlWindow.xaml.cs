@@ -169,37 +169,20 @@ internal partial class WritingControlWindow : Window
     }
 
     /// <summary>
-    /// Replaces the list; with error set, the list is empty and the error is shown instead.
+    /// Replaces the list. The error line shows while error is set; the empty note only when there
+    /// are no items and no error.
     /// </summary>
     internal void ApplyHiddenSuggestions(HiddenSuggestionItem[] items, bool error)
     {
         HiddenSuggestionsPanel.Children.Clear();
         foreach (HiddenSuggestionItem item in items)
         {
-            Button restore = new()
-            {
-                Content = "Restore",
-                Padding = new Thickness(12, 4, 12, 4),
-                Margin = new Thickness(12, 0, 0, 0),
-                VerticalAlignment = VerticalAlignment.Center,
-            };
-            AutomationProperties.SetName(restore, $"Restore the suggestion {item.Text}");
-            restore.Click += (_, _) =>
+            HiddenSuggestionsPanel.Children.Add(ActionRow(item.Text, "Restore", $"Restore the suggestion {item.Text}", (sender, _) =>
             {
                 // One restore per item; the parent's next list drops it.
-                restore.IsEnabled = false;
+                ((Button)sender).IsEnabled = false;
                 emit("restore_suggestion", new { id = item.Id });
-            };
-            DockPanel row = new() { Margin = new Thickness(0, 0, 0, 6) };
-            DockPanel.SetDock(restore, Dock.Right);
-            row.Children.Add(restore);
-            row.Children.Add(new TextBlock
-            {
-                Text = item.Text,
-                TextWrapping = TextWrapping.Wrap,
-                VerticalAlignment = VerticalAlignment.Center,
-            });
-            HiddenSuggestionsPanel.Children.Add(row);
+            }));
         }
         HiddenSuggestionsExpander.Header = items.Length == 0 ? "Hidden suggestions" : $"Hidden suggestions ({items.Length})";
         HiddenSuggestionsEmptyText.Visibility = items.Length == 0 && !error ? Visibility.Visible : Visibility.Collapsed;
@@ -398,27 +381,35 @@ internal partial class WritingControlWindow : Window
         ExcludedAppsPanel.Children.Clear();
         foreach (string app in excludedApps)
         {
-            Button turnOn = new()
-            {
-                Content = "Turn on",
-                Padding = new Thickness(12, 4, 12, 4),
-                Margin = new Thickness(12, 0, 0, 0),
-                VerticalAlignment = VerticalAlignment.Center,
-            };
-            AutomationProperties.SetName(turnOn, $"Turn Galdeto back on in {app}");
-            turnOn.Click += (_, _) =>
+            ExcludedAppsPanel.Children.Add(ActionRow(app, "Turn on", $"Turn Galdeto back on in {app}", (_, _) =>
             {
                 excludedApps = excludedApps.Where(other => other != app).ToArray();
                 ShowExcludedApps();
                 emit("save_desktop_preferences", new { excludedApps });
-            };
-            DockPanel row = new() { Margin = new Thickness(0, 0, 0, 6) };
-            DockPanel.SetDock(turnOn, Dock.Right);
-            row.Children.Add(turnOn);
-            row.Children.Add(new TextBlock { Text = app, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center });
-            ExcludedAppsPanel.Children.Add(row);
+            }));
         }
         ExcludedAppsEmptyText.Visibility = excludedApps.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    /// <summary>
+    /// A line of the user's own text with one named action button on its right.
+    /// </summary>
+    private static DockPanel ActionRow(string text, string action, string actionName, RoutedEventHandler click)
+    {
+        Button button = new()
+        {
+            Content = action,
+            Padding = new Thickness(12, 4, 12, 4),
+            Margin = new Thickness(12, 0, 0, 0),
+            VerticalAlignment = VerticalAlignment.Center,
+        };
+        AutomationProperties.SetName(button, actionName);
+        button.Click += click;
+        DockPanel row = new() { Margin = new Thickness(0, 0, 0, 6) };
+        DockPanel.SetDock(button, Dock.Right);
+        row.Children.Add(button);
+        row.Children.Add(new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center });
+        return row;
     }
 
     /// <summary>

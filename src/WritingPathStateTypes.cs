@@ -13,19 +13,17 @@ internal enum CaretPopupPlacementKind
 
 /// <summary>
 /// The outcome of an automatic keyboard action at a boundary key. NotAttempted is zero, so an unset
-/// disposition never reads as consumed or passed through.
+/// disposition never reads as passed through.
 /// </summary>
 internal enum KeyboardAutomaticApplyDisposition
 {
     /// <summary>No automatic action owned the boundary key; ordinary key handling continues.</summary>
     NotAttempted = 0,
-    /// <summary>The automatic action took the boundary key and replays it after its own edit.</summary>
-    Consumed = 1,
     /// <summary>
     /// The action ended with a terminal receipt before it changed the field, so the boundary key
     /// goes on to the application unchanged.
     /// </summary>
-    PassThroughAfterTerminalReceipt = 2
+    PassThroughAfterTerminalReceipt = 1
 }
 
 /// <summary>

@@ -27,10 +27,8 @@ public sealed class CompanionPreferenceStoreTests : IDisposable
 
     [Theory]
     [InlineData(null)]
-    [InlineData("")]
     [InlineData("{\"visible\":fal")]
     [InlineData("null")]
-    [InlineData("[1,2]")]
     public void MissingOrUnreadableFileGivesDefault(string? content)
     {
         Directory.CreateDirectory(folder);

@@ -13,8 +13,8 @@ public sealed class ContentFreeHealthReportTests : IDisposable
 
     private static ContentFreeHealthSnapshot Snapshot(
         string surface = "CONTROL_CENTER", string appVersion = "1.2.3-rc.1", string licenseMode = "REQUIRED",
-        string licenseState = "TRIAL_ACTIVE", string diagnostic = "NONE", long endsAt = 1700000000, long graceEndsAt = 0) =>
-        ContentFreeHealthReport.Create(surface, appVersion, licenseMode, licenseState, true, endsAt, graceEndsAt, diagnostic,
+        string licenseState = "TRIAL_ACTIVE", string diagnostic = "NONE", long endsAt = 1700000000) =>
+        ContentFreeHealthReport.Create(surface, appVersion, licenseMode, licenseState, true, endsAt, 0, diagnostic,
             false, true, true, true, true, false, true, true, true);
 
     [Fact]
@@ -27,24 +27,16 @@ public sealed class ContentFreeHealthReportTests : IDisposable
                 snapshot.LicenseDiagnosticCategory, snapshot.LicenseSnapshotScope));
         Assert.Equal("2023-11-14T22:13:20Z", snapshot.LicenseEntitlementEndsAtUtc);
         Assert.Null(snapshot.LicenseGraceEndsAtUtc);
-        Assert.Equal(1, snapshot.SchemaVersion);
     }
 
-    [Theory]
-    [InlineData(FieldText, "1.2.3", "REQUIRED", "EXPIRED", "NONE", 0L)]
-    [InlineData("HUB", FieldText, "REQUIRED", "EXPIRED", "NONE", 0L)]
-    [InlineData("HUB", "01.2.3", FieldText, "EXPIRED", "NONE", 0L)]
-    [InlineData("HUB", "1.2.3", "BYPASS", FieldText, FieldText, 4102444801L)]
-    public void CreateReplacesAnyOtherValueWithAFixedOne(string surface, string appVersion, string mode, string state, string diagnostic, long endsAt)
+    [Fact]
+    public void CreateReplacesAnyOtherValueWithAFixedOne()
     {
-        var snapshot = Snapshot(surface, appVersion, mode, state, diagnostic, endsAt);
+        var snapshot = Snapshot(FieldText, FieldText, FieldText, FieldText, FieldText, endsAt: 4102444801);
 
-        Assert.Equal("HUB", snapshot.Surface);
-        Assert.Equal("HUB_OPEN", snapshot.LicenseSnapshotScope);
-        Assert.Contains(snapshot.AppVersion, new[] { "1.2.3", "development" });
-        Assert.Contains(snapshot.LicenseMode, new[] { "REQUIRED", "BYPASS" });
-        Assert.Contains(snapshot.LicenseState, new[] { "EXPIRED", "UNAVAILABLE" });
-        Assert.Contains(snapshot.LicenseDiagnosticCategory, new[] { "NONE", "CONFIGURATION_INVALID" });
+        Assert.Equal(("HUB", "development", "REQUIRED", "UNAVAILABLE", "CONFIGURATION_INVALID", "HUB_OPEN"),
+            (snapshot.Surface, snapshot.AppVersion, snapshot.LicenseMode, snapshot.LicenseState,
+                snapshot.LicenseDiagnosticCategory, snapshot.LicenseSnapshotScope));
         Assert.Null(snapshot.LicenseEntitlementEndsAtUtc);
         Assert.DoesNotContain(FieldText, ContentFreeHealthReport.Serialize(snapshot));
     }

@@ -8,17 +8,15 @@ public class CoordinatorInputTests
     private static readonly KeyboardEpochTarget Other = new(0x100, 0x300, 42, 7, 0x04090409);
 
     [Theory]
-    [InlineData(9u, true)]
-    [InlineData(13u, true)]
-    [InlineData(37u, true)]
-    [InlineData(46u, true)]
-    [InlineData(65u, false)]
-    [InlineData(8u, false)]
-    [InlineData(32u, false)]
-    public void NavigationKeysPassThrough(uint virtualKey, bool navigation)
+    [InlineData(9u, true, false)]
+    [InlineData(40u, true, false)]
+    [InlineData(32u, false, false)]
+    [InlineData(16u, false, true)]
+    [InlineData(65u, false, false)]
+    public void NavigationAndModifierKeysPassThrough(uint virtualKey, bool navigation, bool modifier)
     {
         Assert.Equal(navigation, UniversalWritingCoordinator.IsNavigationKey(virtualKey));
-        Assert.False(UniversalWritingCoordinator.IsModifierKey(virtualKey));
+        Assert.Equal(modifier, UniversalWritingCoordinator.IsModifierKey(virtualKey));
     }
 
     [Theory]
@@ -29,26 +27,48 @@ public class CoordinatorInputTests
         Assert.Equal(expected, UniversalWritingCoordinator.ShouldProcessPhysicalInput(stopping, paused));
 
     [Theory]
-    [InlineData(2, 1000u, 900u, false, true)]
-    [InlineData(1, 1000u, 900u, false, true)]
-    [InlineData(2, 800u, 900u, false, false)]
-    [InlineData(2, 1000u, 900u, true, false)]
-    [InlineData(3, 1000u, 900u, false, false)]
-    [InlineData(0, 1000u, 900u, false, false)]
-    public void FocusEventAcceptance(int phase, uint eventTime, uint epochTime, bool reannounce, bool expected) =>
+    [InlineData((int)KeyboardEpochPhase.Grounded, 1000u, 0x100L, false, true)]
+    [InlineData((int)KeyboardEpochPhase.AwaitingReground, 1000u, 0x100L, false, false)]
+    [InlineData((int)KeyboardEpochPhase.Grounded, 800u, 0x100L, false, false)]
+    [InlineData((int)KeyboardEpochPhase.Grounded, 1000u, 0x100L, true, false)]
+    [InlineData((int)KeyboardEpochPhase.Grounded, 1000u, 0L, false, false)]
+    public void FocusEventAcceptance(int phase, uint eventTime, long root, bool reannounce, bool expected) =>
         Assert.Equal(expected, UniversalWritingCoordinator.ShouldAcceptNativeObjectFocusEvent(
-            (KeyboardEpochPhase)phase, Target, 0x300, 0x100, 42, eventTime, true, epochTime, reannounce));
-
-    [Fact]
-    public void FocusEventAfterTickWrapIsNotOlderThanEpoch() =>
-        Assert.True(UniversalWritingCoordinator.ShouldAcceptNativeObjectFocusEvent(
-            KeyboardEpochPhase.Grounded, Target, 0x300, 0x100, 42, 5u, true, uint.MaxValue - 5, false));
+            (KeyboardEpochPhase)phase, Target, 0x300, root, 42, eventTime, true, 900u, reannounce));
 
     [Theory]
-    [InlineData("e1", 2, true)]
-    [InlineData("e1", 5, true)]
-    [InlineData("e2", 2, false)]
-    [InlineData("e1", 3, false)]
+    [InlineData(100u, 100u, true)]
+    [InlineData(99u, 100u, false)]
+    [InlineData(5u, 0xFFFFFFF0u, true)]
+    [InlineData(0x90000000u, 0u, true)]
+    public void FocusEventTimesCompareAcrossTickWrapAndAnUnknownStartBoundsNothing(uint eventTime, uint startedAt, bool atOrAfter) =>
+        Assert.Equal(atOrAfter, UniversalWritingCoordinator.NativeObjectFocusAtOrAfterEpoch(eventTime, startedAt));
+
+    [Theory]
+    [InlineData(0x200L, 0x100L, 42, true)]
+    [InlineData(0x100L, 0x100L, 42, false)]
+    [InlineData(0x200L, 0x999L, 42, false)]
+    [InlineData(0x200L, 0x100L, 43, false)]
+    public void FocusEventMatchesOnlyTheTargetsFocusedWindowRootAndProcess(long hwnd, long root, int processId, bool matches)
+    {
+        Assert.Equal(matches, UniversalWritingCoordinator.NativeObjectFocusMatchesCurrentTarget(Target, hwnd, root, processId));
+        Assert.False(UniversalWritingCoordinator.NativeObjectFocusMatchesCurrentTarget(null, hwnd, root, processId));
+    }
+
+    [Fact]
+    public void ReannouncementIsTheSameObjectWhateverItsEpochAndTime()
+    {
+        var first = new NativeObjectFocusEventStamp("e1", 12, 11, 13, -4, 7, 21, 100);
+
+        Assert.True(UniversalWritingCoordinator.NativeObjectFocusReannouncesSameObject(first, first with { EpochId = "e2", EventTime = 900 }));
+        Assert.False(UniversalWritingCoordinator.NativeObjectFocusReannouncesSameObject(first, first with { ChildId = 8 }));
+        Assert.False(UniversalWritingCoordinator.NativeObjectFocusReannouncesSameObject(null, first));
+    }
+
+    [Theory]
+    [InlineData("e1", (int)KeyboardEpochPhase.Grounded, true)]
+    [InlineData("e2", (int)KeyboardEpochPhase.Grounded, false)]
+    [InlineData("e1", (int)KeyboardEpochPhase.AwaitingReground, false)]
     public void TransitionOwnsOnlyItsLiveEpoch(string epochId, int phase, bool expected) =>
         Assert.Equal(expected, UniversalWritingCoordinator.NativeObjectFocusTransitionOwnsEpoch(
             new NativeObjectFocusTransition(1, "e1", Target), epochId, (KeyboardEpochPhase)phase));

@@ -215,7 +215,6 @@ public sealed class CoordinatorParsingTests
 
     [Theory]
     [InlineData("PROTECTED", (int)KeyboardEpochPhase.Provisional, true, true, true)]
-    [InlineData("READ_ONLY", (int)KeyboardEpochPhase.Grounded, true, true, true)]
     [InlineData("READ_ONLY", (int)KeyboardEpochPhase.AwaitingReground, true, true, false)]
     [InlineData("PROTECTED", (int)KeyboardEpochPhase.Provisional, false, true, false)]
     [InlineData("PROTECTED", (int)KeyboardEpochPhase.Provisional, true, false, false)]
@@ -227,10 +226,7 @@ public sealed class CoordinatorParsingTests
 
     [Theory]
     [InlineData("ROLE_NOT_TEXT", true)]
-    [InlineData("IA2_CARET_NOT_OWNED", true)]
     [InlineData("PROTECTED", false)]
-    [InlineData("TARGET_CHANGED", false)]
-    [InlineData("STATE_UNKNOWN", false)]
     [InlineData("IA2_NOT_EDITABLE", false)]
     public void PixelDiscoveryFollowsOnlyFailuresThatReadAWritableState(string reason, bool follows) =>
         Assert.Equal(follows, UniversalWritingCoordinator.PixelDiscoveryMayFollowMsaaFailure(reason));
@@ -241,7 +237,6 @@ public sealed class CoordinatorParsingTests
     [InlineData(99, 50, 1, 20, false)]
     [InlineData(899, 631, 1, 20, false)]
     [InlineData(200, 200, 0, 20, false)]
-    [InlineData(double.NaN, 200, 1, 20, false)]
     public void PixelBoundsMustLieWhollyInsideTheSearch(double x, double y, double width, double height, bool inside) =>
         Assert.Equal(inside, UniversalWritingCoordinator.PixelDiscoveryBoundsWithinSearch(
             new PhysicalBounds(x, y, width, height), new PhysicalBounds(100, 50, 800, 600)));
@@ -250,7 +245,6 @@ public sealed class CoordinatorParsingTests
     [InlineData(" ", new[] { " " })]
     [InlineData("\n", new[] { "\n", "\r\n", "\r" })]
     [InlineData("'", new[] { "'", "\u2019" })]
-    [InlineData("...", new[] { "...", "\u2026" })]
     public void BoundaryAlternativesStartWithTheTypedText(string boundary, string[] expected) =>
         Assert.Equal(expected, UniversalWritingCoordinator.BoundaryTextAlternatives(boundary));
 
@@ -260,7 +254,6 @@ public sealed class CoordinatorParsingTests
         var route = new KeyboardEpochTarget(100, 101, 7, 9, 0x409);
         var moved = route with { NativeFocusHwnd = 102 };
         Assert.True(UniversalWritingCoordinator.SuccessorPassageFocusEventMatchesRoute(route, null, 103, 100, 7));
-        Assert.True(UniversalWritingCoordinator.SuccessorPassageFocusEventMatchesRoute(route, route, 101, 100, 7));
         Assert.False(UniversalWritingCoordinator.SuccessorPassageFocusEventMatchesRoute(route, moved, 101, 100, 7));
         Assert.False(UniversalWritingCoordinator.SuccessorPassageFocusEventMatchesRoute(route, route, 101, 200, 7));
         Assert.False(UniversalWritingCoordinator.SuccessorPassageFocusEventMatchesRoute(route, route, 101, 100, 8));

@@ -88,11 +88,12 @@ public sealed class HostProtocolTests
         var applied = new List<(string Type, string? Id, bool? Current, long EnqueuedAt)>();
         var ended = new ManualResetEventSlim();
         int appliedWhenEnded = -1;
+        int executed = 0;
         long readStarted = Stopwatch.GetTimestamp();
 
         HostProtocol.StartCommandReader(
             input,
-            action => gate.Task.ContinueWith(_ => action()),
+            action => { Interlocked.Increment(ref executed); return gate.Task.ContinueWith(_ => action()); },
             (command, enqueuedAt, ticket) => applied.Add((
                 command.GetProperty("type").GetString()!,
                 command.TryGetProperty("suggestionId", out var id) ? id.GetString() : null,
@@ -112,7 +113,7 @@ public sealed class HostProtocolTests
         }
 
         Assert.True(ended.Wait(Wait));
-        Assert.Equal(5, appliedWhenEnded);
+        Assert.Equal((5, 6), (appliedWhenEnded, executed));
         Assert.Equal(
             [("status", null, null), ("prepare", "a", false), ("prepare", "b", true), ("prepare", "a", true), ("clear", "b", null)],
             applied.Select(item => (item.Type, item.Id, item.Current)).ToArray());
@@ -132,25 +133,5 @@ public sealed class HostProtocolTests
         Assert.Equal([1, 3], order);
         Assert.True(first.IsCompletedSuccessfully);
         Assert.IsType<InvalidOperationException>(failing.Exception!.InnerException);
-    }
-
-    [Fact]
-    public async Task HostControlLaneRunsThroughTheReadersExecutor()
-    {
-        int executed = 0;
-        var ended = new ManualResetEventSlim();
-        HostProtocol.StartCommandReader(
-            new StringReader(""),
-            action => { Interlocked.Increment(ref executed); action(); return Task.CompletedTask; },
-            (_, _, _) => { },
-            new PendingPreparations(),
-            ended.Set);
-        Assert.True(ended.Wait(Wait));
-        bool ran = false;
-
-        await HostProtocol.QueueAsync("post_acceptance_timeout", () => ran = true, "host_control").WaitAsync(Wait);
-
-        Assert.True(ran);
-        Assert.Equal(2, executed);
     }
 }

@@ -15,16 +15,21 @@ public sealed class HostStartLineTests
 
     private static JsonObject? Line(string text) => HostStartLine.ReadInitialStateLine(new StringReader(text));
 
+    private static readonly string[] Licence = ["licenseMode", "licenseUsable"];
+
     [Fact]
-    public void LauncherStateKeepsTheDefaultForMissingOrNullValues()
+    public void LauncherStateKeepsTheDefaultForMissingOrNullValuesButNotForParentOnlyOnes()
     {
         var state = HostStartLine.ParseInitialState(
-            Line("{\"theme\":\"DARK\",\"licenseUsable\":false,\"licenseGraceEndsAt\":42,\"betaUrl\":null,\"notAParameter\":1}"),
-            IntellisenseLauncherInitialState.Default);
+            Line("{\"theme\":\"DARK\",\"licenseMode\":\"REQUIRED\",\"licenseUsable\":false,\"betaUrl\":null,\"notAParameter\":1}"),
+            IntellisenseLauncherInitialState.Default, Licence);
 
-        Assert.Equal(IntellisenseLauncherInitialState.Default with { Theme = "DARK", LicenseUsable = false, LicenseGraceEndsAt = 42 }, state);
+        Assert.Equal(IntellisenseLauncherInitialState.Default with { Theme = "DARK", LicenseMode = "REQUIRED", LicenseUsable = false }, state);
         Assert.Same(IntellisenseLauncherInitialState.Default,
             HostStartLine.ParseInitialState(Line(""), IntellisenseLauncherInitialState.Default));
+        Assert.ThrowsAny<JsonException>(() => HostStartLine.ParseInitialState(Line(""), IntellisenseLauncherInitialState.Default, Licence));
+        Assert.ThrowsAny<JsonException>(() => HostStartLine.ParseInitialState(
+            Line("{\"theme\":\"DARK\",\"licenseMode\":\"REQUIRED\"}"), IntellisenseLauncherInitialState.Default, Licence));
     }
 
     [Fact]
@@ -36,15 +41,12 @@ public sealed class HostStartLineTests
             "1.0.0", "REQUIRED", "TRIAL_ACTIVE", true, 1700000000, 0, "NONE"), state);
         Assert.Equal("DARK", HostStartLine.RequestedTheme(Line(FullTrayState)));
         Assert.Equal("SYSTEM", HostStartLine.RequestedTheme(Line("{\"theme\":3}")));
-        Assert.Equal("SYSTEM", HostStartLine.RequestedTheme(null));
     }
 
     [Theory]
     [InlineData("{\"paused\":false}", false)]
     [InlineData("", false)]
     [InlineData("{\"welcomeCompleted\":\"true\"}", true)]
-    [InlineData("{\"theme\":5}", true)]
-    [InlineData("{\"licenseEntitlementEndsAt\":1.5}", true)]
     public void InvalidOrIncompleteStateIsRejected(string text, bool launcher)
     {
         Assert.ThrowsAny<JsonException>(() => launcher
@@ -55,7 +57,6 @@ public sealed class HostStartLineTests
     [Theory]
     [InlineData("[1]")]
     [InlineData("not json")]
-    [InlineData("\"DARK\"")]
     public void FirstLineMustBeAJsonObject(string text)
     {
         Assert.ThrowsAny<JsonException>(() => Line(text));

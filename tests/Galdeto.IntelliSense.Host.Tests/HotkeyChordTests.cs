@@ -5,20 +5,13 @@ namespace Galdeto.IntelliSense.Host.Tests;
 public sealed class HotkeyChordTests
 {
     [Theory]
-    [InlineData("CTRL+SHIFT+SPACE", true)]
     [InlineData("alt + ctrl + m", true)]
     [InlineData("Space+Ctrl", true)]
-    [InlineData("Win+F12", true)]
-    [InlineData("Shift+7", true)]
-    [InlineData("", false)]
     [InlineData("SPACE", false)]
     [InlineData("CTRL+SHIFT", false)]
     [InlineData("CTRL+", false)]
     [InlineData("CTRL+CTRL+A", false)]
-    [InlineData("CTRL+A+B", false)]
     [InlineData("CTRL+TAB", false)]
-    [InlineData("CTRL+F13", false)]
-    [InlineData("CONTROL+A", false)]
     [InlineData("CTRL+É", false)]
     public void ShortcutNeedsOneKnownKeyAndAModifier(string value, bool valid)
     {

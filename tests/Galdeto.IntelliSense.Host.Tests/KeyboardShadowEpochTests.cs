@@ -75,7 +75,6 @@ public sealed class KeyboardShadowEpochTests
     [InlineData("a cat", 5, "ORDINARY", true, null, "FIELD_READ_ONLY")]
     [InlineData("a cat", 5, "ORDINARY", false, 0, "SELECTION_NOT_COLLAPSED")]
     [InlineData("a cot", 5, "ORDINARY", false, null, "TAIL_MISMATCH")]
-    [InlineData("a cat!", 6, "ORDINARY", false, null, "TAIL_MISMATCH")]
     public void GroundingRefusesFieldsTheShadowCannotOwn(
         string text, int caret, string protection, bool readOnly, int? selectionStart, string expected)
     {
@@ -109,8 +108,7 @@ public sealed class KeyboardShadowEpochTests
     }
 
     [Theory]
-    [InlineData(0, 3, "teh", "the", "", "the cat")]
-    [InlineData(4, 7, "cat", "cats", " ", "teh cats ")]
+    [InlineData(1, 3, "eh", "he", " ", "the cat ")]
     [InlineData(0, 3, "tea", "the", "", null)]
     [InlineData(4, 8, "cat", "cats", "", null)]
     public void AReplacementProjectsOntoTheTailOnlyWhereItsTextIsThere(
@@ -191,7 +189,7 @@ public sealed class KeyboardShadowEpochTests
     }
 
     [Fact]
-    public void ALongTailIsRebasedAtATextElementAndAnOversizedElementInvalidates()
+    public void ALongTailIsRebasedAtATextElementAndAnOversizedElementIsRefused()
     {
         var epoch = Typed(new string('a', KeyboardShadowEpoch.MaximumTailLength - 6) + " word.");
 
@@ -203,6 +201,7 @@ public sealed class KeyboardShadowEpochTests
 
         Assert.Equal(KeyboardTailAppendResult.OversizedTextElement,
             epoch.Append("e" + new string('\u0301', KeyboardShadowEpoch.MaximumTailLength)));
-        Assert.Equal(KeyboardEpochPhase.AwaitingReground, epoch.Phase);
+        Assert.Equal(KeyboardEpochPhase.Provisional, epoch.Phase);
+        Assert.EndsWith("e\u0301", epoch.Tail);
     }
 }

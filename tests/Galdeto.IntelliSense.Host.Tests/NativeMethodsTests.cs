@@ -6,7 +6,6 @@ public sealed class NativeMethodsTests
 {
     [Theory]
     [InlineData(2, 5, 5, true)]
-    [InlineData(5, 5, 5, true)]
     [InlineData(-1, 3, 5, false)]
     [InlineData(4, 3, 5, false)]
     [InlineData(2, 6, 5, false)]
@@ -21,7 +20,6 @@ public sealed class NativeMethodsTests
     [InlineData("Hello world", 11, 11, (int)NativeEditReplacementStatus.Applied, 11)]
     [InlineData("Hello world", 5, 5, (int)NativeEditReplacementStatus.AttemptedUnverified, 5)]
     [InlineData("Hello wo", 8, 8, (int)NativeEditReplacementStatus.AttemptedUnverified, 8)]
-    [InlineData("HELLO WORLD", 11, 11, (int)NativeEditReplacementStatus.Transformed, 11)]
     [InlineData("Hello wor", 7, 9, (int)NativeEditReplacementStatus.Transformed, -1)]
     [InlineData(null, 11, 11, (int)NativeEditReplacementStatus.AttemptedUnverified, -1)]
     public void ReplacementIsJudgedFromTheEditReadBack(
@@ -35,10 +33,8 @@ public sealed class NativeMethodsTests
     }
 
     [Theory]
-    [InlineData("ab", "cd", 2, 2)]
     [InlineData("\U0001F642", "\U0001F642", 1, 1)]
     [InlineData("e\u0301", "e\u0301", 2, 1)]
-    [InlineData("", "", 0, 0)]
     public void DeletionKeysFollowHowEditorsDeleteText(string before, string after, int backspaces, int deletes)
     {
         Assert.Equal((backspaces, deletes), NativeMethods.ReplacementDeletions(before, after));

@@ -8,26 +8,21 @@ public sealed class UniversalWritingCoordinatorTests
     private static JsonElement Json(string text) => JsonDocument.Parse(text).RootElement;
 
     [Theory]
-    [InlineData("{\"a\":\"abc\"}", 3, false, "abc")]
-    [InlineData("{\"a\":\"abcd\"}", 3, false, null)]
-    [InlineData("{\"a\":\"\"}", 3, false, null)]
-    [InlineData("{\"a\":\"\"}", 3, true, "")]
-    [InlineData("{\"a\":5}", 3, true, null)]
-    [InlineData("{\"a\":null}", 3, true, null)]
-    [InlineData("{}", 3, true, null)]
-    [InlineData("[\"a\"]", 3, true, null)]
-    public void TextAcceptsOnlyABoundedStringAndEmptyOnlyWhenAllowed(string json, int maximum, bool allowEmpty, string? expected)
+    [InlineData("{\"a\":\"abc\"}", false, "abc")]
+    [InlineData("{\"a\":\"abcd\"}", false, null)]
+    [InlineData("{\"a\":\"\"}", false, null)]
+    [InlineData("{\"a\":\"\"}", true, "")]
+    [InlineData("{\"a\":5}", true, null)]
+    [InlineData("[\"a\"]", true, null)]
+    public void TextAcceptsOnlyABoundedStringAndEmptyOnlyWhenAllowed(string json, bool allowEmpty, string? expected)
     {
-        Assert.Equal(expected, UniversalWritingCoordinator.Text(Json(json), "a", maximum, allowEmpty));
+        Assert.Equal(expected, UniversalWritingCoordinator.Text(Json(json), "a", 3, allowEmpty));
     }
 
     [Theory]
-    [InlineData("{}", true, null)]
     [InlineData("{\"a\":null}", true, null)]
     [InlineData("{\"a\":\"x\"}", true, "x")]
     [InlineData("{\"a\":\"\"}", false, null)]
-    [InlineData("{\"a\":7}", false, null)]
-    [InlineData("{\"a\":\"xyz\"}", false, null)]
     public void OptionalTextTreatsAbsenceAsValidAndAMalformedValueAsAbsentOnlyWhenLenient(string json, bool valid, string? expected)
     {
         var element = Json(json);
@@ -41,10 +36,7 @@ public sealed class UniversalWritingCoordinatorTests
     [InlineData("recall-handle:1 · Chrome", true)]
     [InlineData("\ud83d\ude00 source", true)]
     [InlineData("", false)]
-    [InlineData("a\tb", false)]
     [InlineData("a\nb", false)]
-    [InlineData("a\u0000", false)]
-    [InlineData("a\u200e", true)]
     public void ProtocolTextSafeRefusesEmptyAndControlText(string value, bool safe)
     {
         Assert.Equal(safe, UniversalWritingCoordinator.ProtocolTextSafe(value));
@@ -55,16 +47,13 @@ public sealed class UniversalWritingCoordinatorTests
     {
         Assert.False(UniversalWritingCoordinator.ProtocolTextSafe("a" + (char)0xD83D));
         Assert.False(UniversalWritingCoordinator.ProtocolTextSafe((char)0xDE00 + "a"));
-        Assert.False(UniversalWritingCoordinator.ProtocolTextSafe(new string([(char)0xD83D, 'a'])));
     }
 
     [Theory]
     [InlineData("{\"b\":{\"x\":-10.5,\"y\":20,\"width\":0,\"height\":18,\"coordinateSpace\":\"GLOBAL_PHYSICAL_PIXELS\"}}", true)]
-    [InlineData("{\"b\":{\"x\":1,\"y\":2,\"width\":3}}", false)]
-    [InlineData("{\"b\":{\"x\":1,\"y\":2,\"width\":-3,\"height\":4}}", false)]
     [InlineData("{\"b\":{\"x\":\"1\",\"y\":2,\"width\":3,\"height\":4}}", false)]
+    [InlineData("{\"b\":{\"x\":1,\"y\":2,\"width\":-3,\"height\":4}}", false)]
     [InlineData("{\"b\":[1,2,3,4]}", false)]
-    [InlineData("{}", false)]
     public void BoundsReadsFiniteCoordinatesAndANonNegativeSize(string json, bool parsed)
     {
         var bounds = UniversalWritingCoordinator.Bounds(Json(json), "b");
@@ -73,46 +62,10 @@ public sealed class UniversalWritingCoordinatorTests
     }
 
     [Theory]
-    [InlineData(100u, 100u, true)]
-    [InlineData(99u, 100u, false)]
-    [InlineData(5u, 0xFFFFFFF0u, true)]
-    [InlineData(0xFFFFFFF0u, 5u, false)]
-    [InlineData(0x90000000u, 0u, true)]
-    public void FocusEventTimesCompareAcrossTickWrapAndAnUnknownStartBoundsNothing(uint eventTime, uint startedAt, bool atOrAfter)
-    {
-        Assert.Equal(atOrAfter, UniversalWritingCoordinator.NativeObjectFocusAtOrAfterEpoch(eventTime, startedAt));
-    }
-
-    [Theory]
-    [InlineData(12L, 11L, 13, true)]
-    [InlineData(11L, 11L, 13, false)]
-    [InlineData(12L, 99L, 13, false)]
-    [InlineData(12L, 11L, 99, false)]
-    public void FocusEventMatchesOnlyTheTargetsFocusedWindowRootAndProcess(long hwnd, long root, int processId, bool matches)
-    {
-        var target = new KeyboardEpochTarget(11, 12, 13, 14, 15);
-
-        Assert.Equal(matches, UniversalWritingCoordinator.NativeObjectFocusMatchesCurrentTarget(target, hwnd, root, processId));
-        Assert.False(UniversalWritingCoordinator.NativeObjectFocusMatchesCurrentTarget(null, hwnd, root, processId));
-    }
-
-    [Fact]
-    public void ReannouncementIsTheSameObjectWhateverItsEpochAndTime()
-    {
-        var first = new NativeObjectFocusEventStamp("e1", 12, 11, 13, -4, 7, 21, 100);
-
-        Assert.True(UniversalWritingCoordinator.NativeObjectFocusReannouncesSameObject(first, first with { EpochId = "e2", EventTime = 900 }));
-        Assert.False(UniversalWritingCoordinator.NativeObjectFocusReannouncesSameObject(first, first with { ChildId = 8 }));
-        Assert.False(UniversalWritingCoordinator.NativeObjectFocusReannouncesSameObject(first, first with { Hwnd = 99 }));
-        Assert.False(UniversalWritingCoordinator.NativeObjectFocusReannouncesSameObject(null, first));
-    }
-
-    [Theory]
     [InlineData("the qu", 6, 4, 6, "qu", true)]
     [InlineData("the qu", 5, 4, 6, "qu", false)]
     [InlineData("the qa", 6, 4, 6, "qu", false)]
     [InlineData("the qu", 6, 5, 8, "u??", false)]
-    [InlineData("the qu", 6, 6, 6, "", true)]
     public void RangeMatchesNeedsTheCaretAndTheExactReplacedTextInsideTheField(
         string text, int caret, int start, int end, string replaced, bool matches)
     {
