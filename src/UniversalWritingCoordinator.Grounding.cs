@@ -36,8 +36,20 @@ internal sealed partial class UniversalWritingCoordinator
     /// </summary>
     private const int PastedClipboardSettleMs = 150;
 
+    /// <summary>
+    /// Mode of a challenge that checks typing inside the field bounds MSAA reported.
+    /// </summary>
     private const string FieldBoundedVerificationMode = "FIELD_BOUNDED";
+
+    /// <summary>
+    /// Mode of a challenge that searches the whole foreground window for the typed text, used when
+    /// MSAA could not describe the field.
+    /// </summary>
     private const string PixelDiscoveryVerificationMode = "PIXEL_DISCOVERY";
+
+    /// <summary>
+    /// Mode of a challenge that finds the typing edge of a grounded epoch near its tracked anchor.
+    /// </summary>
     private const string PixelPlacementVerificationMode = "PIXEL_PLACEMENT";
 
     /// <summary>
@@ -338,9 +350,12 @@ internal sealed partial class UniversalWritingCoordinator
     }
 
     /// <summary>
-    /// A field_recall command names one remembered-values entry for the field its hold describes.
-    /// A missing recallId withdraws the entry. The hold must still pass the hold guard; with a
-    /// suggestion prepared the entry only replaces the memory header, otherwise it is shown alone.
+    /// A field_recall command names one remembered-values entry for the field its hold describes:
+    /// recallId (at most 128 units), label (at most 64), the booleans hasValues and expanded, and
+    /// the fields of a hold command. A missing recallId withdraws the entry. A malformed command,
+    /// or one whose hold fails the hold guard, changes nothing and, as with a hold, writes no event.
+    /// With a suggestion prepared the entry only replaces the memory header, otherwise it is shown
+    /// alone; an entry that cannot be shown is withdrawn.
     /// </summary>
     private void ApplyFieldRecall(JsonElement command)
     {
@@ -358,14 +373,9 @@ internal sealed partial class UniversalWritingCoordinator
             || !command.TryGetProperty("hasValues", out var hasValuesElement)
             || hasValuesElement.ValueKind is not (JsonValueKind.True or JsonValueKind.False)
             || !command.TryGetProperty("expanded", out var expandedElement)
-            || expandedElement.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
+            || expandedElement.ValueKind is not (JsonValueKind.True or JsonValueKind.False)
+            || TypingHoldGuardReason(owner) is not null)
         {
-            return;
-        }
-        string? guardReason = TypingHoldGuardReason(owner);
-        if (guardReason is not null)
-        {
-            HostProtocol.Write("field_recall", new { recallId, status = "STALE", reason = guardReason });
             return;
         }
         var presentation = new FieldRecallPresentation(
@@ -374,17 +384,13 @@ internal sealed partial class UniversalWritingCoordinator
         if (prepared is not null)
         {
             overlay.SetFieldRecall(presentation);
-            HostProtocol.Write("field_recall", new { recallId, status = "ATTACHED" });
             return;
         }
         if (!overlay.ShowFieldRecall(presentation))
         {
             fieldRecall = null;
             overlay.SetFieldRecall(null);
-            HostProtocol.Write("field_recall", new { recallId, status = "FAILED", reason = "PRESENTATION_FAILED" });
-            return;
         }
-        HostProtocol.Write("field_recall", new { recallId, status = "SHOWN" });
     }
 
     /// <summary>
