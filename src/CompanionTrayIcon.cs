@@ -59,7 +59,7 @@ internal static class CompanionTrayIcon
         }
         using (var dot = new Drawing.SolidBrush(ToDrawing(theme.Accent)))
         {
-            graphics.FillEllipse(dot, 12 - 2.25f, 13 - 2.25f, 4.5f, 4.5f);
+            graphics.FillEllipse(dot, 12 - 2.25f, 12 - 2.25f, 4.5f, 4.5f);
         }
     }
 

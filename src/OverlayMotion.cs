@@ -332,7 +332,7 @@ internal static class OverlayMotionSelfTest
         Require(expanded.Height > first.Height && expanded.Width > first.Width, "expanded_dimensions");
         Require(overlay.ShowSuggestion(h.suggestion, 0, 3, animateOpen: true), "shrink");
         var collapsed = overlay.CardSizeForSelfTest();
-        Require(collapsed.Painted.Height > collapsed.Rendered.Height, "outline_shrinks_instead_of_jumping");
+        Require(collapsed.target.Height > collapsed.destination.Height, "outline_shrinks_instead_of_jumping");
         Require(overlay.DisplaysSuggestion(h.suggestion.SuggestionId), "new_word_immediately_actionable_during_resize");
         Pump(180);
         var settled = overlay.NativeBoundsForSelfTest();

@@ -63,7 +63,7 @@ internal sealed partial class SuggestionOverlay : WpfWindow
     {
         motion.Advance(elapsedMilliseconds);
     }
-    internal (WpfSize Painted, WpfSize Rendered) CardSizeForSelfTest() =>
+    internal (WpfSize target, WpfSize destination) CardSizeForSelfTest() =>
         (popup.PaintedSize, popup.RenderSize);
     internal PhysicalBounds CatalogBoundsForSelfTest()
     {

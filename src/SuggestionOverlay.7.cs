@@ -582,9 +582,7 @@ internal sealed partial class SuggestionOverlay : Window
     }
 
     /// <summary>
-    /// Puts the source card beside the catalog card, RecallSourceCardGap apart. Above the caret
-    /// both cards hang from their bottom edges, so a taller source card grows upward, away from
-    /// the text; below it they hang from their top edges.
+    /// Puts the source card beside the catalog card on the given side, RecallSourceCardGap apart.
     /// </summary>
     private void AttachRecallSourceCard(bool onLeft)
     {
@@ -592,8 +590,6 @@ internal sealed partial class SuggestionOverlay : Window
         recallSourcePopup.Margin = onLeft
             ? new Thickness(0, 0, RecallSourceCardGap, 0)
             : new Thickness(RecallSourceCardGap, 0, 0, 0);
-        popup.VerticalAlignment = recallSourcePopup.VerticalAlignment =
-            lastPlacementAbove ? VerticalAlignment.Bottom : VerticalAlignment.Top;
         if (onLeft)
         {
             overlayCards.Children.Add(recallSourcePopup);

@@ -747,7 +747,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             var resourceId = Text(value, "resourceId", 512);
             var surfaceId = Text(value, "surfaceId", 512);
             var fieldEpoch = Text(value, "fieldEpoch", MaximumApplicationIdUtf16);
-            var literalText = Text(value, "literalText", 128, true);
+            var literalText = Text(value, "literalText", 128, emptyAllowed: true);
             if (new[] { providerKind, applicationId, resourceId, surfaceId, fieldEpoch, literalText }.Any(item => item is null) ||
                 providerKind is not ("KEYBOARD_SHADOW" or "FOCUSED_UIA") ||
                 !value.TryGetProperty("baseWritingRevision", out var baseRevisionElement) ||

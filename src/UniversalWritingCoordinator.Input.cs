@@ -25,8 +25,9 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
     private PhysicalBounds? recentPhysicalClick;
     private double recentPhysicalClickAtMonotonicMs;
     private CompositionEnterBinding? compositionEnterBinding;
-    // Application ids the user excluded; they are never read, grounded or written to.
-    private readonly HashSet<string> blockedProcessIds = new(StringComparer.OrdinalIgnoreCase);
+    // Application ids the user excluded; they are never read, grounded or written to. The set is
+    // replaced, never changed, because the UIA worker reads it on its own thread.
+    private IReadOnlySet<string> blockedProcessIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     // Every physical key or click that may change the field advances inputSequence. A focus change
     // that makes earlier reads describe another field advances focusGeneration.
     private long inputSequence;
@@ -170,20 +171,26 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
 
     /// <summary>
     /// Excluded applications arrive with the control-surface state as excludedApps (at most 64
-    /// names of at most 127 characters); a valid array replaces the whole set.
+    /// names of at most 127 characters); a valid array replaces the whole set. A field or keyboard
+    /// epoch in an application that is now excluded ends.
     /// </summary>
     private void ApplyExcludedApplications(JsonElement command)
     {
         if (!command.TryGetProperty("excludedApps", out var excluded) ||
             excluded.ValueKind != JsonValueKind.Array || excluded.GetArrayLength() > 64) return;
-        blockedProcessIds.Clear();
+        var blocked = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var item in excluded.EnumerateArray())
         {
             if (item.ValueKind == JsonValueKind.String && item.GetString() is { Length: > 0 and <= 127 } name)
-                blockedProcessIds.Add(name);
+                blocked.Add(name);
         }
-        if (current is { } surface && !ApplicationMayGround(blockedProcessIds, surface.ApplicationId))
+        blockedProcessIds = blocked;
+        if (current is { } surface && !ApplicationMayGround(blocked, surface.ApplicationId))
             CloseField();
+        KeyboardEpochTarget? epochTarget;
+        lock (keyboardEpochGate) epochTarget = keyboardEpoch.Target;
+        if (epochTarget is not null && !ApplicationMayGround(blocked, ApplicationId(epochTarget.ProcessId)))
+            InvalidateKeyboardEpoch("blocked_application");
     }
 
     /// <summary>
@@ -433,10 +440,9 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         var now = MonotonicMs();
         lock (keyboardEpochGate)
         {
-            if (target is null || ApplicationId(target.ProcessId) is var application &&
-                !ApplicationMayGround(blockedProcessIds, application))
+            if (target is null)
             {
-                invalidation = target is null ? "keyboard_target_unknown" : "blocked_application";
+                invalidation = "keyboard_target_unknown";
             }
             else if (typed is null)
             {
@@ -445,7 +451,13 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             }
             else
             {
-                if (!keyboardEpoch.SameTarget(target))
+                // The application is looked up once per epoch, not on every key.
+                if (!keyboardEpoch.SameTarget(target) &&
+                    !ApplicationMayGround(blockedProcessIds, ApplicationId(target.ProcessId)))
+                {
+                    invalidation = "blocked_application";
+                }
+                else if (!keyboardEpoch.SameTarget(target))
                 {
                     Interlocked.Increment(ref groundingGeneration);
                     Interlocked.Increment(ref visualVerificationGeneration);
@@ -455,7 +467,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
                     keyboardEpochInputTimeKnown = inputTime != 0;
                     keyboardFieldEvidence = null;
                 }
-                if (keyboardEpoch.Append(typed) == KeyboardTailAppendResult.OversizedTextElement)
+                if (invalidation is null && keyboardEpoch.Append(typed) == KeyboardTailAppendResult.OversizedTextElement)
                     invalidation = "oversized_text_element";
             }
             epochId = keyboardEpoch.EpochId;
@@ -735,6 +747,26 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             "unicode", Volatile.Read(ref inputSequence), MonotonicMs() + ReversalLeaseLifetimeMs);
         Receipt(action, "applied", postCaret: state.CorrectedCaret, acceptedLiteralId: selected.LiteralId,
             editMechanism: "unicode", reversalAvailable: true);
+        _ = ShowCorrectionFeedbackAsync(Interlocked.Increment(ref correctionFeedbackGeneration),
+            expectedForeground.ToInt64(), expectedFocus.ToInt64(), selected.ExactReplacement, boundary);
+    }
+
+    /// <summary>
+    /// The corrected word gets its brief wash once the UIA worker has found its bounds, unless the
+    /// feedback was cancelled meanwhile or the read outlived the focused automation timeout.
+    /// </summary>
+    private async Task ShowCorrectionFeedbackAsync(
+        long feedbackGeneration, long foreground, long focus, string word, string boundary)
+    {
+        var read = uiaWorker.ReadCorrectedWordBounds(foreground, focus, word, boundary);
+        if (await Task.WhenAny(read, Task.Delay(UiaSnapshotReader.FocusedAutomationTimeout))
+                .ConfigureAwait(false) != read || await read.ConfigureAwait(false) is not { } bounds)
+            return;
+        await dispatcher.InvokeAsync(() =>
+        {
+            if (!disposed && Volatile.Read(ref correctionFeedbackGeneration) == feedbackGeneration)
+                correctionFlash.ShowFlash(bounds);
+        });
     }
 
     /// <summary>
@@ -780,12 +812,9 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         if (invalidatedEpoch is null) return;
         ClearCaretShellTabHold();
         ClearPostAcceptanceVisualProjectionForEpoch(invalidatedEpoch);
-        if (prepared is { ProviderKind: "KEYBOARD_SHADOW" } suggestion && suggestion.FieldEpoch == invalidatedEpoch &&
-            dispatcher.CheckAccess())
-        {
-            ClearPrepared(true);
-            Receipt(suggestion, "stale", reason: "keyboard_epoch_" + reason);
-        }
+        // The prepared suggestion and its presentation belong to the dispatcher.
+        if (dispatcher.CheckAccess()) RetireKeyboardSuggestion();
+        else dispatcher.BeginInvoke(RetireKeyboardSuggestion, DispatcherPriority.Send);
         HostProtocol.Write("keyboard_epoch", new
         {
             phase = "AWAITING_REGROUND",
@@ -794,6 +823,15 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             focusedProbeCount,
             effectiveWriting = false
         });
+
+        void RetireKeyboardSuggestion()
+        {
+            if (disposed || prepared is not { ProviderKind: "KEYBOARD_SHADOW" } suggestion ||
+                suggestion.FieldEpoch != invalidatedEpoch)
+                return;
+            ClearPrepared(true);
+            Receipt(suggestion, "stale", reason: "keyboard_epoch_" + reason);
+        }
     }
 
     /// <summary>
@@ -1060,7 +1098,8 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
     /// <summary>
     /// Reads the focused field on the UIA worker and publishes it on the dispatcher. Requests are
     /// coalesced; each read is bounded by the focused automation timeout, and a read that outlives
-    /// it is quarantined. While the quarantine holds a read, no new read starts.
+    /// it is quarantined and publishes nothing. While the quarantine holds a read, no new read
+    /// starts.
     /// </summary>
     private void QueueRead(string reason)
     {
@@ -1092,17 +1131,13 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         var input = Interlocked.Read(ref inputSequence);
         var observed = MonotonicMs();
         var read = uiaWorker.ReadFocused(blockedProcessIds);
-        UiaSnapshot? snapshot;
         if (await Task.WhenAny(read, Task.Delay(UiaSnapshotReader.FocusedAutomationTimeout))
                 .ConfigureAwait(false) != read)
         {
             QuarantineFocusedUiaRead(read);
-            snapshot = null;
+            return;
         }
-        else
-        {
-            snapshot = await read.ConfigureAwait(false);
-        }
+        var snapshot = await read.ConfigureAwait(false);
         Interlocked.Increment(ref focusedProbeCount);
         QueuePrivateDebug("focused_read", new { reason, found = snapshot is not null });
         await dispatcher.InvokeAsync(() => PublishSnapshot(snapshot, observed, focus, input),

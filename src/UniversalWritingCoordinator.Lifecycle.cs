@@ -154,9 +154,9 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
 
     /// <summary>
     /// A required string property: null when the property is missing, is not a JSON string, is
-    /// longer than maximumUtf16 UTF-16 units, or is empty while allowEmpty is false.
+    /// longer than maximumUtf16 UTF-16 units, or is empty while emptyAllowed is false.
     /// </summary>
-    internal static string? Text(JsonElement value, string property, int maximumUtf16, bool allowEmpty = false)
+    internal static string? Text(JsonElement value, string property, int maximumUtf16, bool emptyAllowed = false)
     {
         if (value.ValueKind != JsonValueKind.Object ||
             !value.TryGetProperty(property, out JsonElement element) ||
@@ -165,7 +165,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             return null;
         }
         string? text = element.GetString();
-        return text is null || text.Length > maximumUtf16 || (!allowEmpty && text.Length == 0) ? null : text;
+        return text is null || text.Length > maximumUtf16 || (!emptyAllowed && text.Length == 0) ? null : text;
     }
 
     /// <summary>

@@ -71,9 +71,8 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
     /// <summary>
     /// The strip counterpart of ShowCaretSuggestion.
     /// </summary>
-    private bool ShowStripSuggestion(PreparedSuggestion suggestion, UiaSnapshot? snapshot,
-        Func<bool>? canPresent = null)
-        => predictionStrip.ShowSuggestion(suggestion, snapshot, canPresent);
+    private bool ShowStripSuggestion(PreparedSuggestion suggestion, UiaSnapshot? snapshot)
+        => predictionStrip.ShowSuggestion(suggestion, snapshot);
 
     /// <summary>
     /// After an accepted edit nothing of the accepted suggestion stays on the strip, its
