@@ -104,8 +104,7 @@ namespace Galdeto.IntelliSense.Host
     {
         End = 0,
         Divergence = 1,
-        Limit = 2,
-        WordBoundary = 3
+        Limit = 2
     }
 
     internal enum SuggestionPresentationMode

@@ -502,15 +502,20 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             ReleaseStaleKeyboardSuggestion();
         }
         // Typing that is not yet proven to reach the field asks the accessibility probe for the
-        // field; a grounded epoch publishes its new tail at once.
+        // field; a grounded epoch publishes its new tail at once and, where its caret is tracked by
+        // pixels, starts a placement check for this input.
         if (phase == KeyboardEpochPhase.Provisional || awaitingConfirmation)
         {
             var generation = Interlocked.Increment(ref visualVerificationGeneration);
             _ = CompleteVisualCapabilityProbeAsync(generation, epochId, operationSequence, target!, now);
         }
         if (phase == KeyboardEpochPhase.Grounded)
+        {
             PublishKeyboardShadowSurface(null, keyboardEpoch.GroundSource ?? "KEYBOARD_INPUT",
                 compositionInputSequence: Volatile.Read(ref inputSequence));
+            if (CaptureCaretGeometryRequest(false) is { } placementRequest)
+                TryStartPixelPlacementTracking(placementRequest);
+        }
     }
 
     /// <summary>

@@ -115,7 +115,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         Volatile.Write(ref disposed, true);
         UninstallInputHooks();
         pendingPreparations.CancelAll();
-        recallSourceRequestPulse.Stop();
+        recallSourceRequestTimer?.Stop();
         CancelCorrectionFeedback();
         uiaWorker.Dispose();
         overlay.ClearNow();
