@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Threading;
 
@@ -199,7 +200,9 @@ internal static class HybridCompletionSelfTest
     /// Runs the self-tests in order and stops at the first that throws. Null means all passed;
     /// otherwise the result is the failing self-test's name, a colon and its exception message.
     /// The checks that need no window run first; the rest run on this thread under one WPF
-    /// Application that stays alive while their windows close.
+    /// Application that stays alive while their windows close. PopupPlacementSelfTest.Run is not
+    /// called: it creates that Application itself and then runs AssertVisual, which runs here.
+    /// The source caption preview is written to the temporary folder.
     /// </summary>
     internal static string? RunAll()
     {
@@ -227,6 +230,8 @@ internal static class HybridCompletionSelfTest
             ?? Check("OverlayMotionSelfTest.Run", OverlayMotionSelfTest.Run)
             ?? Check("RecallTextReaderSelfTest.Run", RecallTextReaderSelfTest.Run)
             ?? Check("SourceCaptionSelfTest.AssertVisual", SourceCaptionSelfTest.AssertVisual)
+            ?? Check("SourceCaptionSelfTest.Preview", () => SourceCaptionSelfTest.Preview(
+                Path.Combine(Path.GetTempPath(), "galdeto-source-caption-preview.png"), "DARK"))
             ?? Check("MemoryDropdownSelfTest.AssertVisual",
                 () => WithOverlay(overlay => MemoryDropdownSelfTest.AssertVisual(overlay, memory, null)))
             ?? Check("SourceReaderSizingSelfTest.Run",
