@@ -740,7 +740,12 @@ sealed partial class UniversalWritingCoordinator : IDisposable
         // The arrival id is returned only when the cached successor tape could be rebased onto it.
         // Otherwise prepared state is cleared and no arrival id is published.
         if (RebaseGroundedCachedSuccessorTape(arrivalId)) return arrivalId;
-        ClearPrepared(true);
+        if (dispatcher.CheckAccess()) ClearPrepared(true);
+        else
+        {
+            var stale = prepared;
+            dispatcher.BeginInvoke(() => { if (!disposed && ReferenceEquals(prepared, stale)) ClearPrepared(true); }, DispatcherPriority.Send);
+        }
         return null;
     }
 

@@ -796,10 +796,7 @@ internal sealed partial class UniversalWritingCoordinator
         await Task.Delay(PastedClipboardSettleMs).ConfigureAwait(false);
         await RestoreClipboardLeaseAsync(lease, "galdeto-intellisense-passage-clipboard-restore-sta")
             .ConfigureAwait(false);
-        if (ReferenceEquals(clipboardLease, lease))
-        {
-            clipboardLease = null;
-        }
+        Interlocked.CompareExchange(ref clipboardLease, null, lease);
     }
 
     /// <summary>

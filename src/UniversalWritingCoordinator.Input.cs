@@ -763,15 +763,22 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
     private async Task ShowCorrectionFeedbackAsync(
         long feedbackGeneration, long foreground, long focus, string word, string boundary)
     {
-        var read = uiaWorker.ReadCorrectedWordBounds(foreground, focus, word, boundary);
-        if (await Task.WhenAny(read, Task.Delay(UiaSnapshotReader.FocusedAutomationTimeout))
-                .ConfigureAwait(false) != read || await read.ConfigureAwait(false) is not { } bounds)
-            return;
-        await dispatcher.InvokeAsync(() =>
+        try
         {
-            if (!disposed && Volatile.Read(ref correctionFeedbackGeneration) == feedbackGeneration)
-                correctionFlash.ShowFlash(bounds);
-        });
+            var read = uiaWorker.ReadCorrectedWordBounds(foreground, focus, word, boundary);
+            if (await Task.WhenAny(read, Task.Delay(UiaSnapshotReader.FocusedAutomationTimeout))
+                    .ConfigureAwait(false) != read || await read.ConfigureAwait(false) is not { } bounds)
+                return;
+            await dispatcher.InvokeAsync(() =>
+            {
+                if (!disposed && Volatile.Read(ref correctionFeedbackGeneration) == feedbackGeneration)
+                    correctionFlash.ShowFlash(bounds);
+            });
+        }
+        catch (Exception error) when (error is not OutOfMemoryException)
+        {
+            QueuePrivateDebug("correction_feedback_failed", new { error.GetType().Name });
+        }
     }
 
     /// <summary>
@@ -1292,6 +1299,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
                 QueuePrivateDebug("caret_geometry_failed", new { error.GetType().Name });
             }
             if (!caretGeometryRefreshGate.Complete()) break;
+            generation = Volatile.Read(ref caretGeometryRefreshGeneration);
         }
     }
 
@@ -1371,11 +1379,13 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
     /// <summary>
     /// Where the caret popup stood in a field, relative to that field's window, kept across
     /// epochs so a field returned to gets its popup back at once. A read showing another field on
-    /// the same target forgets the target's placement.
+    /// the same target forgets the target's placement. Grounding reads on the thread pool and the
+    /// dispatcher both use it, so every member holds its lock.
     /// </summary>
     private sealed class FieldPlacementMemory
     {
         private const int Capacity = 32;
+        private readonly object gate = new();
         private readonly Dictionary<KeyboardEpochTarget, Entry> entries = new();
         private readonly Dictionary<KeyboardEpochTarget, string> fields = new();
 
@@ -1384,11 +1394,14 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         internal void Remember(VisualPlacementGeometry placement, PhysicalBounds window)
         {
             if (placement.Bounds is not { } bounds) return;
-            if (!entries.ContainsKey(placement.Target) && entries.Count >= Capacity)
-                entries.Remove(entries.Keys.First());
-            entries[placement.Target] = new Entry(
-                new PhysicalBounds(bounds.X - window.X, bounds.Y - window.Y, bounds.Width, bounds.Height),
-                window.Width, window.Height);
+            lock (gate)
+            {
+                if (!entries.ContainsKey(placement.Target) && entries.Count >= Capacity)
+                    entries.Remove(entries.Keys.First());
+                entries[placement.Target] = new Entry(
+                    new PhysicalBounds(bounds.X - window.X, bounds.Y - window.Y, bounds.Width, bounds.Height),
+                    window.Width, window.Height);
+            }
         }
 
         /// <summary>
@@ -1396,11 +1409,14 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         /// </summary>
         internal bool ObserveField(KeyboardEpochTarget target, string fieldId)
         {
-            var changed = fields.TryGetValue(target, out var previous) && previous != fieldId;
-            if (!fields.ContainsKey(target) && fields.Count >= Capacity) fields.Remove(fields.Keys.First());
-            fields[target] = fieldId;
-            if (changed) entries.Remove(target);
-            return changed;
+            lock (gate)
+            {
+                var changed = fields.TryGetValue(target, out var previous) && previous != fieldId;
+                if (!fields.ContainsKey(target) && fields.Count >= Capacity) fields.Remove(fields.Keys.First());
+                fields[target] = fieldId;
+                if (changed) entries.Remove(target);
+                return changed;
+            }
         }
 
         /// <summary>
@@ -1410,9 +1426,13 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         internal VisualPlacementGeometry? ForEpoch(
             string epochId, KeyboardEpochTarget target, KeyboardEpochTarget? currentTarget, PhysicalBounds? window)
         {
-            if (target != currentTarget || window is null || !entries.TryGetValue(target, out var entry) ||
-                entry.WindowWidth != window.Width || entry.WindowHeight != window.Height)
-                return null;
+            Entry? entry;
+            lock (gate)
+            {
+                if (target != currentTarget || window is null || !entries.TryGetValue(target, out entry) ||
+                    entry.WindowWidth != window.Width || entry.WindowHeight != window.Height)
+                    return null;
+            }
             return new VisualPlacementGeometry(epochId, target, 0, 0,
                 new PhysicalBounds(window.X + entry.Relative.X, window.Y + entry.Relative.Y,
                     entry.Relative.Width, entry.Relative.Height),
@@ -1421,8 +1441,11 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
 
         internal void Clear()
         {
-            entries.Clear();
-            fields.Clear();
+            lock (gate)
+            {
+                entries.Clear();
+                fields.Clear();
+            }
         }
     }
 }
