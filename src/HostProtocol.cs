@@ -18,14 +18,15 @@ internal static class HostProtocol
     private static readonly Dictionary<string, Task> laneTails = new(StringComparer.Ordinal);
     private static readonly JsonSerializerOptions payloadOptions = new()
     {
-        PropertyNamingPolicy = JsonNamingPolicy.CamelCase
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        IncludeFields = true
     };
     private static Func<Action, Task>? hostControlExecutor;
 
     /// <summary>
-    /// The line holds `type` first, then the payload's properties in camelCase. A null payload
-    /// writes `type` alone. Lines from different threads never interleave, and each is flushed
-    /// before the call returns.
+    /// The line holds `type` first, then the whole payload under `payload`, its properties and
+    /// public fields (value tuples included) in camelCase. A null payload writes `type` alone.
+    /// Lines from different threads never interleave, and each is flushed before the call returns.
     /// </summary>
     internal static void Write(string type, object? payload = null)
     {
@@ -36,11 +37,8 @@ internal static class HostProtocol
             writer.WriteString("type", type);
             if (payload is not null)
             {
-                JsonElement properties = JsonSerializer.SerializeToElement(payload, payload.GetType(), payloadOptions);
-                foreach (JsonProperty property in properties.EnumerateObject())
-                {
-                    property.WriteTo(writer);
-                }
+                writer.WritePropertyName("payload");
+                JsonSerializer.Serialize(writer, payload, payload.GetType(), payloadOptions);
             }
             writer.WriteEndObject();
         }

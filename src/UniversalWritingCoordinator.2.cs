@@ -25,6 +25,13 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
 			{
 				predictionStrip.SetCompanionVisible(companionElement.GetBoolean(), true);
 			}
+			if (PresentationModeOf(command) is { } mode && mode != presentationMode)
+			{
+				// What the old mode shows is cleared before the new mode presents anything.
+				Interlocked.Increment(ref presentationGeneration);
+				ClearPrepared();
+				presentationMode = mode;
+			}
 			TrayControlSurface.Current?.ApplyState(command);
 			ApplyExcludedApplications(command);
 			string? preferenceStatus = Text(command, "suggestionPreferenceStatus", 16);

@@ -1,8 +1,10 @@
+using System.Text.Json;
+
 namespace Galdeto.IntelliSense.Host;
 
 internal sealed partial class UniversalWritingCoordinator : IDisposable
 {
-    // Nothing switches the mode at run time, so suggestions use the caret popup.
+    // The caret popup until the parent's control_surface_state names another (PresentationModeOf).
     private SuggestionPresentationMode presentationMode = SuggestionPresentationMode.CaretPopup;
     // Moves on every show, clear, hold, pause and resume, so work stamped earlier is stale.
     private long presentationGeneration;
@@ -46,6 +48,18 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
     // still being placed does not appear afterwards.
     private readonly CorrectionFlashOverlay correctionFlash;
     private long correctionFeedbackGeneration;
+
+    /// <summary>
+    /// `CARET_POPUP` and `PHONE_STRIP` name the two modes; a missing or other value gives null,
+    /// which keeps the mode.
+    /// </summary>
+    internal static SuggestionPresentationMode? PresentationModeOf(JsonElement command)
+        => Text(command, "presentationMode", 16) switch
+        {
+            "CARET_POPUP" => SuggestionPresentationMode.CaretPopup,
+            "PHONE_STRIP" => SuggestionPresentationMode.PhoneStrip,
+            _ => null
+        };
 
     /// <summary>
     /// Keyboard-shadow surfaces are named after their epoch, so a new epoch is a new surface.

@@ -282,4 +282,12 @@ public sealed class CoordinatorParsingTests
         Assert.Equal(("s2", "l2"), (handoff.NextPlan.ParentSuggestionId, handoff.NextPlan.ParentAcceptedLiteralId));
         Assert.Null(UniversalWritingCoordinator.DecideSuccessorLanePageHandoff(lane, boundary, "other", tapes));
     }
+
+    [Theory]
+    [InlineData("""{"presentationMode":"PHONE_STRIP"}""", (int)SuggestionPresentationMode.PhoneStrip)]
+    [InlineData("""{"presentationMode":"CARET_POPUP"}""", (int)SuggestionPresentationMode.CaretPopup)]
+    [InlineData("""{"presentationMode":"phone_strip"}""", null)]
+    [InlineData("""{"paused":true}""", null)]
+    public void ControlSurfaceStateNamesThePresentationModeOrKeepsIt(string command, int? expected) =>
+        Assert.Equal(expected, (int?)UniversalWritingCoordinator.PresentationModeOf(Json(Obj(command))));
 }

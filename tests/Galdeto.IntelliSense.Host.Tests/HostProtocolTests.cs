@@ -46,16 +46,16 @@ public sealed class HostProtocolTests
     }
 
     [Fact]
-    public void WriteEmitsTypeThenCamelCasePayloadAsOneLine()
+    public void WriteEmitsTypeThenTheWholeCamelCasePayloadAsOneLine()
     {
         string output = CaptureOutput(() =>
         {
-            HostProtocol.Write("recall_source", new { SuggestionId = "s1", Status = "CANCELED", queueWaitMs = 1.5, reason = (string?)null });
+            HostProtocol.Write("control_command", new { type = "pause_field", Payload = new { SuggestionId = "s1" }, detail = ("s1", 2), reason = (string?)null });
             HostProtocol.Write("dismissed", null);
         });
 
         Assert.Equal(
-            "{\"type\":\"recall_source\",\"suggestionId\":\"s1\",\"status\":\"CANCELED\",\"queueWaitMs\":1.5,\"reason\":null}\n" +
+            "{\"type\":\"control_command\",\"payload\":{\"type\":\"pause_field\",\"payload\":{\"suggestionId\":\"s1\"},\"detail\":{\"item1\":\"s1\",\"item2\":2},\"reason\":null}}\n" +
             "{\"type\":\"dismissed\"}\n",
             output);
     }
@@ -69,7 +69,7 @@ public sealed class HostProtocolTests
         string[] lines = output.Split('\n', StringSplitOptions.RemoveEmptyEntries);
         Assert.Equal(400, lines.Length);
         Assert.Equal(Enumerable.Range(0, 400),
-            lines.Select(line => JsonDocument.Parse(line).RootElement.GetProperty("index").GetInt32()).Order());
+            lines.Select(line => JsonDocument.Parse(line).RootElement.GetProperty("payload").GetProperty("index").GetInt32()).Order());
     }
 
     [Fact]
