@@ -208,6 +208,14 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         virtualKey is 9 or 13 or 27 or >= 33 and <= 40 or 45 or 46;
 
     /// <summary>
+    /// With a suggestion shown in the caret popup and no modifier down, Up and Down choose through
+    /// the popup's own actions: "previous" for Up, "next" for Down. Otherwise (null) they keep
+    /// their ordinary handling.
+    /// </summary>
+    internal static string? CaretPopupArrowAction(uint virtualKey, bool anyModifier, bool suggestionShown) =>
+        !suggestionShown || anyModifier ? null : virtualKey switch { 38 => "previous", 40 => "next", _ => null };
+
+    /// <summary>
     /// Shift, Ctrl, Alt, Caps Lock, both Windows keys and their left and right variants.
     /// </summary>
     internal static bool IsModifierKey(uint virtualKey) =>
@@ -270,6 +278,11 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         // A Tab that already acted stays blocked, repeats included, until it is released.
         if (virtualKey == 9 && successorReplay.TabBlocked)
             return ConsumeSuccessorPassageKeyDown(virtualKey);
+        // The popup menu takes its keys first; a modifier alone is part of its Shift+F10 chord.
+        if (!IsModifierKey(virtualKey) && overlay.HandlePopupMenuKey(virtualKey))
+            return ConsumeSuccessorPassageKeyDown(virtualKey);
+        // Read before the recall handler, which may disarm the popup while it leaves a review.
+        var popupShown = prepared is { } shown && overlay.DisplaysSuggestion(shown.SuggestionId);
         if (HandleRecallSelectionKeyDown(key, code, message, data) is { } recallResult)
             return recallResult;
         if (IsModifierKey(virtualKey))
@@ -299,6 +312,20 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         }
         if (virtualKey == 9 && suggestion is null && !commandModifier && CaretShellOwnsTab())
             return ConsumeSuccessorPassageKeyDown(virtualKey);
+        if (CaretPopupArrowAction(virtualKey, NativeMethods.AnyModifierDown(),
+                popupShown && suggestion is not null && overlay.IsVisible) is { } step)
+        {
+            // Queued behind any repaint the recall handler queued on leaving a review; a catalog it
+            // left disarmed is shown again first, so the choice acts on the suggestion as shown.
+            var suggestionId = suggestion!.SuggestionId;
+            dispatcher.BeginInvoke(() =>
+            {
+                if (!overlay.DisplaysSuggestion(suggestionId) && prepared is { } again && again.SuggestionId == suggestionId)
+                    ShowCaretSuggestion(again, caretVisibleRows, current);
+                OnPopupAction(step, suggestionId, -1);
+            }, DispatcherPriority.Send);
+            return ConsumeSuccessorPassageKeyDown(virtualKey);
+        }
         if (virtualKey == 27 && suggestion is not null)
         {
             pendingPreparations.CancelAll();

@@ -9,7 +9,7 @@ public class CoordinatorInputTests
 
     [Theory]
     [InlineData(9u, true, false)]
-    [InlineData(40u, true, false)]
+    [InlineData(37u, true, false)]
     [InlineData(32u, false, false)]
     [InlineData(16u, false, true)]
     [InlineData(65u, false, false)]
@@ -18,6 +18,15 @@ public class CoordinatorInputTests
         Assert.Equal(navigation, UniversalWritingCoordinator.IsNavigationKey(virtualKey));
         Assert.Equal(modifier, UniversalWritingCoordinator.IsModifierKey(virtualKey));
     }
+
+    [Theory]
+    [InlineData(38u, true, true, "previous")]
+    [InlineData(40u, true, true, "next")]
+    [InlineData(40u, true, false, null)]
+    [InlineData(38u, false, true, null)]
+    [InlineData(37u, true, true, null)]
+    public void ArrowsChooseOnlyInAShownPopupWithoutModifiers(uint virtualKey, bool shown, bool noModifier, string? action) =>
+        Assert.Equal(action, UniversalWritingCoordinator.CaretPopupArrowAction(virtualKey, !noModifier, shown));
 
     [Theory]
     [InlineData(false, false, true)]
