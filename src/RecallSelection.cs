@@ -212,8 +212,14 @@ internal sealed class RecallSelectionSession
     internal string PasteText => AppendsSelection ? SelectedText : SelectedText[Candidate.ExpectedPrefix.Length..];
     internal int InsertedStart => !AppendsSelection || Suggestion.IsFieldValueSelection
         ? Candidate.ReplacementStart : Suggestion.ExpectedCaret;
+    /// <summary>
+    /// The candidate as committed: the selected text replaces what the candidate expected between
+    /// the inserted start and its replacement end, so an appended selection keeps the typed text
+    /// before the caret.
+    /// </summary>
     internal PreparedCandidate CommitCandidate =>
-        Candidate with { ReplacementStart = InsertedStart, ExactReplacement = SelectedText };
+        Candidate with { ReplacementStart = InsertedStart, ExpectedReplacedText = Candidate.AfterCaret(InsertedStart),
+            ExactReplacement = SelectedText };
 
     internal RecallSelectionSession(
         PreparedSuggestion suggestion,

@@ -28,10 +28,13 @@ namespace Galdeto.IntelliSense.Host
         {
             // Keyboard shadow candidates skip the foreground and focus guards below;
             // TryApplyKeyboardSuggestion does its own check. Only a physical key arms the Tab
-            // key-up block, and not when a linear continuation exists.
+            // key-up block, and not when a linear continuation exists. While a lane runs, a
+            // suggestion it has not painted is taken only as the lane's own next segment.
             if (candidate.ProviderKind == "KEYBOARD_SHADOW")
             {
-                if (TryApplyKeyboardSuggestion(candidate))
+                if ((successorLane is null || overlay.DisplaysSuggestion(candidate.SuggestionId) ||
+                     SuccessorLaneMayAcceptWithoutPresentation(candidate)) &&
+                    TryApplyKeyboardSuggestion(candidate))
                 {
                     if (virtualKey != 0 && !successorReplay.HasLinearContinuation)
                         successorReplay.BlockUntilTabKeyUp();

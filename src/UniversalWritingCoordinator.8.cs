@@ -65,6 +65,11 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
                         laneSession.Plan.LaneId,
                         laneSession.AcceptedSegmentCount,
                         laneSession.CurrentSuggestionId);
+                    // A segment painted in the lane is presented, so Tab release owes it no frame.
+                    if (overlay.DisplaysSuggestion(cached.Suggestion.SuggestionId))
+                    {
+                        MarkSuggestionPresented(cached.Suggestion, Volatile.Read(ref presentationGeneration));
+                    }
                 }
                 return cached.Suggestion.SuggestionId;
             }

@@ -841,6 +841,22 @@ internal sealed partial class UniversalWritingCoordinator
         lane.CurrentSuggestionId == suggestionId;
 
     /// <summary>
+    /// A keyboard acceptance keeps the successor replay, the lane and the caret window through its
+    /// handoff when a cached successor follows, when the accepted candidate opens a successor
+    /// passage in the caret popup, or when it is the live lane's next segment (the last one
+    /// included), as the focused-UIA acceptance does for passages.
+    /// </summary>
+    internal static bool KeyboardAcceptanceKeepsSuccessor(
+        bool cachedSuccessor,
+        bool caretPopup,
+        SuccessorLaneSession? lane,
+        PreparedSuggestion accepted,
+        PreparedCandidate candidate) =>
+        cachedSuccessor ||
+        (caretPopup && candidate.SuccessorPassage is not null) ||
+        lane?.Owns(accepted, candidate) == true;
+
+    /// <summary>
     /// Writing into a route needs its target to be the known current keyboard target.
     /// </summary>
     internal static bool SuccessorPassageCommitRouteOwned(KeyboardEpochTarget route, KeyboardEpochTarget? currentTarget) =>
@@ -1027,7 +1043,7 @@ internal sealed partial class UniversalWritingCoordinator
     /// noise is not taken for a new field. It is touched from the hook thread and the dispatcher,
     /// so all state is under one lock.
     /// </summary>
-    private sealed class SuccessorReplay
+    internal sealed class SuccessorReplay
     {
         private readonly object gate = new();
         private string? linearSuggestionId;

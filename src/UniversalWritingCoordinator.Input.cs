@@ -256,7 +256,11 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             {
                 lane.ObserveTabRelease();
                 if (lane.BoundarySuggestionId is not null) QueueSuccessorLaneBoundary(lane);
-                else dispatcher.BeginInvoke(() => PresentSuccessorLaneBoundary(lane), DispatcherPriority.Send);
+                else if (lane.Plan.Ending != SuccessorLaneEnding.More)
+                    dispatcher.BeginInvoke(() => PresentSuccessorLaneBoundary(lane), DispatcherPriority.Send);
+                // A More lane with no boundary suggestion yet waits for its refill.
+                else if (lane.BeginWaitingForMore() is > 0 and var waitGeneration)
+                    ArmSuccessorLaneMoreExpiry(lane, waitGeneration);
             }
             // A successor staged under the held Tab is owed one frame once Tab is released.
             if (successorReplay.ObserveTabKeyUp() is { } owed)
@@ -701,7 +705,8 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             epochId = keyboardEpoch.EpochId;
         }
         Interlocked.Increment(ref inputSequence);
-        BeginPostAcceptanceHandoff(candidate, successor is not null);
+        BeginPostAcceptanceHandoff(candidate, KeyboardAcceptanceKeepsSuccessor(successor is not null,
+            presentationMode == SuggestionPresentationMode.CaretPopup, successorLane, candidate, selected));
         string? successorId = null;
         var reversible = committed && KeyboardShadowReversalAvailable;
         if (committed)

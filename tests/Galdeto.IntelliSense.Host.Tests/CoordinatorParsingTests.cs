@@ -260,11 +260,12 @@ public sealed class CoordinatorParsingTests
         Assert.False(UniversalWritingCoordinator.SuccessorPassageCommitRouteOwned(route, null));
     }
 
+    private static PreparedSuggestion Row(string id, string literal) =>
+        UniversalWritingCoordinator.ParseSuggestion(Json(Suggestion(id, literal)))!;
+
     [Fact]
     public void ALanePageHandsOffToTheBoundaryAndItsCachedContinuation()
     {
-        PreparedSuggestion Row(string id, string literal) =>
-            UniversalWritingCoordinator.ParseSuggestion(Json(Suggestion(id, literal)))!;
         var target = new KeyboardEpochTarget(100, 101, 7, 9, 0x409);
         var plan = SuccessorLanePlan.TryCreate("root", "r", new[] { Row("s1", "l1"), Row("s2", "l2") })!;
         plan = plan with { Ending = SuccessorLaneEnding.More };
@@ -290,4 +291,58 @@ public sealed class CoordinatorParsingTests
     [InlineData("""{"paused":true}""", null)]
     public void ControlSurfaceStateNamesThePresentationModeOrKeepsIt(string command, int? expected) =>
         Assert.Equal(expected, (int?)UniversalWritingCoordinator.PresentationModeOf(Json(Obj(command))));
+
+    [Fact]
+    public void AKeyboardAcceptanceKeepsTheLaneForItsNextSegmentOrAPassageWithoutACachedSuccessor()
+    {
+        var lane = new SuccessorLaneSession(
+            SuccessorLanePlan.TryCreate("root", "r", new[] { Row("s1", "l1"), Row("s2", "l2") })!,
+            new KeyboardEpochTarget(100, 101, 7, 9, 0x409));
+        bool Keeps(PreparedSuggestion row, SuccessorLaneSession? live = null, PreparedCandidate? candidate = null) =>
+            UniversalWritingCoordinator.KeyboardAcceptanceKeepsSuccessor(false, true, live, row, candidate ?? row.Selected);
+
+        Assert.False(Keeps(Row("s2", "l2"), lane));
+        Assert.True(lane.TryAdvance(Row("s1", "l1"), Row("s1", "l1").Selected));
+        Assert.True(Keeps(Row("s2", "l2"), lane));
+        Assert.False(Keeps(Row("s2", "l2")));
+        var passage = UniversalWritingCoordinator.ParseSuccessorPassage(Json(Obj(Passage)), "hello ")!;
+        Assert.True(Keeps(Row("p", "lp"), candidate: Row("p", "lp").Selected with { SuccessorPassage = passage }));
+    }
+
+    [Fact]
+    public void AnUnpaintedSuggestionIsTakenOnlyAsTheLanesNextSegmentInItsEpochAndTarget()
+    {
+        var target = new KeyboardEpochTarget(100, 101, 7, 9, 0x409);
+        var lane = new SuccessorLaneSession(
+            SuccessorLanePlan.TryCreate("root", "r", new[] { Row("s1", "l1"), Row("s2", "l2") })!, target);
+        bool Owned(string id, string epochId = "e1", KeyboardEpochTarget? current = null, bool owns = true) =>
+            UniversalWritingCoordinator.SuccessorLaneUnpaintedAcceptanceOwned(
+                lane, id, "KEYBOARD_SHADOW", 1, "e1", epochId, current ?? target, owns);
+
+        Assert.True(Owned("s1"));
+        Assert.False(Owned("s2"));
+        Assert.False(Owned("s1", epochId: "e2"));
+        Assert.False(Owned("s1", current: target with { NativeFocusHwnd = 102 }));
+        Assert.False(Owned("s1", owns: false));
+        Assert.True(lane.TryAdvance(Row("s1", "l1"), Row("s1", "l1").Selected));
+        Assert.True(lane.TryAdvance(Row("s2", "l2"), Row("s2", "l2").Selected));
+        Assert.True(lane.TrySetBoundarySuggestion("b1"));
+        Assert.False(Owned("b1"));
+    }
+
+    [Fact]
+    public void ARecallSelectionCommitsOntoTheTypedWordPrefix()
+    {
+        var view = UniversalWritingCoordinator.ParseRecallSourceView(Json(Obj(SourceView)), RecallCandidate)!;
+        var session = new RecallSelectionSession(Row("s1", "l1") with { ExpectedCaret = 6 }, RecallCandidate, 0,
+            view, new KeyboardEpochTarget(100, 101, 7, 9, 0x409), 0);
+        var epoch = new KeyboardShadowEpoch();
+        epoch.Begin(session.Target, 100);
+        epoch.Append("The qu");
+
+        // "quick fox" begins with the typed "qu" and replaces it; a text range is appended at the caret.
+        Assert.Equal("The quick fox", epoch.ProjectReplacement(session.CommitCandidate));
+        session.SelectTextRange(10, 13);
+        Assert.Equal("The qufox", epoch.ProjectReplacement(session.CommitCandidate));
+    }
 }

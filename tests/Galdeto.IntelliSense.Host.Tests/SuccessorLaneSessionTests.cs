@@ -35,4 +35,37 @@ public sealed class SuccessorLaneSessionTests
         Assert.Equal(0, lane.BeginWaitingForMore());
         Assert.False(lane.WaitingForMore);
     }
+
+    [Fact]
+    public void AnEmptyMoreBoundaryHasNoTransitionToCompleteAndWaitsInstead()
+    {
+        var lane = AtBoundary(SuccessorLaneEnding.More);
+        lane.ObserveTabRelease();
+
+        Assert.False(lane.TryQueueBoundaryTransition());
+        Assert.Throws<InvalidOperationException>(lane.CompleteEmptyBoundaryTransition);
+        Assert.True(lane.BeginWaitingForMore() > 0);
+
+        // A boundary withdrawn after its transition was queued completes empty and waits again.
+        Assert.True(lane.TrySetBoundarySuggestion("next"));
+        Assert.True(lane.TryQueueBoundaryTransition());
+        Assert.True(lane.TryClearBoundarySuggestion("next"));
+        lane.CompleteEmptyBoundaryTransition();
+        Assert.False(lane.BoundaryTransitionQueued);
+        Assert.True(lane.BeginWaitingForMore() > 0);
+    }
+
+    [Fact]
+    public void ALaneSegmentMarkedPresentedIsOwedNoFrameOnTabRelease()
+    {
+        var replay = new UniversalWritingCoordinator.SuccessorReplay();
+        replay.ObserveTabKeyDown();
+        replay.ActivateLinear("s2");
+        replay.MarkPresented("s2");
+        Assert.Null(replay.ObserveTabKeyUp());
+
+        replay.ObserveTabKeyDown();
+        replay.ActivateLinear("s3");
+        Assert.Equal("s3", replay.ObserveTabKeyUp());
+    }
 }
