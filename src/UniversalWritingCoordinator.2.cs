@@ -121,6 +121,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
 		}
 		if (type == "status")
 		{
+			DropExpiredReversal();
 			HostProtocol.Write("status", new
 			{
 				paused,
@@ -467,6 +468,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
 		{
 			RequestRecallSource(candidate, 0u, pendingFollowIndex);
 		}
+		ApplyPostBoundaryAutomatic();
 		EmitPreparationTiming(candidate, enqueuedAt, preparationStarted, parseGuardMs, presentationMs, "PREPARED");
 	}
 

@@ -350,6 +350,8 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
                 },
                 false);
         }
+        if (HandleReversalKeyDown(virtualKey) is { } reversalResult)
+            return reversalResult;
         Interlocked.Increment(ref insertionInputGeneration);
         Interlocked.Increment(ref inputSequence);
         StartWritingSession();
@@ -358,6 +360,9 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             ObserveKeyboardEdit(target, null, key.Time);
         else if (KeyboardText.Translate(virtualKey, key.ScanCode, target) is { Length: > 0 } typed)
         {
+            var automatic = ApplyKeyboardAutomaticBoundary(target, typed);
+            if (automatic != KeyboardAutomaticApplyDisposition.NotAttempted && !ShouldPassThroughKeyboardBoundary(automatic))
+                return ConsumePhysicalKeyDown(virtualKey);
             BeginFocusedAutomaticBoundary(typed);
             ObserveKeyboardEdit(target, typed, key.Time);
         }
@@ -433,14 +438,16 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
     }
 
     /// <summary>
-    /// A typed word boundary (one to three spaces or punctuation marks) right after the token an
-    /// automatic focused-UIA correction replaces starts that correction: the boundary goes to the
-    /// application first, and the correction is applied once the boundary is seen in the field.
+    /// A typed word boundary (one to three spaces or punctuation marks that the suggestion names)
+    /// right after the token an automatic focused-UIA correction replaces starts that correction: the
+    /// boundary goes to the application first, and the correction is applied once the boundary is
+    /// seen in the field.
     /// </summary>
     private void BeginFocusedAutomaticBoundary(string typed)
     {
         if (typed.Length is < 1 or > 3 || !typed.All(c => char.IsWhiteSpace(c) || char.IsPunctuation(c)) ||
             preparedAutomatic is not { ProviderKind: "FOCUSED_UIA" } action || !action.HasSelectedCandidate ||
+            !AutomaticBoundaryEligible(action, typed) ||
             !action.Selected.IsAutomaticSpelling || current is not { FullWriting: true } snapshot ||
             action.FieldEpoch != fieldEpoch || !RangeMatches(snapshot, action.Selected, action.ExpectedCaret) ||
             action.Selected.ReplacementEnd != snapshot.Caret)
@@ -708,7 +715,8 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         BeginPostAcceptanceHandoff(candidate, KeyboardAcceptanceKeepsSuccessor(successor is not null,
             presentationMode == SuggestionPresentationMode.CaretPopup, successorLane, candidate, selected));
         string? successorId = null;
-        var reversible = committed && KeyboardShadowReversalAvailable;
+        var reversible = committed && KeyboardShadowReversalAvailable &&
+            selected.ReplacementStart + selected.ExactReplacement.Length == projection.Length;
         if (committed)
         {
             // Successor activation takes nativeObjectFocusGate, so it runs outside keyboardEpochGate.
@@ -776,6 +784,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             return;
         }
         Interlocked.Increment(ref inputSequence);
+        if (prepared?.SuggestionId == action.SuggestionId) ClearPrepared();
         reversalLease = new CorrectionReversalLease(
             action.SuggestionId, postBoundary.FieldId, currentSurfaceId ?? SurfaceId(postBoundary.FieldId),
             action.FieldEpoch, expectedForeground.ToInt64(), expectedFocus.ToInt64(),
@@ -786,21 +795,31 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             editMechanism: "unicode", reversalAvailable: true);
         _ = ShowCorrectionFeedbackAsync(Interlocked.Increment(ref correctionFeedbackGeneration),
             expectedForeground.ToInt64(), expectedFocus.ToInt64(), selected.ExactReplacement, boundary);
+        ScheduleTrailingPulse();
     }
 
     /// <summary>
-    /// The corrected word gets its brief wash once the UIA worker has found its bounds, unless the
-    /// feedback was cancelled meanwhile or the read outlived the focused automation timeout.
+    /// The corrected word gets its brief wash once the UIA worker has found its bounds, that is once
+    /// the field shows the correction (polled as the boundary step polls), unless the feedback was
+    /// cancelled meanwhile or a read outlived the focused automation timeout.
     /// </summary>
     private async Task ShowCorrectionFeedbackAsync(
         long feedbackGeneration, long foreground, long focus, string word, string boundary)
     {
         try
         {
-            var read = uiaWorker.ReadCorrectedWordBounds(foreground, focus, word, boundary);
-            if (await Task.WhenAny(read, Task.Delay(UiaSnapshotReader.FocusedAutomationTimeout))
-                    .ConfigureAwait(false) != read || await read.ConfigureAwait(false) is not { } bounds)
-                return;
+            PhysicalBounds? found = null;
+            for (var attempt = 0; attempt < 10 && found is null; attempt++)
+            {
+                await Task.Delay(12).ConfigureAwait(false);
+                if (Volatile.Read(ref correctionFeedbackGeneration) != feedbackGeneration) return;
+                var read = uiaWorker.ReadCorrectedWordBounds(foreground, focus, word, boundary);
+                if (await Task.WhenAny(read, Task.Delay(UiaSnapshotReader.FocusedAutomationTimeout))
+                        .ConfigureAwait(false) != read)
+                    return;
+                found = await read.ConfigureAwait(false);
+            }
+            if (found is not { } bounds) return;
             await dispatcher.InvokeAsync(() =>
             {
                 if (!disposed && Volatile.Read(ref correctionFeedbackGeneration) == feedbackGeneration)

@@ -23,7 +23,9 @@ internal enum KeyboardAutomaticApplyDisposition
     /// The action ended with a terminal receipt before it changed the field, so the boundary key
     /// goes on to the application unchanged.
     /// </summary>
-    PassThroughAfterTerminalReceipt = 1
+    PassThroughAfterTerminalReceipt = 1,
+    /// <summary>The host typed the correction and the boundary, so the boundary key is swallowed.</summary>
+    Applied = 2
 }
 
 /// <summary>
