@@ -206,17 +206,7 @@ internal static class HybridCompletionSelfTest
     /// </summary>
     internal static string? RunAll()
     {
-        var template = Suggestion() with { TypingPresentation = "MEMORY" };
-        var emptyField = Snapshot(template with
-        {
-            LiteralText = "", ExpectedCaret = 0, ExpectedSelectionStart = 0, ExpectedSelectionEnd = 0,
-        });
-        var failed = Check("ClipboardLeaseSelfTest.AssertContract", ClipboardLeaseSelfTest.AssertContract)
-            ?? Check("ClipboardTypingFallbackSelfTest.AssertContract",
-                () => ClipboardTypingFallbackSelfTest.AssertContract(template, emptyField))
-            ?? Check("MemoryDropdownSelfTest.AssertProtocol", MemoryDropdownSelfTest.AssertProtocol)
-            ?? Check("SourceCaptionSelfTest.AssertProtocol", SourceCaptionSelfTest.AssertProtocol);
-        if (failed is not null)
+        if (RunWindowlessChecks() is { } failed)
         {
             return failed;
         }
@@ -241,6 +231,23 @@ internal static class HybridCompletionSelfTest
                 () => WithOverlay(overlay => SourceReaderChromeSelfTest.Run(overlay, memory, View("a"), null)))
             ?? Check("IntellisenseLauncherWindow", AssertLauncher)
             ?? Check("IntellisenseProductSetupWindow", AssertProductSetup);
+    }
+
+    /// <summary>
+    /// The self-tests that need no window, in RunAll's order, with RunAll's result.
+    /// </summary>
+    internal static string? RunWindowlessChecks()
+    {
+        var template = Suggestion() with { TypingPresentation = "MEMORY" };
+        var emptyField = Snapshot(template with
+        {
+            LiteralText = "", ExpectedCaret = 0, ExpectedSelectionStart = 0, ExpectedSelectionEnd = 0,
+        });
+        return Check("ClipboardLeaseSelfTest.AssertContract", ClipboardLeaseSelfTest.AssertContract)
+            ?? Check("ClipboardTypingFallbackSelfTest.AssertContract",
+                () => ClipboardTypingFallbackSelfTest.AssertContract(template, emptyField))
+            ?? Check("MemoryDropdownSelfTest.AssertProtocol", MemoryDropdownSelfTest.AssertProtocol)
+            ?? Check("SourceCaptionSelfTest.AssertProtocol", SourceCaptionSelfTest.AssertProtocol);
     }
 
     private static string? Check(string name, Action run)

@@ -49,7 +49,7 @@ internal static partial class Program
             line = HostStartLine.ReadInitialStateLine(Console.In);
             if (window)
             {
-                windowState = HostStartLine.ParseInitialState(line, IntellisenseLauncherInitialState.Default, LicenceValues);
+                windowState = HostStartLine.ParseInitialState(line, IntellisenseLauncherInitialState.Default, HostStartLine.LicenceValues);
             }
             else
             {
@@ -123,16 +123,6 @@ internal static partial class Program
             coordinator.Dispose();
         }
     }
-
-    /// <summary>
-    /// The licence is the parent's: a window shows only the licence values the parent's line
-    /// gives, never the defaults, so a line without them is refused like any incomplete state.
-    /// </summary>
-    private static readonly string[] LicenceValues =
-    [
-        "licenseMode", "licenseState", "licenseUsable", "licenseEntitlementEndsAt",
-        "licenseGraceEndsAt", "licenseDiagnostic", "licenseOperation"
-    ];
 
     private static bool HasArgument(string[] args, string name)
     {

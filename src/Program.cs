@@ -66,6 +66,16 @@ internal sealed record IntellisenseLauncherInitialState(
 /// </summary>
 internal static class HostStartLine
 {
+    /// <summary>
+    /// The licence is the parent's: a window shows only the licence values the parent's line
+    /// gives, never the defaults, so a line without them is refused like any incomplete state.
+    /// </summary>
+    internal static readonly string[] LicenceValues =
+    [
+        "licenseMode", "licenseState", "licenseUsable", "licenseEntitlementEndsAt",
+        "licenseGraceEndsAt", "licenseDiagnostic", "licenseOperation"
+    ];
+
     private static readonly JsonSerializerOptions LineOptions = new()
     {
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,

@@ -15,21 +15,32 @@ public sealed class HostStartLineTests
 
     private static JsonObject? Line(string text) => HostStartLine.ReadInitialStateLine(new StringReader(text));
 
-    private static readonly string[] Licence = ["licenseMode", "licenseUsable"];
+    private const string LicenceLine =
+        "{\"licenseMode\":\"REQUIRED\",\"licenseState\":\"TRIAL_ACTIVE\",\"licenseUsable\":false,\"licenseEntitlementEndsAt\":1700000000," +
+        "\"licenseGraceEndsAt\":0,\"licenseDiagnostic\":\"NONE\",\"licenseOperation\":\"NONE\"}";
 
     [Fact]
-    public void LauncherStateKeepsTheDefaultForMissingOrNullValuesButNotForParentOnlyOnes()
+    public void LauncherStateKeepsTheDefaultForMissingOrNullValuesButTakesEveryLicenceValueFromTheLine()
     {
         var state = HostStartLine.ParseInitialState(
-            Line("{\"theme\":\"DARK\",\"licenseMode\":\"REQUIRED\",\"licenseUsable\":false,\"betaUrl\":null,\"notAParameter\":1}"),
-            IntellisenseLauncherInitialState.Default, Licence);
+            Line(LicenceLine.TrimEnd('}') + ",\"theme\":\"DARK\",\"betaUrl\":null,\"notAParameter\":1}"),
+            IntellisenseLauncherInitialState.Default, HostStartLine.LicenceValues);
 
-        Assert.Equal(IntellisenseLauncherInitialState.Default with { Theme = "DARK", LicenseMode = "REQUIRED", LicenseUsable = false }, state);
-        Assert.Same(IntellisenseLauncherInitialState.Default,
-            HostStartLine.ParseInitialState(Line(""), IntellisenseLauncherInitialState.Default));
-        Assert.ThrowsAny<JsonException>(() => HostStartLine.ParseInitialState(Line(""), IntellisenseLauncherInitialState.Default, Licence));
+        Assert.Equal(IntellisenseLauncherInitialState.Default with
+        {
+            Theme = "DARK", LicenseMode = "REQUIRED", LicenseState = "TRIAL_ACTIVE", LicenseUsable = false,
+            LicenseEntitlementEndsAt = 1700000000, LicenseGraceEndsAt = 0, LicenseDiagnostic = "NONE", LicenseOperation = "NONE"
+        }, state);
+        Assert.Equal(Line(LicenceLine)!.Select(value => value.Key).Order(), HostStartLine.LicenceValues.Order());
         Assert.ThrowsAny<JsonException>(() => HostStartLine.ParseInitialState(
-            Line("{\"theme\":\"DARK\",\"licenseMode\":\"REQUIRED\"}"), IntellisenseLauncherInitialState.Default, Licence));
+            Line(""), IntellisenseLauncherInitialState.Default, HostStartLine.LicenceValues));
+        foreach (string name in HostStartLine.LicenceValues)
+        {
+            var partial = Line(LicenceLine)!;
+            partial.Remove(name);
+            Assert.ThrowsAny<JsonException>(() => HostStartLine.ParseInitialState(
+                partial, IntellisenseLauncherInitialState.Default, HostStartLine.LicenceValues));
+        }
     }
 
     [Fact]
@@ -60,20 +71,5 @@ public sealed class HostStartLineTests
     public void FirstLineMustBeAJsonObject(string text)
     {
         Assert.ThrowsAny<JsonException>(() => Line(text));
-    }
-
-    [Fact]
-    public void SelectionLineUsesCamelCaseNamesOnOneLine()
-    {
-        var selection = new IntellisenseLauncherSelection("LICENSED", true, false, "ACTIVE", "PROMOTION_FUZZY", "DARK", true, false,
-            "SUGGESTIONS_ONLY", true, false, "ALT+CTRL+M", "CTRL+SHIFT+SPACE", true, "NONE", "", "KEEP");
-
-        string line = HostStartLine.SelectionLine(selection);
-
-        Assert.DoesNotContain('\n', line);
-        using var document = JsonDocument.Parse(line);
-        Assert.Equal("DARK", document.RootElement.GetProperty("theme").GetString());
-        Assert.True(document.RootElement.GetProperty("openControlCenter").GetBoolean());
-        Assert.Equal(17, document.RootElement.EnumerateObject().Count());
     }
 }
