@@ -62,6 +62,15 @@ internal sealed class KeyboardShadowEpoch
     /// </summary>
     internal bool AwaitingTypingConfirmation { get; private set; }
     internal bool IsGrounded => Phase == KeyboardEpochPhase.Grounded;
+    /// <summary>
+    /// The phase as the exact ground sees it: a provisional epoch awaits the focused UIA read asked
+    /// for when it began (ExactGroundRequested), an epoch grounded on such a read has it ready
+    /// (ExactGroundReady); any other epoch is in Phase.
+    /// </summary>
+    internal KeyboardEpochPhase ExactGroundPhase =>
+        Phase == KeyboardEpochPhase.Provisional ? KeyboardEpochPhase.ExactGroundRequested
+        : IsGrounded && GroundSnapshot is not null ? KeyboardEpochPhase.ExactGroundReady
+        : Phase;
     private bool IsLive => Phase is KeyboardEpochPhase.Provisional or KeyboardEpochPhase.Grounded;
 
     /// <summary>

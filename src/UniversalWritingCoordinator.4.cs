@@ -428,7 +428,7 @@ namespace Galdeto.IntelliSense.Host
             // consistent view, even if the epoch advances meanwhile.
             lock (keyboardEpochGate)
             {
-                phase = keyboardEpoch.Phase;
+                phase = keyboardEpoch.ExactGroundPhase;
                 epochId = keyboardEpoch.EpochId;
                 epochTarget = keyboardEpoch.Target;
                 // Ground is authoritative. Agreement alone must not invent a

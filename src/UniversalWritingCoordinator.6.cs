@@ -730,6 +730,8 @@ sealed partial class UniversalWritingCoordinator : IDisposable
 
     private string? CommitGroundedSuccessorStateLocked()
     {
+        // Typing still awaiting confirmation is no new ground: its attempt stays current.
+        if (keyboardEpoch.AwaitingTypingConfirmation) return null;
         // Any later visual capability receipt belongs to an older attempt.
         activeVisualVerification = null;
         // The bump makes VisualVerificationAttemptOwned fail for every challenge issued before it.
@@ -775,8 +777,9 @@ sealed partial class UniversalWritingCoordinator : IDisposable
         string? externalApplicationId = null, string? externalResourceId = null,
         double? observedMonotonicOverride = null)
     {
-        // This runs before the grounded check. Every capture attempt, even one that returns null,
-        // drops the active visual verification and bumps its generation.
+        // This runs before the grounded check. Unless typing awaits confirmation, every capture
+        // attempt, even one that returns null, drops the active visual verification and bumps its
+        // generation.
         var arrivalId = CommitGroundedSuccessorStateLocked();
         var target = keyboardEpoch.Target;
         if (!keyboardEpoch.IsGrounded || target is null) return null;

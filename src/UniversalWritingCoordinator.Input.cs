@@ -221,6 +221,14 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
     internal static bool IsModifierKey(uint virtualKey) =>
         virtualKey is 16 or 17 or 18 or 20 or 91 or 92 or >= 160 and <= 165;
 
+    /// <summary>
+    /// Ctrl, Alt or a Windows key makes a key a command shortcut, except under AltGr, which Windows
+    /// reports as Ctrl and Alt together: with no Windows key down, a key that types text on the
+    /// target's layout (such as "@", "€" or "{") is typed text. typed is asked only then.
+    /// </summary>
+    internal static bool IsCommandShortcut(bool control, bool alt, bool windows, Func<string?> typed) =>
+        (control || alt || windows) && !(control && alt && !windows && typed() is { Length: > 0 });
+
     private IntPtr OnKeyboard(int code, IntPtr message, IntPtr data)
     {
         if (code < 0 || data == IntPtr.Zero || !ShouldProcessPhysicalInput(disposed || stopping, paused))
@@ -294,7 +302,9 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         if (HandleSuccessorPassageKeyDown(virtualKey) is { } passageResult)
             return passageResult;
         var suggestion = prepared;
-        var commandModifier = NativeMethods.CommandModifierDown();
+        var commandModifier = IsCommandShortcut(NativeMethods.Modifier(17), NativeMethods.Modifier(18),
+            NativeMethods.Modifier(91) || NativeMethods.Modifier(92),
+            () => KeyboardText.Translate(virtualKey, key.ScanCode, CurrentKeyboardTarget()));
         var shift = NativeMethods.Modifier(16);
         if (virtualKey == 9 && suggestion is not null && !commandModifier && !KeyboardFocusCheckPending())
         {
@@ -544,7 +554,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         // pixels, starts a placement check for this input.
         if (phase == KeyboardEpochPhase.Provisional || awaitingConfirmation)
         {
-            var generation = Interlocked.Increment(ref visualVerificationGeneration);
+            var generation = TypingVerificationGeneration(phase, ref visualVerificationGeneration);
             _ = CompleteVisualCapabilityProbeAsync(generation, epochId, operationSequence, target!, now);
         }
         if (phase == KeyboardEpochPhase.Grounded)
@@ -555,6 +565,17 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
                 TryStartPixelPlacementTracking(placementRequest);
         }
     }
+
+    /// <summary>
+    /// The verification generation a typed key's probe runs under. Typing into a provisional epoch
+    /// starts a new attempt, whose probe must match the exact operation; typing into a grounded
+    /// epoch joins the attempt in flight, which optimistic typing lets own later operations, so a
+    /// confirmation or pixel placement under way is not made stale by the next key.
+    /// </summary>
+    internal static long TypingVerificationGeneration(KeyboardEpochPhase phase, ref long generation) =>
+        phase == KeyboardEpochPhase.Provisional
+            ? Interlocked.Increment(ref generation)
+            : Volatile.Read(ref generation);
 
     /// <summary>
     /// A prepared suggestion that no longer passes its guard after an edit is released, keeping the
@@ -623,8 +644,8 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
     /// <summary>
     /// Applies a keyboard-shadow suggestion without reading the field: the epoch must own the
     /// action on its tail, no command modifier may be down, and the candidate must be either a pure
-    /// suffix after the caret or a replacement inside the owned tail. The edit is typed (or pasted
-    /// under clipboard insertion) and the tail becomes the projection.
+    /// suffix after the caret or a replacement inside the owned tail. The edit is typed (a memory
+    /// word-completion suffix is pasted) and the tail becomes the projection.
     /// </summary>
     private bool TryApplyKeyboardSuggestion(PreparedSuggestion candidate)
     {
@@ -647,7 +668,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         if (!suffix && !CanAttemptOwnedKeyboardReplacement(selected, tail)) return false;
         var successor = CachedSuccessorFor(candidate, selected);
         var startedAt = Stopwatch.GetTimestamp();
-        if (suffix && (insertionMode == WritingInsertionMode.Clipboard || candidate.TypingPresentation == "MEMORY"))
+        if (suffix && MemoryClipboardUsesSuffix(candidate, selected))
         {
             var postAcceptFence = ArmFocusedUiaPostAcceptFence(candidate);
             _ = BeginClipboardInsertion(candidate, selected, null,
@@ -658,19 +679,29 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         }
         var sent = suffix
             ? NativeMethods.SendReplacementUnicode("", "", selected.RemainingSuffix)
-            : NativeMethods.SendReplacementUnicode(
-                selected.BeforeCaret(candidate.ExpectedCaret), selected.AfterCaret(candidate.ExpectedCaret),
-                selected.ExactReplacement);
+            : OwnedKeyboardReplacementEdit(selected, tail) is var (erased, typed) &&
+                NativeMethods.SendReplacementUnicode(erased, "", typed);
         if (!sent)
         {
+            // Some keys may have landed, so neither the suggestion nor the shadow can be trusted.
+            ClearPrepared(true);
             Receipt(candidate, "failed", compactionId: selected.LiteralId, reason: "keyboard_send_failed",
                 editMechanism: "unicode");
+            InvalidateKeyboardEpoch("keyboard_send_failed");
             return true;
         }
         CompleteKeyboardSuffixAttempt(candidate, selected, projection, target, successor, startedAt, MonotonicMs(),
             groundSource: keyboardEpoch.GroundSource, editMechanism: "unicode");
         return true;
     }
+
+    /// <summary>
+    /// How an owned replacement inside the tail is typed: Backspace erases the tail back to the
+    /// start of the replaced range, then the replacement and the rest of the tail are typed. Tail
+    /// "teh cat" with 0..3 replaced by "the" erases "teh cat" and types "the cat".
+    /// </summary>
+    internal static (string Erased, string Typed) OwnedKeyboardReplacementEdit(PreparedCandidate candidate, string tail) =>
+        (tail[candidate.ReplacementStart..], candidate.ExactReplacement + tail[candidate.ReplacementEnd..]);
 
     /// <summary>
     /// The cached successor for the accepted literal, only when the cache belongs to this parent.
@@ -688,6 +719,9 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
     /// Records a sent keyboard edit: the epoch takes the projection as one host operation while it
     /// still owns the target, the acceptance is reported, and a cached successor (rebased onto the
     /// committed tail) takes over. Without a successor the post-acceptance hold expires on its own.
+    /// The committed tail, unread, becomes the post-acceptance projection that the epoch's next
+    /// ground confirms or retires; while that projection owns the acceptance it is reported as
+    /// attempted_unverified.
     /// </summary>
     private void CompleteKeyboardSuffixAttempt(
         PreparedSuggestion candidate,
@@ -704,12 +738,17 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         long revision;
         long operation;
         string epochId;
+        bool unverified;
         lock (keyboardEpochGate)
         {
             committed = keyboardEpoch.SameTarget(target) && keyboardEpoch.CommitSynthetic(projection);
             revision = keyboardEpoch.BaseRevision;
             operation = keyboardEpoch.OperationSequence;
             epochId = keyboardEpoch.EpochId;
+            if (committed)
+                postAcceptanceVisualProjection = new PostAcceptanceVisualProjection(
+                    candidate.SuggestionId, epochId, operation, target, projection, revision + 1);
+            unverified = PostAcceptanceVisualProjectionOwnsLocked(candidate.SuggestionId);
         }
         Interlocked.Increment(ref inputSequence);
         BeginPostAcceptanceHandoff(candidate, KeyboardAcceptanceKeepsSuccessor(successor is not null,
@@ -728,7 +767,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
                     selected.ExpectedReplacedText, selected.ExactReplacement, "", selected.ReplacementStart,
                     MonotonicMs() + ReversalLeaseLifetimeMs);
         }
-        Receipt(candidate, committed ? "inserted" : "attempted_unverified", revision, projection.Length,
+        Receipt(candidate, committed && !unverified ? "inserted" : "attempted_unverified", revision, projection.Length,
             selected.LiteralId, committed ? null : "keyboard_target_changed", editMechanism ?? "unicode",
             reversible, successorId);
         QueuePrivateDebug("keyboard_apply", new
@@ -1403,7 +1442,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
     {
         private const uint DoNotChangeKeyboardState = 0x4;
 
-        [DllImport("user32.dll")]
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern int ToUnicodeEx(
             uint virtualKey, uint scanCode, byte[] keyState, [Out] StringBuilder buffer, int bufferSize,
             uint flags, IntPtr layout);

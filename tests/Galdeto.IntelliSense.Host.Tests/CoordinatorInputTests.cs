@@ -29,6 +29,36 @@ public class CoordinatorInputTests
         Assert.Equal(action, UniversalWritingCoordinator.CaretPopupArrowAction(virtualKey, !noModifier, shown));
 
     [Theory]
+    [InlineData(true, true, false, "@", false)]
+    [InlineData(true, true, false, null, true)]
+    [InlineData(true, true, true, "@", true)]
+    [InlineData(true, false, false, "c", true)]
+    [InlineData(false, false, false, "a", false)]
+    public void AltGrTextIsTypedButEveryOtherCommandModifierMakesAShortcut(
+        bool control, bool alt, bool windows, string? typed, bool shortcut) =>
+        Assert.Equal(shortcut, UniversalWritingCoordinator.IsCommandShortcut(control, alt, windows, () => typed));
+
+    [Fact]
+    public void TypingIntoAGroundedEpochKeepsItsVerificationAttemptWhileProvisionalTypingSupersedesIt()
+    {
+        long generation = 5;
+        var attempt = UniversalWritingCoordinator.TypingVerificationGeneration(KeyboardEpochPhase.Grounded, ref generation);
+
+        // Two more keys: the probe and the placement check of operation 1 still own operation 3.
+        UniversalWritingCoordinator.TypingVerificationGeneration(KeyboardEpochPhase.Grounded, ref generation);
+        UniversalWritingCoordinator.TypingVerificationGeneration(KeyboardEpochPhase.Grounded, ref generation);
+        Assert.True(UniversalWritingCoordinator.VisualVerificationAttemptOwned(
+            attempt, generation, "e1", "e1", 1, 3, KeyboardEpochPhase.Grounded, true, optimisticTyping: true));
+        Assert.True(UniversalWritingCoordinator.CoalescedVisualPlacementAttemptOwned(
+            attempt, generation, "e1", "e1", 1, 3, 10, 12, KeyboardEpochPhase.Grounded, true));
+
+        var provisional = UniversalWritingCoordinator.TypingVerificationGeneration(KeyboardEpochPhase.Provisional, ref generation);
+        Assert.NotEqual(attempt, provisional);
+        Assert.False(UniversalWritingCoordinator.VisualVerificationAttemptOwned(
+            attempt, generation, "e1", "e1", 1, 1, KeyboardEpochPhase.Provisional, true));
+    }
+
+    [Theory]
     [InlineData(false, false, true)]
     [InlineData(true, false, false)]
     [InlineData(false, true, false)]

@@ -118,6 +118,39 @@ public sealed class KeyboardShadowEpochTests
     }
 
     [Fact]
+    public void AReplacementInsideTheTailErasesBackToItsStartAndRetypesTheRestAsProjected()
+    {
+        var epoch = Typed("a teh cat");
+        var candidate = Candidate(2, 5, "teh", "the") with { ExpectedPostCaret = 9 };
+        Assert.True(UniversalWritingCoordinator.CanAttemptOwnedKeyboardReplacement(candidate, epoch.Tail));
+
+        var (erased, typed) = UniversalWritingCoordinator.OwnedKeyboardReplacementEdit(candidate, epoch.Tail);
+
+        Assert.Equal(("teh cat", "the cat"), (erased, typed));
+        Assert.Equal(epoch.Tail[..^erased.Length] + typed, epoch.ProjectReplacement(candidate));
+    }
+
+    [Fact]
+    public void TheExactGroundIsRequestedWhileProvisionalAndReadyOnlyAfterAFocusedRead()
+    {
+        var epoch = Typed("cat");
+        Assert.Equal(KeyboardEpochPhase.ExactGroundRequested, epoch.ExactGroundPhase);
+        // The focus handler's other rules still see the epoch as live.
+        Assert.True(UniversalWritingCoordinator.ShouldAcceptNativeObjectFocusEvent(
+            epoch.ExactGroundPhase, Target, 0x300, 11, 13, 200, false, 0, false));
+
+        Assert.True(epoch.TryGround(Snapshot("a cat", 5), "FOCUSED_UIA", 120, out _));
+        Assert.Equal(KeyboardEpochPhase.ExactGroundReady, epoch.ExactGroundPhase);
+        Assert.True(UniversalWritingCoordinator.KeyboardEpochRetainsTabOwnership(epoch.ExactGroundPhase, Target, Target));
+
+        var visual = Typed("cat");
+        Assert.True(visual.TryGroundVisualActivity("app", true, "ORDINARY", true, 120, out _));
+        Assert.Equal(KeyboardEpochPhase.Grounded, visual.ExactGroundPhase);
+        epoch.Invalidate("mouse");
+        Assert.Equal(KeyboardEpochPhase.AwaitingReground, epoch.ExactGroundPhase);
+    }
+
+    [Fact]
     public void AProjectionPastTheBoundIsRefused()
     {
         var epoch = Typed(new string('a', KeyboardShadowEpoch.MaximumTailLength));
