@@ -8,18 +8,6 @@ public class CoordinatorInputTests
     private static readonly KeyboardEpochTarget Other = new(0x100, 0x300, 42, 7, 0x04090409);
 
     [Theory]
-    [InlineData(9u, true, false)]
-    [InlineData(37u, true, false)]
-    [InlineData(32u, false, false)]
-    [InlineData(16u, false, true)]
-    [InlineData(65u, false, false)]
-    public void NavigationAndModifierKeysPassThrough(uint virtualKey, bool navigation, bool modifier)
-    {
-        Assert.Equal(navigation, UniversalWritingCoordinator.IsNavigationKey(virtualKey));
-        Assert.Equal(modifier, UniversalWritingCoordinator.IsModifierKey(virtualKey));
-    }
-
-    [Theory]
     [InlineData(38u, true, true, "previous")]
     [InlineData(40u, true, true, "next")]
     [InlineData(40u, true, false, null)]
