@@ -103,6 +103,8 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         {
             Receipt(action, projection is null ? "stale" : "failed", reason: reason ?? "automatic_send_failed",
                 compactionId: selected.LiteralId, editMechanism: projection is null ? "none" : "unicode");
+            // Some keys of a failed send may have landed, so the shadow no longer holds the field.
+            if (projection is not null) InvalidateKeyboardEpoch("automatic_send_failed");
             return KeyboardAutomaticApplyDisposition.PassThroughAfterTerminalReceipt;
         }
         bool committed;
