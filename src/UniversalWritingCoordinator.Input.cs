@@ -309,8 +309,8 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         if (virtualKey == 9 && suggestion is not null && !commandModifier && !KeyboardFocusCheckPending())
         {
             // On the phone strip Tab takes the first rendered candidate and Shift+Tab the second;
-            // in the caret popup Shift+Tab is the application's.
-            if (presentationMode == SuggestionPresentationMode.PhoneStrip &&
+            // in the caret popup, where recall shows even in strip mode, Shift+Tab is the application's.
+            if (presentationMode == SuggestionPresentationMode.PhoneStrip && !RecallUsesCaretPopup(suggestion) &&
                 PhoneStripTabCandidateIndex(shift, suggestion.EffectiveDisplayCandidateIndices) is { } index)
             {
                 suggestion = suggestion with { SelectedIndex = index };
