@@ -370,14 +370,15 @@ internal sealed class IntellisenseDebugWindow
             return;
         }
 
-        // SWP_NOACTIVATE | SWP_SHOWWINDOW
+        // SWP_NOACTIVATE | SWP_SHOWWINDOW. The window's units are scaled to physical pixels.
+        var dpi = VisualTreeHelper.GetDpi(this);
         NativeMethods.SetWindowPos(
             this.hwnd,
             NativeMethods.HwndTopmost,
-            (int)this.Left,
-            (int)this.Top,
-            (int)this.Width,
-            (int)this.Height,
+            (int)(this.Left * dpi.DpiScaleX),
+            (int)(this.Top * dpi.DpiScaleY),
+            (int)(this.Width * dpi.DpiScaleX),
+            (int)(this.Height * dpi.DpiScaleY),
             0x0050u);
     }
 

@@ -1063,7 +1063,7 @@ internal partial class IntellisenseLauncherWindow : Window
     /// "Ctrl+Shift+Space".
     /// </summary>
     private static string DisplayShortcut(string value) =>
-        string.Join('+', NormalizeShortcut(value).Split('+').Select(part =>
+        string.Join('+', NormalizeShortcut(value).Split('+', StringSplitOptions.RemoveEmptyEntries).Select(part =>
             part.Length <= 3 ? part[..1] + part[1..].ToLowerInvariant() : part[..1] + part[1..].ToLowerInvariant()));
 
     private void OnTitleBarMouseLeftButtonDown(object sender, MouseButtonEventArgs eventArgs)

@@ -134,10 +134,10 @@ internal sealed class MemoryDropdownVisuals
         };
         string visibleText = candidate.ExactCandidate;
         // Reads, for example, "value. 2 of 5. Context: … . Source: … ." Key hints are added only
-        // for the selected row. Context is left out only when it is null, and source only when it
+        // for the selected row. Context is left out when it has no visible row, and source when it
         // is empty.
         AutomationProperties.SetName(border, visibleText + ". " + position
-            + " of " + total + "." + (securityContext == null ? ""
+            + " of " + total + "." + (string.IsNullOrWhiteSpace(securityContext) ? ""
             : " Context: " + securityContext + ".") + (source.Length == 0 ? ""
             : " Source: " + source + ".") + (selected ? " Selected. Press Tab to insert this value."
             + " Right opens its source." : ""));

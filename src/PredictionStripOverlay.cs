@@ -848,6 +848,9 @@ internal sealed class PredictionStripOverlay : IDisposable
         displayedSuggestionId = null;
         postAcceptanceHoldSuggestionId = null;
         centerText.FontWeight = FontWeights.Normal;
+        rightText.FontWeight = FontWeights.Normal;
+        centerShortcut.Visibility = Visibility.Collapsed;
+        rightShortcut.Visibility = Visibility.Collapsed;
         PublishPrivateDebugState("cleared");
     }
 

@@ -421,8 +421,9 @@ internal sealed partial class SuggestionOverlay : Window
             windowBounds,
             current,
             attestCaptureSafety: true);
-        // With no geometry to anchor to, nothing moves and the call still counts as success.
-        return placement is null || ApplyPlacement(placement);
+        // With no geometry to anchor to, nothing moves and the call still counts as success. A
+        // failed capture safety check has cleared and hidden the shell, which is a failure.
+        return placement is null ? IsVisible : ApplyPlacement(placement);
     }
 
     internal bool RepositionVisible(

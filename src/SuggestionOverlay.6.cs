@@ -275,7 +275,7 @@ internal sealed partial class SuggestionOverlay : Window
     internal event Action<string, string>? FieldRecallActionRequested;
     internal bool IsFieldRecallEmpty => fieldRecallVisible && fieldRecallPresentation is { Expanded: true, HasValues: false };
     private double DisplayMinimumWidth => fieldRecallVisible ? 64 : MinimumPopupWidth;
-    private double DisplayMinimumHeight => fieldRecallVisible ? 28 : SuccessorLaneMaximumRetainedSegments;
+    private double DisplayMinimumHeight => fieldRecallVisible ? 28 : 48;
     private double PlacementInspectionHeight => fieldRecallVisible ? Math.Max(ContentSize.Height, TypingRowHeight) : 224;
     internal void SetFieldRecall(FieldRecallPresentation? value)
     {

@@ -100,6 +100,7 @@ internal sealed partial class SuggestionOverlay : Window
         if (PopupMenuOpen)
         {
             ClosePopupMenu();
+            RefreshInteractionLayout();
             return;
         }
 

@@ -63,9 +63,9 @@ internal sealed class TrayControlSurface : IDisposable
         };
         companionItem.Click += (_, _) =>
         {
-            // With no companion attached, the current state is taken as visible, so the first
-            // click hides the button.
-            var visible = !(companionVisible?.Invoke() ?? true);
+            // With no companion attached, the current state is the one the menu text shows, so
+            // the first click hides the button and the next shows it again.
+            var visible = !(companionVisible?.Invoke() ?? companionItem.Text == "Hide floating button");
             if (setCompanionVisible is not null)
             {
                 setCompanionVisible(visible);

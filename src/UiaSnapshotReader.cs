@@ -68,7 +68,7 @@ static class UiaSnapshotReader
         var controlKind = ControlKind(controlType, className);
         var purpose = FieldPurpose(semanticEvidence, controlKind);
         var mode = FieldMode(purpose, controlKind, className);
-        var systemHint = LanguageHint(Safe(() => (int)focused.GetCurrentPropertyValue(AutomationElement.CultureProperty), 0));
+        var systemHint = LanguageHint(Safe(() => (focused.GetCurrentPropertyValue(AutomationElement.CultureProperty) as CultureInfo)?.LCID ?? 0, 0));
         var keyboardHint = NativeMethods.KeyboardLanguageHint(foreground);
         // The element's UIA culture wins over the keyboard layout, and the source label records
         // which was used.
@@ -208,6 +208,7 @@ static class UiaSnapshotReader
             // A control that passes UIA password checks but reports ES_PASSWORD
             // is fenced as a protected field even if UIA's field role is vague.
             protectedField |= nativeState.IsPassword;
+            if (nativeState.IsPassword && protectedOk) protection = "PASSWORD";
         }
         // Only fields that nothing else classified are refined here. Text-pattern readers,
         // document or rich-edit kinds and multiline native edits become prose.

@@ -519,7 +519,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
                 height = bounds.Height,
                 coordinateSpace = "GLOBAL_PHYSICAL_PIXELS"
             },
-            msaaVerificationFailure = PixelDiscoveryVerificationMode,
+            msaaVerificationFailure = capabilityFailure,
             occurredAtMonotonicMs,
             captureStartedMonotonicMs = nowMs,
             expiresAtMonotonicMs
@@ -569,10 +569,11 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             {
                 dispatcher.BeginInvoke(() =>
                 {
-                    // The expiry fires when this challenge is still active or when the projection
-                    // still owns its epoch and operation. It is skipped only when both have moved
-                    // on.
-                    if (!ReferenceEquals(activeVisualVerification, challenge)
+                    // The expiry fires when this challenge is still active, or when another
+                    // challenge replaced it and the projection still owns its epoch and operation.
+                    // It is skipped once a receipt or a new ground has released the slot.
+                    if (activeVisualVerification is null
+                        || !ReferenceEquals(activeVisualVerification, challenge)
                         && !PostAcceptanceVisualProjectionOwns(challenge.EpochId, challenge.OperationSequence))
                     {
                         return;
@@ -1082,7 +1083,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             challenge,
             target,
             bounds,
-            capability.CaretSource ?? "ACCESSIBILITY_CARET",
+            capability.CaretSource ?? "MSAA_CARET",
             exactCaret: true);
     }
 

@@ -304,7 +304,7 @@ sealed partial class UniversalWritingCoordinator : IDisposable
                     if (localCaretBounds is not null)
                         RememberVisualPlacement(
                             challenge, target, localCaretBounds,
-                            result.Capability.CaretSource ?? "ACCESSIBILITY_CARET",
+                            result.Capability.CaretSource ?? "MSAA_CARET",
                             exactCaret: true);
                     else if (observedTextBounds is not null)
                         RememberVisualPlacement(challenge, target,

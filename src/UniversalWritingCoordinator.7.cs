@@ -261,7 +261,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         // cannot retire an owner that has already been cleared.
         CancelPostAcceptanceSuccessorExpiry();
         DropPostAcceptanceVisualProjection();
-        ReleasePreparedForRefresh(false, false);
+        ReleasePreparedForRefresh(!resetCaretEpisode, false);
         predictionStrip.ClearNow();
         if (resetCaretEpisode)
             ResetCaretPresentationEpisode();

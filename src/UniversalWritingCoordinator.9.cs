@@ -42,7 +42,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
                 var literalId = Text(item, "literalId", 128);
                 var exact = Text(item, "exactCandidate", 1000);
                 var replacement = Text(item, "exactReplacement", 1000);
-                var replaced = Text(item, "expectedReplacedText", PixelDiscoveryChallengeLifetimeMs, true);
+                var replaced = Text(item, "expectedReplacedText", 2000, true);
                 var typed = Text(item, "expectedTypedPrefix", 512, true);
                 var suffix = Text(item, "remainingSuffix", 1000, true);
                 var category = Text(item, "category", 64);

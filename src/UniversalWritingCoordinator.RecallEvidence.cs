@@ -21,7 +21,7 @@ internal sealed partial class UniversalWritingCoordinator
          var sourceIdentity = Text(value, "sourceIdentity", 512);
          var observedAt = Text(value, "observedAt", 64);
          var anchorReplacement =
-            Text(value, "anchorReplacement", PixelDiscoveryChallengeLifetimeMs);
+            Text(value, "anchorReplacement", 2000);
          var termination = Text(value, "termination", 16);
          if(sourceViewHandle == null || occurrenceHandle == null || sourceIdentity == null ||
             observedAt == null || anchorReplacement == null || termination == null ||
@@ -73,9 +73,9 @@ internal sealed partial class UniversalWritingCoordinator
             if(element.ValueKind != JsonValueKind.Object)
                return null;
             var exactText = Text(element, "exactText",
-               PixelDiscoveryChallengeLifetimeMs);
+               2000);
             var separator = Text(element, "separatorBefore",
-               PixelDiscoveryChallengeLifetimeMs, true);
+               2000, true);
             var authority = Text(element, "separatorAuthority", 32);
             var separatorAuthority = authority switch
             {
@@ -144,14 +144,15 @@ internal sealed partial class UniversalWritingCoordinator
                StringComparison.OrdinalIgnoreCase) :
             exactSuggestedText != expectedCandidate.ExactCandidate))
             return null;
-         TryParseRecallSourceLayout(value, segmentList.Count, out var sourceLayout);
+         if(!TryParseRecallSourceLayout(value, segmentList.Count, out var sourceLayout))
+            return null;
          string? trailingSeparator = null;
          RecallSeparatorAuthority? trailingSeparatorAuthority = null;
          // A null trailing separator counts as absent.
          if(value.TryGetProperty("trailingSeparator", out var trailingElement) &&
             trailingElement.ValueKind != JsonValueKind.Null)
          {
-            trailingSeparator = Text(value, "trailingSeparator", PixelDiscoveryChallengeLifetimeMs);
+            trailingSeparator = Text(value, "trailingSeparator", 2000);
             var authority = Text(value, "trailingSeparatorAuthority", 32);
             trailingSeparatorAuthority = authority switch
             {
