@@ -80,7 +80,7 @@ internal static class MemoryDropdownSelfTest
             // The zero spans and empty prefix make each row replace nothing and insert its full
             // text. For example, "48 Harbor Lane" as POSTAL_ADDRESS gets LiteralId
             // "preview-POSTAL_ADDRESS-14".
-            var candidate = basis.Selected with
+            return basis.Selected with
             {
                 ExactCandidate = text,
                 ExactReplacement = text,
@@ -97,7 +97,6 @@ internal static class MemoryDropdownSelfTest
                 MemoryPresentation = new MemoryPresentation(
                     kind, component, basis.Selected.RecallSourceIdentity, context)
             };
-            return candidate;
         }
 
         PreparedSuggestion Show(string name, PreparedCandidate[] candidates)

@@ -1,11 +1,3 @@
-using System.IO.Pipes;
-using System.Runtime.CompilerServices;
-using System.Security.Principal;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
-using System.Threading.Channels;
-using UISize=global::System.Windows.Size;
 namespace Galdeto.IntelliSense.Host;
 internal sealed record NativeEditReplacementResult(NativeEditReplacementStatus Status,string? Text,int Caret);
 internal sealed record PhysicalBounds(double X,double Y,double Width,double Height);
