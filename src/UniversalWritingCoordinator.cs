@@ -679,7 +679,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         var projected = parentTail.Substring(0, accepted[0].ReplacementStart) +
             accepted[0].ExactReplacement +
             parentTail.Substring(accepted[0].ReplacementEnd);
-        if (projected.Length > 2048)
+        if (projected.Length > KeyboardShadowEpoch.MaximumTailLength)
         {
             return "successor_projection";
         }
