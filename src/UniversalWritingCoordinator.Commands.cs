@@ -35,12 +35,12 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
 			TrayControlSurface.Current?.ApplyState(command);
 			ApplyExcludedApplications(command);
 			string? preferenceStatus = Text(command, "suggestionPreferenceStatus", 16);
-			if (preferenceStatus is "HIDDEN" or "RESTORED" or "FAILED" && preferenceNoticeOwner is var (noticePrepared, noticeForeground, noticeFocus, noticePresentation, noticeLifecycle))
+			if (preferenceStatus is "HIDDEN" or "RESTORED" or "FAILED" && preferenceNoticeOwner is var (noticePrepared, noticeForeground, noticeFocus, noticeInsertion, noticeLifecycle))
 			{
 				preferenceNoticeOwner = null;
 				// The notice is shown only if nothing was presented, no lifecycle change occurred,
 				// and foreground and focus are unchanged since it was recorded.
-				if (noticePresentation == Volatile.Read(in insertionInputGeneration)
+				if (noticeInsertion == Volatile.Read(in insertionInputGeneration)
 					&& noticeLifecycle == Volatile.Read(in lifecycleGeneration)
 					&& NativeMethods.GetForegroundWindow() == noticeForeground
 					&& NativeMethods.ForegroundFocus(noticeForeground) == noticeFocus)
@@ -212,9 +212,9 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
 			if (suggestionId is not null && SuccessorLaneOwnsCurrentKeyboardTarget())
 			{
 				if (SuccessorLaneScopedClearTargetsBoundary(true, suggestionId, successorLane is { AtDisplayedBoundary: true } lane ? lane.BoundarySuggestionId : null, prepared?.SuggestionId)
-					&& successorLane is { } lane2)
+					&& successorLane is { } liveLane)
 				{
-					RetireStagedSuccessorBoundary(lane2, suggestionId);
+					RetireStagedSuccessorBoundary(liveLane, suggestionId);
 				}
 				return;
 			}
@@ -307,10 +307,10 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
 			// A live lane takes successors only at its last-but-one segment of a lane that ends in
 			// More, for its current suggestion. Example: a plan of 3 segments needs
 			// AcceptedSegmentCount 2.
-			if (successorLane is { } staleLane
-				&& (staleLane.Plan.Ending != SuccessorLaneEnding.More
-					|| staleLane.AcceptedSegmentCount != staleLane.Plan.Segments.Count - 1
-					|| staleLane.CurrentSuggestionId != parentId))
+			if (successorLane is { } liveLane
+				&& (liveLane.Plan.Ending != SuccessorLaneEnding.More
+					|| liveLane.AcceptedSegmentCount != liveLane.Plan.Segments.Count - 1
+					|| liveLane.CurrentSuggestionId != parentId))
 			{
 				return;
 			}
