@@ -402,9 +402,9 @@ internal sealed class IntellisenseDebugWindow
                 NativeMethods.GwlExtendedStyle).ToInt64();
 
         // WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW | WS_EX_TRANSPARENT
-        extended |= 0x08000000L
-                    | 0x00000080L
-                    | 0x00000020L;
+        extended |= NativeMethods.WsExNoActivate
+                    | NativeMethods.WsExToolWindow
+                    | NativeMethods.WsExTransparent;
 
         NativeMethods.SetWindowLongPtr(
             this.hwnd,
