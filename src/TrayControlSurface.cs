@@ -157,13 +157,12 @@ internal sealed class TrayControlSurface : IDisposable
         {
             return;
         }
-        var summonShortcut = Shortcut(command, "summonShortcut");
         window.ApplyState(
             Bool(command, "paused"),
             EnumText(command, "autocorrectMode", ["OFF", "SUGGESTIONS_ONLY", "HIGH_CONFIDENCE_AUTOMATIC"]),
             Bool(command, "contextualIntellisenseEnabled"),
             Shortcut(command, "rememberShortcut"),
-            summonShortcut,
+            Shortcut(command, "summonShortcut"),
             Bool(command, "onboardingCompleted"),
             EnumText(command, "providerStatus", ["READY", "STARTING", "UNAVAILABLE", "RECOVERING"]),
             EnumText(command, "persistenceStatus", ["READY", "NEW", "RAM_ONLY", "RECOVERING"]),
