@@ -1,20 +1,4 @@
-using System;
 using System.ComponentModel;
-using System.IO;
-using System.IO.Pipes;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using Microsoft.Win32;
 namespace Galdeto.IntelliSense.Host;
 internal sealed class MemoryTypeChoice : INotifyPropertyChanged{public MemoryTypeChoice(string id,string name,string description){Id=id;Name=name;Description=description;enabled=true;}public string Id{get;}public string Name{get;}public string Description{get;}
 private bool enabled;public bool Enabled{get=>enabled;set{if(enabled==value)return;enabled=value;PropertyChanged?.Invoke(this,new PropertyChangedEventArgs(nameof(Enabled)));}}
