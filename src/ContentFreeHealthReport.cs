@@ -435,10 +435,10 @@ internal sealed class CorrectionFlashOverlay : Window
         var monitor = NativeMethods.MonitorMetrics(wordBounds.X, wordBounds.Y);
         // The flash may extend at most 2 px past the monitor rectangle found for the word's
         // top-left point; beyond that nothing is shown.
-        if (scaledLeft < monitor.monitor.Left - 2
-            || scaledTop < monitor.monitor.Top - 2
-            || scaledLeft + scaledWidth > monitor.monitor.Right + 2
-            || scaledTop + scaledHeight > monitor.monitor.Bottom + 2)
+        if (scaledLeft < monitor.work.Left - 2
+            || scaledTop < monitor.work.Top - 2
+            || scaledLeft + scaledWidth > monitor.work.Right + 2
+            || scaledTop + scaledHeight > monitor.work.Bottom + 2)
         {
             return false;
         }

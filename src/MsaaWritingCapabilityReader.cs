@@ -206,12 +206,12 @@ internal static class MsaaWritingCapabilityReader
                 OsCaretTargetBound = osCaret.TargetBound,
                 OsCaretOwned = osCaret.Owned
             };
-            var app = "NONE";
+            var ia2Identity = "NONE";
             CaretGeometry? caret = null;
             // IA2 is queried only on a full object (childId 0). A simple child must itself carry
             // the MSAA text role.
             if (TryVariantInt(childId, out var childNumber) && childNumber == ChildSelf)
-                observation = ReadIa2(current, retained, target, bounds, window, observation, out app, out caret);
+                observation = ReadIa2(current, retained, target, bounds, window, observation, out ia2Identity, out caret);
             else if (role != RoleSystemText)
             {
                 rejectionReason = "ROLE_NOT_TEXT";
@@ -261,14 +261,14 @@ internal static class MsaaWritingCapabilityReader
                 observation.OsCaretOwned
             });
             // Inputs to the identity hash. State is masked to the protected, focusable, read-only
-            // and focused bits, so other MSAA state changes keep the same identity. "app" is the
+            // and focused bits, so other MSAA state changes keep the same identity. ia2Identity is the
             // IA2 identity hash, or "NONE".
             var key = string.Join('|', new object?[]
             {
                 target.ForegroundHwnd, target.NativeFocusHwnd, target.ProcessId, target.InputThreadId,
                 target.KeyboardLayout, left, top, width, height, role,
                 state & (StateSystemProtected | StateSystemFocusable | StateSystemReadOnly | StateSystemFocused),
-                observation.Ia2Role, observation.Ia2State, app, geometryKey
+                observation.Ia2Role, observation.Ia2State, ia2Identity, geometryKey
             });
             rejectionReason = "NONE";
             return new MsaaWritingCapability(
@@ -309,11 +309,11 @@ internal static class MsaaWritingCapabilityReader
         if ((state & StateSystemFocused) == 0 || (state & StateSystemFocusable) == 0)
             return "NOT_FOCUSED";
         if (observation.Ia2Available
-            && observation.Ia2State is int ia2UnavailableState)
+            && observation.Ia2State is int ia2State)
         {
-            if ((ia2UnavailableState & Ia2StateDefunct) != 0) return "IA2_DEFUNCT";
-            if ((ia2UnavailableState & Ia2StateStale) != 0) return "IA2_STALE";
-            if ((ia2UnavailableState & Ia2StateEditable) == 0) return "IA2_NOT_EDITABLE";
+            if ((ia2State & Ia2StateDefunct) != 0) return "IA2_DEFUNCT";
+            if ((ia2State & Ia2StateStale) != 0) return "IA2_STALE";
+            if ((ia2State & Ia2StateEditable) == 0) return "IA2_NOT_EDITABLE";
         }
         if (role == RoleSystemText) return null;
         if (!observation.Ia2Available)
@@ -429,12 +429,12 @@ internal static class MsaaWritingCapabilityReader
                 return new OsCaretProbe(false, false, false, null);
             // The caret rectangle is in client coordinates of the caret window. Its left and top
             // corner is converted to screen coordinates.
-            var bottomLeft = new NativeMethods.Point { X = info.CaretRect.Left, Y = info.CaretRect.Top };
+            var topLeft = new NativeMethods.Point { X = info.CaretRect.Left, Y = info.CaretRect.Top };
             var width = info.CaretRect.Right - info.CaretRect.Left;
             var height = info.CaretRect.Bottom - info.CaretRect.Top;
             // Zero width is allowed, because carets are often thin lines. Height must be positive.
             if (width < 0 || height <= 0
-                || !NativeMethods.ClientToScreen(info.Caret, ref bottomLeft))
+                || !NativeMethods.ClientToScreen(info.Caret, ref topLeft))
                 return new OsCaretProbe(false, false, false, null);
             var owningThread = NativeMethods.GetWindowThreadProcessId(info.Caret, out var owningProcess);
             // Ownership needs both the focus window and the caret window to equal the target's
@@ -444,7 +444,7 @@ internal static class MsaaWritingCapabilityReader
                 && info.Caret.ToInt64() == target.NativeFocusHwnd
                 && owningThread == target.InputThreadId && owningProcess == target.ProcessId;
             var geometry = new CaretGeometry(
-                bottomLeft.X, bottomLeft.Y, Math.Max(1, width), height);
+                topLeft.X, topLeft.Y, Math.Max(1, width), height);
             var owned = threadOwner
                 && ValidCaretGeometry(geometry)
                 && MostlyWithinCaret(geometry, bounds, window);
@@ -480,10 +480,10 @@ internal static class MsaaWritingCapabilityReader
     {
         var right = (long)left + width;
         var bottom = (long)top + height;
-        var intersection = Math.Max(0, Math.Min(right, window.Right) - Math.Max(left, window.Left));
+        var horizontal = Math.Max(0, Math.Min(right, window.Right) - Math.Max(left, window.Left));
         var vertical = Math.Max(0, Math.Min(bottom, window.Bottom) - Math.Max(top, window.Top));
         var area = (long)width * height;
-        return area > 0 && intersection * vertical * 100 >= area * 90;
+        return area > 0 && horizontal * vertical * 100 >= area * 90;
     }
 
     /// <summary>

@@ -68,12 +68,12 @@ static class UiaSnapshotReader
         var controlKind = ControlKind(controlType, className);
         var purpose = FieldPurpose(semanticEvidence, controlKind);
         var mode = FieldMode(purpose, controlKind, className);
-        var systemHint = LanguageHint(Safe(() => (focused.GetCurrentPropertyValue(AutomationElement.CultureProperty) as CultureInfo)?.LCID ?? 0, 0));
+        var uiaHint = LanguageHint(Safe(() => (focused.GetCurrentPropertyValue(AutomationElement.CultureProperty) as CultureInfo)?.LCID ?? 0, 0));
         var keyboardHint = NativeMethods.KeyboardLanguageHint(foreground);
         // The element's UIA culture wins over the keyboard layout, and the source label records
         // which was used.
-        var languageHint = systemHint != "UNKNOWN" ? systemHint : keyboardHint;
-        var languageSource = systemHint != "UNKNOWN" ? "UIA_CULTURE" : keyboardHint != "UNKNOWN" ? "KEYBOARD_LAYOUT" : "UNKNOWN";
+        var languageHint = uiaHint != "UNKNOWN" ? uiaHint : keyboardHint;
+        var languageSource = uiaHint != "UNKNOWN" ? "UIA_CULTURE" : keyboardHint != "UNKNOWN" ? "KEYBOARD_LAYOUT" : "UNKNOWN";
         // A failed read outranks PASSWORD, which outranks the wording-based category.
         var protection = !protectedOk ? "UNKNOWN_PROTECTION" : isProtected ? "PASSWORD" : sensitivePurpose != "NONE" ? sensitivePurpose : "ORDINARY";
         var runtime = RuntimeId(focused);
@@ -201,8 +201,7 @@ static class UiaSnapshotReader
         }
         // When native edit state is available, its read-only flag replaces whatever the UIA
         // pattern reported, and this applies on every reader path.
-        var nativeEditState = NativeMethods.NativeEditState(foreground);
-        if (nativeEditState is { } nativeState)
+        if (NativeMethods.NativeEditState(foreground) is { } nativeState)
         {
             readOnly = nativeState.IsReadOnly;
             // A control that passes UIA password checks but reports ES_PASSWORD
@@ -272,7 +271,7 @@ static class UiaSnapshotReader
         var nativeFocused = !protectedField
             && readOnly == false
             && NativeMethods.IsNativeEditFocus(nativeFocus);
-        var reducerFocus = $"hwnd-{foreground.ToInt64():X}";
+        var resourceId = $"hwnd-{foreground.ToInt64():X}";
         var fieldEvidence = CreateFieldEvidence(
             targetLabel,
             name,
@@ -290,7 +289,7 @@ static class UiaSnapshotReader
             isEnabled,
             readOnly,
             reader,
-            systemHint,
+            uiaHint,
             keyboardHint,
             languageSource,
             FieldEvidenceSignature(fieldEvidence)));
@@ -321,7 +320,7 @@ static class UiaSnapshotReader
             foreground.ToInt64(),
             nativeFocus.ToInt64(),
             application,
-            reducerFocus,
+            resourceId,
             semanticEpochId,
             stableCarrierId,
             className,
@@ -330,7 +329,7 @@ static class UiaSnapshotReader
             purpose,
             mode,
             languageHint,
-            systemHint,
+            uiaHint,
             keyboardHint,
             languageSource,
             protection,
@@ -825,7 +824,7 @@ static class UiaSnapshotReader
             : null;
         workSurfaceAncestry = ancestry
             ?? (IReadOnlyList<WorkSurfaceAncestryEvidence>)[];
-        var nativeOwnerPatternSeen = false;
+        var documentSeen = false;
         var current = focused;
         try
         {
@@ -854,7 +853,7 @@ static class UiaSnapshotReader
                 // Work-surface capture stops at the first Document ancestor. Before that, every
                 // non-boundary Window ancestor is also recorded, so a document nested in a window
                 // yields both.
-                if (captureWorkSurface && !nativeOwnerPatternSeen)
+                if (captureWorkSurface && !documentSeen)
                 {
                     var controlType = Safe(
                         () => current.Current.ControlType.ProgrammaticName,
@@ -875,7 +874,7 @@ static class UiaSnapshotReader
                                 runtime,
                                 controlType,
                                 nativeHandleBoundary));
-                            nativeOwnerPatternSeen |= document;
+                            documentSeen |= document;
                         }
                     }
                 }
