@@ -17,9 +17,9 @@ internal sealed record MsaaCapabilityObservation(
     /// <summary>
     /// A null Ia2State yields false; only this one bit is tested.
     /// </summary>
-    internal bool Ia2Editable => Ia2State is { } state && (state & 0x8) != 0;
+    internal bool Ia2Editable => Ia2State is { } state && (state & MsaaWritingCapabilityReader.Ia2StateEditable) != 0;
     /// <summary>
     /// A null state also yields false, so missing data never reads as stale.
     /// </summary>
-    internal bool Ia2Stale => Ia2State is { } state && (state & 0x4000) != 0;
+    internal bool Ia2Stale => Ia2State is { } state && (state & MsaaWritingCapabilityReader.Ia2StateStale) != 0;
 }
