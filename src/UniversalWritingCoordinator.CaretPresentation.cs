@@ -10,10 +10,10 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
     private void PublishSnapshot(UiaSnapshot? snapshot, double observed, long observedFocusGeneration, long observedInputSequence)
     {
         if (disposed || paused) return;
-        long observedFocus = Volatile.Read(ref focusGeneration), latestInput = Interlocked.Read(ref inputSequence);
+        long latestFocus = Volatile.Read(ref focusGeneration), latestInput = Interlocked.Read(ref inputSequence);
         // Focus moved after this read began, so the snapshot describes a field that is no longer
         // the target. Drop it silently.
-        if (observedFocusGeneration != observedFocus) return;
+        if (observedFocusGeneration != latestFocus) return;
         // The snapshot was read before the newest keystroke, so its text and caret are already
         // behind. Queue a fresh read instead of publishing old state.
         if (observedInputSequence != latestInput)
@@ -22,7 +22,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             return;
         }
         KeyboardEpochTarget? activeTarget = snapshot is null ? null : CurrentKeyboardTarget();
-        if (snapshot is not null && !FocusedUiaReadOwned(observedFocusGeneration, observedFocus, observedInputSequence, latestInput, SnapshotTargetMatches(snapshot, activeTarget))) return;
+        if (snapshot is not null && !FocusedUiaReadOwned(observedFocusGeneration, latestFocus, observedInputSequence, latestInput, SnapshotTargetMatches(snapshot, activeTarget))) return;
         if (ResolveNativeObjectFocus(snapshot, activeTarget, observed)) return;
         RecallFollowSession? follow = recallFollow;
         if (follow?.AwaitingConfirmation == true && follow.Dispatched)
@@ -51,9 +51,9 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         if (SuccessorPassageOwnsClientRefresh(successorPassage ?? Volatile.Read(ref pendingSuccessorPassageCommit), CurrentKeyboardTarget())) return;
         if (boundaryInvalidation is null && snapshot is not null && activeTarget is not null)
             ObservePlacementField(snapshot, activeTarget);
-        bool keyboardEpochObserved;
-        lock (keyboardEpochGate) keyboardEpochObserved = keyboardEpoch.IsGrounded;
-        if (keyboardEpochObserved)
+        bool keyboardEpochGrounded;
+        lock (keyboardEpochGate) keyboardEpochGrounded = keyboardEpoch.IsGrounded;
+        if (keyboardEpochGrounded)
         {
             // A grounded keyboard epoch survives an empty read. Only a real snapshot may move its
             // boundary or invalidate it.
@@ -687,9 +687,9 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         // below.
         bool projectionKeepsCoordinatorError = PostAcceptanceVisualProjectionOwns(
             suggestion.SuggestionId);
-        bool recallSelection = RecallUsesCaretPopup(suggestion);
+        bool recallUsesCaretPopup = RecallUsesCaretPopup(suggestion);
         // Recall suggestions always use the caret popup, even in phone-strip mode.
-        bool shown = presentationMode == SuggestionPresentationMode.PhoneStrip && !recallSelection
+        bool shown = presentationMode == SuggestionPresentationMode.PhoneStrip && !recallUsesCaretPopup
             ? predictionStrip.ShowSuggestion(suggestion, snapshot, canPresent)
             : ShowCaretSuggestion(suggestion, UpdateCaretPresentation(suggestion), snapshot, canPresent);
         if (shown)
@@ -731,19 +731,19 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             if (recallFollow is { AwaitingConfirmation: false } follow && presented.HasSelectedCandidate &&
                 presented.Selected.ExactCandidate.Equals(follow.NextWord, StringComparison.Ordinal))
                 overlay.UpdateRecallFollow(follow);
-            PhysicalBounds? placementAnchor = overlay.NativeBoundsForDiagnostic();
+            PhysicalBounds? nativeBounds = overlay.NativeBoundsForDiagnostic();
             PhysicalBounds? appliedBounds = overlay.PlacementAnchorForDiagnostic();
             var presentationTiming = overlay.LastPresentationTimingForDiagnostic();
             HostProtocol.Write("presentation_geometry", new {
-                placementKind = placementAnchor is null ? "INVALID_FIELD_OR_WINDOW" : placement.Kind.ToString().ToUpperInvariant(),
+                placementKind = nativeBounds is null ? "INVALID_FIELD_OR_WINDOW" : placement.Kind.ToString().ToUpperInvariant(),
                 result = "SHOWN",
                 fieldEpoch = suggestion.FieldEpoch,
                 inputSequence = Volatile.Read(ref inputSequence),
                 operationSequence = suggestion.SpeculativeOperationSequence,
                 placementX = appliedBounds?.X, placementY = appliedBounds?.Y,
                 placementWidth = appliedBounds?.Width, placementHeight = appliedBounds?.Height,
-                windowX = placementAnchor?.X, windowY = placementAnchor?.Y,
-                windowWidth = placementAnchor?.Width, windowHeight = placementAnchor?.Height,
+                windowX = nativeBounds?.X, windowY = nativeBounds?.Y,
+                windowWidth = nativeBounds?.Width, windowHeight = nativeBounds?.Height,
                 totalMs = presentationTiming.TotalMs,
                 placementMs = presentationTiming.PlacementPreparationMs,
                 rowsMs = presentationTiming.RowsMs, layoutMs = presentationTiming.LayoutMs,
