@@ -1,25 +1,4 @@
-using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.IO.Pipes;
-using System.Linq;
-using System.Runtime.InteropServices;
-using System.Security.AccessControl;
-using System.Security.Principal;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Automation.Text;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Media;
 using System.Windows.Threading;
-using Drawing = System.Drawing;
-using Forms = System.Windows.Forms;
-using Mouse = System.Windows.Input.Mouse;
 
 namespace Galdeto.IntelliSense.Host;
 
@@ -44,7 +23,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable {
   }
 
   private void CompleteSuccessorLaneAtCurrentTarget(SuccessorLaneSession lane) {
-    KeyboardEpochTarget? current = CurrentKeyboardTarget();
+    KeyboardEpochTarget? currentTarget = CurrentKeyboardTarget();
     string epochId;
     KeyboardEpochTarget? target;
     bool ownsCurrent;
@@ -54,7 +33,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable {
       ownsCurrent = KeyboardEpochRetainsTabOwnership(
         keyboardEpoch.Phase,
         target,
-        current
+        currentTarget
       );
     }
     // The chain completes only if the epoch still holds Tab ownership for the current target and
@@ -263,7 +242,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable {
 
   private bool SuccessorLaneMayAcceptWithoutPresentation(PreparedSuggestion suggestion) {
     SuccessorLaneSession? lane = successorLane;
-    KeyboardEpochTarget? current = CurrentKeyboardTarget();
+    KeyboardEpochTarget? currentTarget = CurrentKeyboardTarget();
     string epochId;
     bool ownsLaneTarget;
     // The epoch id and lane-target ownership come from one lock, so the acceptance check sees a
@@ -279,7 +258,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable {
       suggestion.Candidates.Count,
       suggestion.FieldEpoch,
       epochId,
-      current,
+      currentTarget,
       ownsLaneTarget
     );
   }
@@ -729,14 +708,14 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable {
     RecallFollowSession? followingRecall = recallFollow;
     // Only a follow-up that was dispatched and is still awaiting confirmation under a keyboard
     // epoch forces that epoch to be invalidated.
-    bool masterForced = followingRecall != null &&
+    bool forcesEpochInvalidation = followingRecall != null &&
       followingRecall.AwaitingConfirmation &&
       followingRecall.Dispatched &&
       followingRecall.KeyboardEpochId != null;
     recallFollow = null;
     // Invalidate the native epoch immediately; Host cleanup cannot
     // synchronously wait on the remote extension.
-    if (masterForced) InvalidateKeyboardEpoch("recall_source_interrupted");
+    if (forcesEpochInvalidation) InvalidateKeyboardEpoch("recall_source_interrupted");
     PendingRecallSourceRequest? pending = pendingRecallSourceRequest;
     RecallSelectionSession? selection = recallSelection;
     pendingRecallSourceRequest = null;
