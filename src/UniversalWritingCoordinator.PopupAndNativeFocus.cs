@@ -1,18 +1,5 @@
-using System;
-using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Linq;
-using System.Net.Http;
 using System.Runtime.InteropServices;
-using System.Text.Json;
-using System.Threading;
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Forms;
-using System.Windows.Controls;
 using System.Windows.Threading;
-using Microsoft.Win32;
-using Galdeto.IntelliSense.Host;
 
 namespace Galdeto.IntelliSense.Host
 {
@@ -230,8 +217,8 @@ namespace Galdeto.IntelliSense.Host
             {
                 // Previous and next are mapped through the popup's last placement, so the visual
                 // direction stays consistent whether the popup sits above or below the caret.
-                var edgeAboveVisual = overlay.LastPlacementAbove;
-                var navigationDelta = SuggestionOverlay.NavigationDelta(edgeAboveVisual, action == "previous");
+                var placedAbove = overlay.LastPlacementAbove;
+                var navigationDelta = SuggestionOverlay.NavigationDelta(placedAbove, action == "previous");
                 prepared = popupPrepared.Navigate(navigationDelta);
                 selectionNavigated = true;
                 caretVisibleRows = 6;
@@ -478,7 +465,7 @@ namespace Galdeto.IntelliSense.Host
                 lastObservedNativeObjectFocusEvent = stamp;
                 var targetMatches = NativeObjectFocusMatchesCurrentTarget(
                     currentTarget, stamp.Hwnd, stamp.RootHwnd, stamp.ProcessId);
-                var branchDuplicate = NativeObjectFocusReannouncesSameObject(
+                var duplicatesPreviousObservation = NativeObjectFocusReannouncesSameObject(
                     previousObserved, stamp);
 
                 // A pending commit counts as an owned passage just like the live one. A focus
@@ -553,7 +540,7 @@ namespace Galdeto.IntelliSense.Host
                     var ignoreDuringHeldReplay = ShouldIgnoreNativeObjectFocusDuringHeldSuccessorReplay(
                         successorReplay.OwnsActiveLinearHold || successorReplay.OwnsPendingPresentation ||
                         laneOwnsFocus || terminalLeaseOwnsFocus, epochTarget, currentTarget,
-                        targetMatches, previousObserved != null, branchDuplicate);
+                        targetMatches, previousObserved != null, duplicatesPreviousObservation);
                     if (ignoreDuringHeldReplay)
                     {
                         lastNativeObjectFocusEvent = stamp;
