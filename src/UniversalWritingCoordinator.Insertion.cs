@@ -1,12 +1,5 @@
-using System.Text.Json;
-using System.Windows;
-using System.Security.Cryptography;
-using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.ComTypes;
 using System.Windows.Threading;
-using Microsoft.Win32;
-using Forms = System.Windows.Forms;
-using Point = System.Drawing.Point; namespace Galdeto.IntelliSense.Host;
+namespace Galdeto.IntelliSense.Host;
 
 internal sealed partial class UniversalWritingCoordinator : IDisposable
 {
