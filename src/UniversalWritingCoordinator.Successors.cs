@@ -355,16 +355,16 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         }
 
         successorLane = null;
-        var candidate = prepared;
-        if (candidate is not null)
+        var suggestion = prepared;
+        if (suggestion is not null)
         {
-            if (ShowSuggestion(candidate, current!))
+            if (ShowSuggestion(suggestion, current!))
             {
-                MarkSuggestionPresented(candidate, Volatile.Read(ref presentationGeneration));
+                MarkSuggestionPresented(suggestion, Volatile.Read(ref presentationGeneration));
                 return;
             }
             ClearPrepared();
-            Receipt(candidate, "failed", reason: "successor_lane_presentation_failed");
+            Receipt(suggestion, "failed", reason: "successor_lane_presentation_failed");
         }
         else
         {
@@ -458,30 +458,30 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         {
             return;
         }
-        var candidate = prepared;
+        var suggestion = prepared;
         // && binds tighter than ||, so this reads as (terminal branch with a candidate count
         // outside 2..3) or (non-terminal with a count other than 1). A terminal branch with 2 or 3
         // candidates or a deferred single candidate goes on to be shown; anything else is dropped
         // without a receipt.
-        if (terminalBranch && (candidate.Candidates.Count is < 2 or > 3) ||
-            !terminalBranch && candidate.Candidates.Count != 1)
+        if (terminalBranch && (suggestion.Candidates.Count is < 2 or > 3) ||
+            !terminalBranch && suggestion.Candidates.Count != 1)
         {
             return;
         }
         // Failure completes the chain before clearing, since
         // CompletePreparedKeyboardSuccessorAtCurrentTarget reads the suggestion's epoch against
         // the live one.
-        if (!ShowSuggestion(candidate, current!))
+        if (!ShowSuggestion(suggestion, current!))
         {
-            CompletePreparedKeyboardSuccessorAtCurrentTarget(candidate);
+            CompletePreparedKeyboardSuccessorAtCurrentTarget(suggestion);
             ClearPrepared();
             Receipt(
-                candidate,
+                suggestion,
                 "failed",
                 reason: terminalBranch ? "successor_branch_presentation_failed" : "successor_deferred_presentation_failed");
             return;
         }
-        MarkSuggestionPresented(candidate, Volatile.Read(ref presentationGeneration));
+        MarkSuggestionPresented(suggestion, Volatile.Read(ref presentationGeneration));
     }
 
     private void CompletePreparedKeyboardSuccessorAtCurrentTarget(PreparedSuggestion suggestion)

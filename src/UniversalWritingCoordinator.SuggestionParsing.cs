@@ -27,12 +27,12 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             var surfaceId = Text(value, "surfaceId", 512);
             var epoch = Text(value, "fieldEpoch", MaximumApplicationIdUtf16);
             var provider = Text(value, "providerKind", 64);
-            var native = Text(value, "trigger", 32);
+            var trigger = Text(value, "trigger", 32);
             var fieldText = Text(value, "literalText", 128, true);
             var actionKind = OptionalText(value, "actionKind", 64) ?? "CONTEXT_COMPLETION";
             // Returns null if any required field fails Text, or if the candidate array is missing
             // or has outside 1 to 128 entries.
-            if (new[] { suggestionId, applicationId, resourceId, surfaceId, epoch, provider, native, fieldText }.Any(item => item is null) ||
+            if (new[] { suggestionId, applicationId, resourceId, surfaceId, epoch, provider, trigger, fieldText }.Any(item => item is null) ||
                 !value.TryGetProperty("candidates", out var candidateValue) || candidateValue.ValueKind != JsonValueKind.Array ||
                 candidateValue.GetArrayLength() is < 1 or > 128) return null;
 
@@ -246,7 +246,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             {
                 return null;
             }
-            var prediction = new PreparedSuggestion(
+            return new PreparedSuggestion(
                 suggestionId!,
                 provider!,
                 applicationId!,
@@ -260,7 +260,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
                 fieldText!,
                 expected.GetProperty("anchor").GetInt32(),
                 expected.GetProperty("active").GetInt32(),
-                native!,
+                trigger!,
                 actionKind,
                 automatic,
                 automaticCandidateIndex,
@@ -280,7 +280,6 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
                 interactionMode,
                 recallExpanded,
                 typingPresentation);
-            return prediction;
         }
         catch (Exception exception)
         {
@@ -301,7 +300,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         if (value.ValueKind != JsonValueKind.Object) return null;
         var passageId = Text(value, "passageId", MaximumApplicationIdUtf16);
         var sourceLockId = Text(value, "sourceLockId", MaximumApplicationIdUtf16);
-        var replaceOwnedSuffix = Text(value, "replaceOwnedSuffix", 64, true);
+        var replaceOwnedSuffix = Text(value, "replaceOwnedSuffix", SuccessorPassagePlan.MaximumReplaceOwnedSuffixUtf16, true);
         var terminationValue = Text(value, "termination", 16);
         // The passage must reconstitute the accepted predecessor's exact whitespace suffix.
         if (passageId is null || sourceLockId is null || replaceOwnedSuffix is null
@@ -310,7 +309,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             || !PassageTextSafe(replaceOwnedSuffix, true)
             || !value.TryGetProperty("segments", out var segmentsValue)
             || segmentsValue.ValueKind != JsonValueKind.Array
-            || segmentsValue.GetArrayLength() is < 2 or > 512) return null;
+            || segmentsValue.GetArrayLength() is < SuccessorPassagePlan.MinimumSegmentCount or > SuccessorPassagePlan.MaximumSegmentCount) return null;
         // Any termination value other than these three yields null and rejects the passage.
         var termination = terminationValue switch
         {
@@ -321,18 +320,18 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         };
         if (termination is null) return null;
         var segments = new List<SuccessorPassageSegment>();
-        var codepointCount = 0;
+        var payloadUtf16Units = 0;
         foreach (var segmentValue in segmentsValue.EnumerateArray())
         {
             if (segmentValue.ValueKind != JsonValueKind.Object) return null;
-            var exactText = Text(segmentValue, "exactText", 2000);
+            var exactText = Text(segmentValue, "exactText", SuccessorPassagePlan.MaximumSegmentUtf16);
             // The total is counted in UTF-16 units via Length and capped at 32768. The check
             // subtracts rather than adds to avoid overflow. Example: after 31000 units, a
             // 2000-unit segment is rejected, because 31000 > 30768.
             if (exactText is null || !PassageTextSafe(exactText, false)
-                || codepointCount > 32768 - exactText.Length)
+                || payloadUtf16Units > SuccessorPassagePlan.MaximumPayloadUtf16 - exactText.Length)
                 return null;
-            codepointCount += exactText.Length;
+            payloadUtf16Units += exactText.Length;
             var breakBefore = SuccessorLaneDisplayBreak.None;
             if (segmentValue.TryGetProperty("displayBreakBefore", out var breakValue))
             {

@@ -509,7 +509,7 @@ sealed partial class UniversalWritingCoordinator : IDisposable
                 var grounded = false;
                 var fieldState = false;
                 string? fieldReason = null;
-                string? rejectedEpochId = null;
+                string? ownedEpochId = null;
                 lock (keyboardEpochGate)
                 {
                     // The returned value is checked against the generation taken at schedule time.
@@ -518,7 +518,7 @@ sealed partial class UniversalWritingCoordinator : IDisposable
                         generation, Volatile.Read(ref groundingGeneration),
                         epochId, keyboardEpoch.EpochId, keyboardEpoch.Phase))
                         return;
-                    rejectedEpochId = keyboardEpoch.EpochId;
+                    ownedEpochId = keyboardEpoch.EpochId;
                     var stillActive = snapshot is not null
                         && GroundingMutationOwned(snapshot, keyboardEpoch.Target, CurrentKeyboardTarget());
                     // A null snapshot leaves fieldReason null, which is published as
@@ -547,7 +547,7 @@ sealed partial class UniversalWritingCoordinator : IDisposable
                 // A grounding message is written exactly when the ownership check passed. The
                 // publication is finished first, so the front end sees the surface before
                 // GROUNDED.
-                if (rejectedEpochId is not null)
+                if (ownedEpochId is not null)
                 {
                     // Complete all synchronous host mutations through epoch
                     // supersession before the shadow changes to search until
@@ -556,7 +556,7 @@ sealed partial class UniversalWritingCoordinator : IDisposable
                         FinishKeyboardShadowSurfacePublication(publication);
                     HostProtocol.Write("keyboard_grounding", new
                     {
-                        id = rejectedEpochId,
+                        id = ownedEpochId,
                         phase = grounded ? "GROUNDED"
                             : fieldState ? fieldReason == "FIELD_READ_ONLY"
                                 ? "READ_ONLY" : "PROTECTED"

@@ -475,7 +475,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         string requestId = Guid.NewGuid().ToString("D");
         double nowMs = MonotonicMs();
         // Discovery gets a 2000 ms window, against 1500 ms for field-bounded verification.
-        double expiresAtMonotonicMs = nowMs + 2000d;
+        double expiresAtMonotonicMs = nowMs + PixelDiscoveryChallengeLifetimeMs;
         var challenge = new KeyboardVisualVerificationChallenge(
             requestId,
             generation,
@@ -964,7 +964,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
     private void CompletePixelPlacement(
         KeyboardVisualVerificationChallenge challenge,
         KeyboardEpochTarget target,
-        PhysicalBounds observedTextBounds,
+        PhysicalBounds placementBounds,
         double captureStartedMonotonicMs)
     {
         if (disposed || paused || CurrentKeyboardTarget() != target)
@@ -989,7 +989,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             };
         }
 
-        RememberVisualPlacement(challenge, target, observedTextBounds, "PIXEL_PLACEMENT_EDGE");
+        RememberVisualPlacement(challenge, target, placementBounds, "PIXEL_PLACEMENT_EDGE");
         // A match ends any miss streak.
         pixelPlacementBootstrapAfterMissEpochId = null;
         pixelPlacementConsecutiveMisses = 0;
