@@ -57,9 +57,9 @@ internal sealed record ReaderSelectionColors(
             0.2126 * Linear(color.R) +
             0.7152 * Linear(color.G) +
             0.0722 * Linear(color.B);
-        var first_luminance = Luminance(first);
-        var second_luminance = Luminance(second);
-        return (Math.Max(first_luminance, second_luminance) + 0.05) /
-               (Math.Min(first_luminance, second_luminance) + 0.05);
+        var firstLuminance = Luminance(first);
+        var secondLuminance = Luminance(second);
+        return (Math.Max(firstLuminance, secondLuminance) + 0.05) /
+               (Math.Min(firstLuminance, secondLuminance) + 0.05);
     }
 }

@@ -352,8 +352,8 @@ internal static class RecallTextReaderSelfTest
     /// </summary>
     private static void AssertAnchorVisible(RecallTextReader reader, RecallSourceView view)
     {
-        var display_offset = RecallTextProjection.Create(view.ExactText).DisplayOffset(view.SegmentStart(view.AnchorIndex));
-        var visible = reader.GetRectFromCharacterIndex(display_offset, false);
+        var displayOffset = RecallTextProjection.Create(view.ExactText).DisplayOffset(view.SegmentStart(view.AnchorIndex));
+        var visible = reader.GetRectFromCharacterIndex(displayOffset, false);
         Require(
             !visible.IsEmpty && visible.Top >= 0 && visible.Bottom <= reader.ActualHeight
             && visible.Left >= 0 && visible.Right <= reader.ActualWidth
@@ -367,28 +367,28 @@ internal static class RecallTextReaderSelfTest
     /// </summary>
     private static void AssertSidePlacement()
     {
-        var wide_workspace = new NativeMethods.Rect { Left = 0, Top = 0, Right = 1920, Bottom = 1040 };
-        var roomy_left = SuggestionOverlay.RecallSourceSidePlacement(
+        var wideWorkspace = new NativeMethods.Rect { Left = 0, Top = 0, Right = 1920, Bottom = 1040 };
+        var roomyLeft = SuggestionOverlay.RecallSourceSidePlacement(
             new NativeMethods.Rect { Left = 1220, Top = 873, Right = 1492, Bottom = 957 },
-            wide_workspace, 1, 600);
-        Require(roomy_left.ForcedRight && roomy_left.Width == 600, "saved_run_prefers_roomier_left");
+            wideWorkspace, 1, 600);
+        Require(roomyLeft.ForcedRight && roomyLeft.Width == 600, "saved_run_prefers_roomier_left");
         // 200 free to the left, 1448 to the right.
-        var roomy_right = SuggestionOverlay.RecallSourceSidePlacement(
+        var roomyRight = SuggestionOverlay.RecallSourceSidePlacement(
             new NativeMethods.Rect { Left = 200, Top = 400, Right = 472, Bottom = 484 },
-            wide_workspace, 1, 600);
-        Require(!roomy_right.ForcedRight && roomy_right.Width == 600, "left_edge_prefers_right");
+            wideWorkspace, 1, 600);
+        Require(!roomyRight.ForcedRight && roomyRight.Width == 600, "left_edge_prefers_right");
         // 800 free to the left, 848 to the right. Both fit 600, and ForcedRight stays false.
         var tie = SuggestionOverlay.RecallSourceSidePlacement(
             new NativeMethods.Rect { Left = 800, Top = 400, Right = 1072, Bottom = 484 },
-            wide_workspace, 1, 600);
+            wideWorkspace, 1, 600);
         Require(!tie.ForcedRight && tie.Width == 600, "both_fit_stable_tie");
 
         // The monitor lies left of zero at 1.5 scale. 880 pixels to the left is about 587 units,
         // under the 600 asked for.
-        var negative_monitor = new NativeMethods.Rect { Left = -1280, Top = 0, Right = 0, Bottom = 900 };
+        var negativeMonitor = new NativeMethods.Rect { Left = -1280, Top = 0, Right = 0, Bottom = 900 };
         var scaled = SuggestionOverlay.RecallSourceSidePlacement(
             new NativeMethods.Rect { Left = -400, Top = 400, Right = -128, Bottom = 484 },
-            negative_monitor, 1.5, 600);
+            negativeMonitor, 1.5, 600);
         Require(scaled.ForcedRight && scaled.Width > 500 && scaled.Width < 600,
             "negative_monitor_scaled_available_width");
     }
@@ -402,22 +402,22 @@ internal static class RecallTextReaderSelfTest
     {
         var expected = new List<Rect>();
         var visible = new Rect(reader.RenderSize);
-        foreach (var (text_box, start, end) in reader.BlockSelectionsForSelfTest)
+        foreach (var (textBox, start, end) in reader.BlockSelectionsForSelfTest)
         {
             if (end <= start) continue;
-            for (var line = 0; line < text_box.LineCount; line++)
+            for (var line = 0; line < textBox.LineCount; line++)
             {
-                var line_start = text_box.GetCharacterIndexFromLineIndex(line);
-                var line_end = Math.Min(text_box.Text.Length, line_start + text_box.GetLineLength(line));
-                var clipped_start = Math.Max(start, line_start);
-                var clipped_end = Math.Min(end, line_end);
-                if (clipped_end <= clipped_start) continue;
-                var first = text_box.GetRectFromCharacterIndex(clipped_start);
+                var lineStart = textBox.GetCharacterIndexFromLineIndex(line);
+                var lineEnd = Math.Min(textBox.Text.Length, lineStart + textBox.GetLineLength(line));
+                var clippedStart = Math.Max(start, lineStart);
+                var clippedEnd = Math.Min(end, lineEnd);
+                if (clippedEnd <= clippedStart) continue;
+                var first = textBox.GetRectFromCharacterIndex(clippedStart);
                 // The trailing edge of the last selected character gives the right end of the
                 // line's rect.
-                var last = text_box.GetRectFromCharacterIndex(clipped_end - 1, true);
+                var last = textBox.GetRectFromCharacterIndex(clippedEnd - 1, true);
                 if (first.IsEmpty || last.IsEmpty) continue;
-                var point = text_box.TranslatePoint(first.TopLeft, reader);
+                var point = textBox.TranslatePoint(first.TopLeft, reader);
                 // At least 4 wide, so a line whose selected part has no width still yields a
                 // visible rectangle.
                 var rectangle = new Rect(point.X, point.Y, Math.Max(4, last.Right - first.X), Math.Max(first.Height, last.Height));
@@ -443,9 +443,9 @@ internal static class RecallTextReaderSelfTest
     /// </summary>
     private static IEnumerable<TextBox> TextBoxes(DependencyObject parent)
     {
-        if (parent is TextBox text_box)
+        if (parent is TextBox textBox)
         {
-            yield return text_box;
+            yield return textBox;
             yield break;
         }
         for (var index = 0; index < VisualTreeHelper.GetChildrenCount(parent); index++)
