@@ -24,7 +24,7 @@ internal sealed record ReaderSelectionColors(
                 System.Windows.SystemColors.WindowTextColor);
         // The border takes whichever of the palette text colour or white contrasts more with the
         // background; a tie keeps the palette colour.
-        var foreground = Contrast(MemoryPopupPalette.TextColor, background) >=
+        var border = Contrast(MemoryPopupPalette.TextColor, background) >=
                          Contrast(Colors.White, background)
             ? MemoryPopupPalette.TextColor
             : Colors.White;
@@ -32,11 +32,11 @@ internal sealed record ReaderSelectionColors(
             ? new ReaderSelectionColors(
                 MemoryPopupPalette.AccentColor,
                 Colors.White,
-                foreground)
+                border)
             : new ReaderSelectionColors(
                 MemoryPopupPalette.GoldColor,
                 MemoryPopupPalette.TextColor,
-                foreground);
+                border);
     }
 
     /// <summary>

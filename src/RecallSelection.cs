@@ -35,8 +35,8 @@ internal sealed record RecallSourceView(
         DisplaySegmentCount - AnchorIndex;
 
     internal string ExactText =>
-        string.Concat(Segments.Select((Segment, Index) =>
-            (Index == 0 ? "" : Segment.SeparatorBefore) + Segment.ExactText)) +
+        string.Concat(Segments.Select((segment, index) =>
+            (index == 0 ? "" : segment.SeparatorBefore) + segment.ExactText)) +
         TrailingSeparator;
 
     internal int SegmentStart(int index)
@@ -260,11 +260,10 @@ internal sealed class RecallSelectionSession
     {
         // The delta is applied to the suggested count, not the current one, and the result stays
         // within 1..MaximumSelectableSegmentCount.
-        var selected = Math.Clamp(
+        SelectedSegmentCount = Math.Clamp(
             SourceView.SuggestedSegmentCount + delta,
             1,
             SourceView.MaximumSelectableSegmentCount);
-        SelectedSegmentCount = selected;
     }
 
     internal void SelectTextRange(int start, int end)

@@ -143,9 +143,9 @@ internal sealed class RecallTextReader : ScrollViewer
         // Same rule as the reveal: use the last selected character rather than the position after
         // it.
         int reference = active > anchor ? active - 1 : active;
-        var priorBeforeAnchor = GetRectFromCharacterIndex(reference, false);
-        bool wasFullyVisible = !priorBeforeAnchor.IsEmpty && priorBeforeAnchor.Top >= Padding.Top &&
-            priorBeforeAnchor.Bottom <= Padding.Top + ViewportHeight;
+        var priorReference = GetRectFromCharacterIndex(reference, false);
+        bool wasFullyVisible = !priorReference.IsEmpty && priorReference.Top >= Padding.Top &&
+            priorReference.Bottom <= Padding.Top + ViewportHeight;
         // If that character was fully visible, it is kept in place across the resize. Otherwise
         // the character at the top-left of the viewport is kept.
         int anchorTopCharacter = wasFullyVisible
@@ -198,10 +198,9 @@ internal sealed class RecallTextReader : ScrollViewer
         // The overlay scrollbar is assumed to take 9 pixels; high contrast uses the system width.
         double scrollbar = SystemParameters.HighContrast ? SystemParameters.VerticalScrollBarWidth : 9;
         double minimumCanvasWidth = 40;
-        double availableViewport = Width;
         // For example, Width 400 with padding 10 + 10, a 9-pixel scrollbar and 2 spare gives 369,
         // and the result is never below 40.
-        double sourceWidth = Math.Max(minimumCanvasWidth, availableViewport - Padding.Left - Padding.Right - scrollbar - 2);
+        double sourceWidth = Math.Max(minimumCanvasWidth, Width - Padding.Left - Padding.Right - scrollbar - 2);
         // Source geometry is used only when it exists and passes SpatialLayoutUsable. Otherwise
         // the whole text goes into one block, coloured from the first layout block if there is
         // one.
@@ -705,10 +704,8 @@ internal sealed class RecallTextReader : ScrollViewer
             // The selection is clamped to each block, so blocks outside it get an empty range.
             int localStart = Math.Clamp(start - block.SourceStart, 0, block.SourceEnd - block.SourceStart);
             int localEnd = Math.Clamp(end - block.SourceStart, 0, block.SourceEnd - block.SourceStart);
-            int displayStart = block.Projection.DisplayOffset(localStart);
-            int displayEnd = block.Projection.DisplayOffset(localEnd);
-            block.SelectionStart = displayStart;
-            block.SelectionEnd = displayEnd;
+            block.SelectionStart = block.Projection.DisplayOffset(localStart);
+            block.SelectionEnd = block.Projection.DisplayOffset(localEnd);
         }
         EnsureSelectionAdorner();
         RefreshSelectionLayers();
