@@ -951,7 +951,7 @@ internal sealed class PredictionStripOverlay : IDisposable
         // The gap scales the 10 logical-pixel spacing by the button's own scale and never drops
         // below 6 pixels. At 150 percent the button is Ceiling(48 × 1.5) = 72 pixels and the gap
         // is Round(10 × 72 / 48) = 15.
-        var gap = Math.Max(6, (int)Math.Round(10.0 * companionWidth / LogicalCompanionSize));
+        var gap = Math.Max(6, (int)Math.Round(LogicalCompanionGap * companionWidth / LogicalCompanionSize));
         // The lower bound on the strip top leaves room below it for the button plus 8 pixels.
         physicalTop = Math.Clamp(companionTop - physicalHeight - gap,
             work.Top + 4, Math.Max(work.Top + 4, work.Bottom - physicalHeight - companionHeight - 8));
@@ -1210,7 +1210,7 @@ internal sealed class PredictionStripOverlay : IDisposable
     /// </summary>
     private Window BaseWindow(bool clickThrough, double width, double height)
     {
-        var result = new Window
+        return new Window
         {
             Width = width,
             Height = height,
@@ -1227,7 +1227,6 @@ internal sealed class PredictionStripOverlay : IDisposable
             Focusable = false,
             IsHitTestVisible = !clickThrough
         };
-        return result;
     }
 
     private Border Cell(TextBlock text, TextBlock? shortcut, int column)

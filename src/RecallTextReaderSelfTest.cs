@@ -284,9 +284,8 @@ internal static class RecallTextReaderSelfTest
             decorator.Child = reader;
             Pump();
             Require(reader.VerticalOffset == 0, "reattachment_preserves_manual_scroll");
-            // 35 is the Windows virtual-key code for End. Moving the selection end there must
-            // scroll it into view.
-            Require(reader.HandleSelectionKey(35, false, true), "manual_end_key");
+            // Moving the selection end with End must scroll it into view.
+            Require(reader.HandleSelectionKey(NativeMethods.VK_END, false, true), "manual_end_key");
             Pump();
             Require(reader.VerticalOffset > 0, "manual_keyboard_endpoint_revealed");
             // The last, first and middle anchors must each be scrolled into view.
