@@ -24,7 +24,7 @@ internal sealed record ReaderSelectionColors(
                 System.Windows.SystemColors.WindowTextColor);
         // The border takes whichever of the palette text colour or white contrasts more with the
         // background; a tie keeps the palette colour.
-        var foreground = Contrast(MemoryPopupPalette.TextColor, background) >=
+        var border = Contrast(MemoryPopupPalette.TextColor, background) >=
                          Contrast(Colors.White, background)
             ? MemoryPopupPalette.TextColor
             : Colors.White;
@@ -32,11 +32,11 @@ internal sealed record ReaderSelectionColors(
             ? new ReaderSelectionColors(
                 MemoryPopupPalette.AccentColor,
                 Colors.White,
-                foreground)
+                border)
             : new ReaderSelectionColors(
                 MemoryPopupPalette.GoldColor,
                 MemoryPopupPalette.TextColor,
-                foreground);
+                border);
     }
 
     /// <summary>
@@ -57,9 +57,9 @@ internal sealed record ReaderSelectionColors(
             0.2126 * Linear(color.R) +
             0.7152 * Linear(color.G) +
             0.0722 * Linear(color.B);
-        var first_luminance = Luminance(first);
-        var second_luminance = Luminance(second);
-        return (Math.Max(first_luminance, second_luminance) + 0.05) /
-               (Math.Min(first_luminance, second_luminance) + 0.05);
+        var firstLuminance = Luminance(first);
+        var secondLuminance = Luminance(second);
+        return (Math.Max(firstLuminance, secondLuminance) + 0.05) /
+               (Math.Min(firstLuminance, secondLuminance) + 0.05);
     }
 }
