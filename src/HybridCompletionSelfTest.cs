@@ -213,7 +213,7 @@ internal static class HybridCompletionSelfTest
         NativeMethods.EnsurePerMonitorV2();
         _ = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
         // The fixture's geometry is moved onto the primary work area, wherever its origin lies.
-        var work = NativeMethods.MonitorMetrics(0, 0).Item1;
+        var work = NativeMethods.MonitorMetrics(0, 0).work;
         var word = OnWorkArea(Suggestion(), work);
         var memory = word with { TypingPresentation = "MEMORY" };
         return Check("PopupPlacementSelfTest.AssertVisual", PopupPlacementSelfTest.AssertVisual)

@@ -137,7 +137,7 @@ internal static class MemoryDropdownSelfTest
             "address_line_one_unchanged");
         // The caret sits 40 px left of the right edge and 30 px above the bottom, leaving no room
         // below it. Every edge of the popup must still stay inside the monitor work area.
-        var monitor = NativeMethods.MonitorMetrics(0d, 0d).Item1;
+        var monitor = NativeMethods.MonitorMetrics(0d, 0d).work;
         var nearBottom = address with
         {
             CaretBounds = new PhysicalBounds(monitor.Right - 40d, monitor.Bottom - 30d, 1d, 20d),

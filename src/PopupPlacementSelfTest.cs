@@ -25,8 +25,8 @@ internal static class PopupPlacementSelfTest
 
     internal static void AssertVisual()
     {
-        // Item1 is the rectangle every position and bounds check below is measured against.
-        var work = NativeMethods.MonitorMetrics(0, 0).Item1;
+        // The work area is the rectangle every position and bounds check below is measured against.
+        var work = NativeMethods.MonitorMetrics(0, 0).work;
         var baseSuggestion = HybridCompletionSelfTest.Suggestion(clampCursorColumn: false);
         foreach (var theme in new[] { "LIGHT", "DARK" })
         {

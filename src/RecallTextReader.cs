@@ -760,7 +760,7 @@ internal sealed class RecallTextReader : ScrollViewer
         paintedSelection.Select(region => region.Item1).ToArray();
 
     internal IReadOnlyList<Rect> SelectionRectangles() =>
-        SelectionRegions().Select(region => region.Item1).ToArray();
+        SelectionRegions().Select(region => region.Rectangle).ToArray();
 
     /// <summary>
     /// Produces one rectangle per selected visible line, clipped to the reader. The 4-pixel minimum

@@ -233,7 +233,7 @@ internal static class SourceCaptionSelfTest
         // Icons are loaded first so the preview shows them rather than pending rows.
         Wait(ApplicationIconCache.Shared.GetAsync("chrome"));
         Wait(ApplicationIconCache.Shared.GetAsync("notepad"));
-        NativeMethods.Rect monitor = NativeMethods.MonitorMetrics(0, 0).Item1;
+        NativeMethods.Rect monitor = NativeMethods.MonitorMetrics(0, 0).work;
         PreparedSuggestion suggestion = HybridCompletionSelfTest.Suggestion();
         RecallSourceReference first = suggestion.Selected.EffectiveRecallSources[0] with
         { ApplicationId = "Chrome", ApplicationIconKey = "chrome", DisplaySource = "Project notes — ChatGPT" };

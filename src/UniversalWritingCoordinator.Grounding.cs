@@ -13,8 +13,7 @@ internal sealed partial class UniversalWritingCoordinator
 
     /// <summary>
     /// Lifetime of a pixel challenge (discovery and placement) and the bound on any other wait that
-    /// must not outlive one, such as a clipboard lease. It is also the UTF-16 cap on one replaced or
-    /// recalled span, the same 2,000 units PreparedCandidate and RecallSourceView allow.
+    /// must not outlive one, such as a clipboard lease.
     /// </summary>
     private const int PixelDiscoveryChallengeLifetimeMs = 2_000;
 

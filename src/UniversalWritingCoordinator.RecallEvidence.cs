@@ -73,7 +73,7 @@ internal sealed partial class UniversalWritingCoordinator
             if(element.ValueKind != JsonValueKind.Object)
                return null;
             var exactText = Text(element, "exactText",
-               2000);
+               RecallSourceView.MaximumSegmentUtf16);
             var separator = Text(element, "separatorBefore",
                2000, true);
             var authority = Text(element, "separatorAuthority", 32);

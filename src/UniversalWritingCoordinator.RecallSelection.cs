@@ -675,7 +675,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable {
     } else {
       var range = session.SourceView.KeyboardRange(session.SelectedSegmentCount);
       // The range end is exclusive. A range of (3, 10) copies seven UTF-16 units.
-      exactText = session.SourceView.ExactText[range.Item1..range.Item2];
+      exactText = session.SourceView.ExactText[range.Start..range.End];
     }
     if (exactText.Length == 0) return;
     // The gate serializes clipboard writes. The selection is checked again after the wait because
