@@ -550,11 +550,11 @@ internal sealed class CorrectionFlashOverlay : Window
         {
             return;
         }
-        var ex = NativeMethods.GetWindowLongPtr(hwnd, NativeMethods.GwlExStyle).ToInt64();
+        var ex = NativeMethods.GetWindowLongPtr(hwnd, NativeMethods.GWL_EXSTYLE).ToInt64();
         // The extended styles are added to the existing ones. They keep the overlay out of the
         // taskbar, stop it taking focus and let clicks pass through.
-        ex |= NativeMethods.WsExToolWindow | NativeMethods.WsExNoActivate | NativeMethods.WsExTransparent;
-        NativeMethods.SetWindowLongPtr(hwnd, NativeMethods.GwlExStyle, new IntPtr(ex));
+        ex |= NativeMethods.WS_EX_TOOLWINDOW | NativeMethods.WS_EX_NOACTIVATE | NativeMethods.WS_EX_TRANSPARENT;
+        NativeMethods.SetWindowLongPtr(hwnd, NativeMethods.GWL_EXSTYLE, new IntPtr(ex));
         NativeMethods.ApplyImmersiveDarkMode(hwnd, theme.IsDark);
         captureSafe = ApplyCaptureSafety();
     }

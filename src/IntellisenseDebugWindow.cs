@@ -399,16 +399,16 @@ internal sealed class IntellisenseDebugWindow
         // The current extended style is read and ORed, so flags WPF already set are kept.
         var extended = NativeMethods.GetWindowLongPtr(
                 this.hwnd,
-                NativeMethods.GwlExtendedStyle).ToInt64();
+                NativeMethods.GWL_EXSTYLE).ToInt64();
 
         // WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW | WS_EX_TRANSPARENT
-        extended |= NativeMethods.WsExNoActivate
-                    | NativeMethods.WsExToolWindow
-                    | NativeMethods.WsExTransparent;
+        extended |= NativeMethods.WS_EX_NOACTIVATE
+                    | NativeMethods.WS_EX_TOOLWINDOW
+                    | NativeMethods.WS_EX_TRANSPARENT;
 
         NativeMethods.SetWindowLongPtr(
             this.hwnd,
-            NativeMethods.GwlExtendedStyle,
+            NativeMethods.GWL_EXSTYLE,
             new nint(extended));
         this.captureSafe = this.ApplyCaptureSafety();
     }

@@ -253,11 +253,11 @@ internal static class MemoryDropdownSelfTest
         try
         {
             var hwnd = new WindowInteropHelper(overlay).Handle;
-            var extended = (long)NativeMethods.GetWindowLongPtr(hwnd, -20);
+            var extended = (long)NativeMethods.GetWindowLongPtr(hwnd, NativeMethods.GWL_EXSTYLE);
             // The check requires one extended-style flag set and another clear, so the popup takes
             // mouse input without being activated.
-            Require((extended & 0x08000000L) != 0
-                && (extended & 0x20L) == 0, "mouse_without_activation");
+            Require((extended & NativeMethods.WS_EX_NOACTIVATE) != 0
+                && (extended & NativeMethods.WS_EX_TRANSPARENT) == 0, "mouse_without_activation");
             Require(overlay.HandlePopupMenuKey(93) && overlay.PopupMenuOpen,
                 "keyboard_menu");
             // Opening the item menu must raise no action at all, so nothing is inserted.
@@ -265,7 +265,7 @@ internal static class MemoryDropdownSelfTest
             if (output is not null)
                 overlay.RenderInspectionPng(
                     Path.ChangeExtension(output, "memory-item-menu.png"));
-            Require(overlay.HandlePopupMenuKey(40) && overlay.HandlePopupMenuKey(13),
+            Require(overlay.HandlePopupMenuKey(NativeMethods.VK_DOWN) && overlay.HandlePopupMenuKey(13),
                 "keyboard_hide");
             var hide = actions.Single();
             // Hide must target the row that is selected now.

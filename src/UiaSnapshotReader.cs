@@ -27,7 +27,7 @@ static class UiaSnapshotReader
         string ControlType,
         bool NativeFocusBoundary);
 
-    internal static UiaSnapshot? ReadFocused(IReadOnlySet<string>? blockedProcessIds = null)
+    internal static UiaSnapshot? ReadFocused(IReadOnlySet<string>? blockedApplicationIds = null)
     {
         var foreground = NativeMethods.GetForegroundWindow();
         if (foreground == IntPtr.Zero) return null;
@@ -36,7 +36,7 @@ static class UiaSnapshotReader
         if (processId == 0 || processId == (uint)Environment.ProcessId) return null;
         var application = ApplicationId((int)processId);
         // Membership is tested with the normalized application id string, not the numeric pid.
-        if (blockedProcessIds?.Contains(application) == true) return null;
+        if (blockedApplicationIds?.Contains(application) == true) return null;
         IntPtr nativeFocus;
         try { nativeFocus = NativeMethods.ForegroundFocus(foreground); }
         catch { return null; }

@@ -599,7 +599,7 @@ internal sealed partial class UniversalWritingCoordinator
             {
                 if (pasted)
                 {
-                    await RestoreSuccessorPassageClipboardLease(lease).ConfigureAwait(false);
+                    await RestorePastedClipboardLeaseAsync(lease).ConfigureAwait(false);
                 }
                 else
                 {
@@ -790,7 +790,7 @@ internal sealed partial class UniversalWritingCoordinator
     /// processes the paste, so the user's contents come back only after the settle time, and the
     /// shared field is cleared only while it still holds this lease.
     /// </summary>
-    private async Task RestoreSuccessorPassageClipboardLease(ClipboardLease lease)
+    private async Task RestorePastedClipboardLeaseAsync(ClipboardLease lease)
     {
         await Task.Delay(PastedClipboardSettleMs).ConfigureAwait(false);
         await RestoreClipboardLeaseAsync(lease, "galdeto-intellisense-passage-clipboard-restore-sta")

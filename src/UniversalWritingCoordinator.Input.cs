@@ -27,7 +27,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
     private CompositionEnterBinding? compositionEnterBinding;
     // Application ids the user excluded; they are never read, grounded or written to. The set is
     // replaced, never changed, because the UIA worker reads it on its own thread.
-    private IReadOnlySet<string> blockedProcessIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    private IReadOnlySet<string> blockedApplicationIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     // Every physical key or click that may change the field advances inputSequence. A focus change
     // that makes earlier reads describe another field advances focusGeneration.
     private long inputSequence;
@@ -184,7 +184,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             if (item.ValueKind == JsonValueKind.String && item.GetString() is { Length: > 0 and <= 127 } name)
                 blocked.Add(name);
         }
-        blockedProcessIds = blocked;
+        blockedApplicationIds = blocked;
         if (current is { } surface && !ApplicationMayGround(blocked, surface.ApplicationId))
             CloseField();
         KeyboardEpochTarget? epochTarget;
@@ -501,7 +501,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             {
                 // The application is looked up once per epoch, not on every key.
                 if (!keyboardEpoch.SameTarget(target) &&
-                    !ApplicationMayGround(blockedProcessIds, ApplicationId(target.ProcessId)))
+                    !ApplicationMayGround(blockedApplicationIds, ApplicationId(target.ProcessId)))
                 {
                     invalidation = "blocked_application";
                 }
@@ -1232,7 +1232,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         var focus = Volatile.Read(ref focusGeneration);
         var input = Interlocked.Read(ref inputSequence);
         var observed = MonotonicMs();
-        var read = uiaWorker.ReadFocused(blockedProcessIds);
+        var read = uiaWorker.ReadFocused(blockedApplicationIds);
         if (await Task.WhenAny(read, Task.Delay(UiaSnapshotReader.FocusedAutomationTimeout))
                 .ConfigureAwait(false) != read)
         {

@@ -429,7 +429,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
             {
                 if (lease != null)
                 {
-                    await RestoreSuccessorPassageClipboardLease(lease).ConfigureAwait(false);
+                    await RestorePastedClipboardLeaseAsync(lease).ConfigureAwait(false);
                 }
                 return;
             }
@@ -482,7 +482,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         var foreground = NativeMethods.GetForegroundWindow();
         var focus = NativeMethods.ForegroundFocus(foreground);
         // Blocked processes are passed to the read, and the read is given 400 ms.
-        var readTask = uiaWorker.ReadFocused(blockedProcessIds);
+        var readTask = uiaWorker.ReadFocused(blockedApplicationIds);
         if (await Task.WhenAny(readTask, Task.Delay(400)).ConfigureAwait(false) != readTask)
         {
             HostProtocol.Write("remember_unavailable", new { id = requestId, reason = "verifier_timeout" });

@@ -218,7 +218,7 @@ sealed partial class UniversalWritingCoordinator : IDisposable
             }
             if (!owns) return;
             applicationId = ApplicationId(target.ProcessId);
-            if (!ApplicationMayGround(blockedProcessIds, applicationId))
+            if (!ApplicationMayGround(blockedApplicationIds, applicationId))
             {
                 RejectBlockedApplicationGrounding(challenge.EpochId, applicationId);
                 return;

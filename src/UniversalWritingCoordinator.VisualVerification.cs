@@ -855,7 +855,7 @@ internal sealed partial class UniversalWritingCoordinator : IDisposable
         }
 
         string applicationId = ApplicationId(target.ProcessId);
-        if (!ApplicationMayGround(blockedProcessIds, applicationId))
+        if (!ApplicationMayGround(blockedApplicationIds, applicationId))
         {
             RejectBlockedApplicationGrounding(challenge.EpochId, applicationId);
             return;
