@@ -1,29 +1,12 @@
 using System.Buffers;
-using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.IO.Compression;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Windows;
 using System.Windows.Automation;
-using System.Windows.Automation.Peers;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
-using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
-using System.Windows.Media.Effects;
-using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using WpfMouseButton = System.Windows.Input.MouseButton;
-using WpfClipboard = System.Windows.Clipboard;
-using WpfCursors = System.Windows.Input.Cursors;
-using WpfTextBox = System.Windows.Controls.TextBox;
-using WpfMessageBox = System.Windows.MessageBox;
 
 namespace Galdeto.IntelliSense.Host;
 

@@ -1,7 +1,3 @@
-using System.Buffers;
-using System.Collections.Generic;
-using System.Net.Http;
-using System.Text.Json;
 using System.Windows;
 
 namespace Galdeto.IntelliSense.Host;
