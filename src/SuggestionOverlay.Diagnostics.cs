@@ -1,28 +1,14 @@
 using System.IO;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Automation;
-using System.Windows.Automation.Peers;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Media;
-using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
-using System.Windows.Threading;
-using System.Windows.Interop;
-using WpfBinding = System.Windows.Data.Binding;
-using WpfButton = System.Windows.Controls.Button;
-using WpfBrush = System.Windows.Media.Brush;
 using WpfBrushes = System.Windows.Media.Brushes;
 using WpfColor = System.Windows.Media.Color;
-using WpfListBox = System.Windows.Controls.ListBox;
-using WpfPanel = System.Windows.Controls.Panel;
 using WpfPoint = System.Windows.Point;
 using WpfSize = System.Windows.Size;
-using WpfStackPanel = System.Windows.Controls.StackPanel;
-using WpfTextBox = System.Windows.Controls.TextBox;
 using WpfWindow = System.Windows.Window;
 
 namespace Galdeto.IntelliSense.Host;
@@ -270,8 +256,8 @@ internal sealed partial class SuggestionOverlay : WpfWindow
         recallSourceCanvas.Height = double.NaN;
         recallSourceLayoutActive = false;
         successorLaneViewport.Content = successorLaneText;
-        successorLaneText.FontSize = 13.5;
-        successorLaneText.LineHeight = 20;
+        successorLaneText.FontSize = SuccessorLaneFontSize;
+        successorLaneText.LineHeight = SuccessorLaneLineHeight;
         successorLaneText.LineStackingStrategy = LineStackingStrategy.MaxHeight;
         successorLaneText.Foreground = successorLanePendingBrush;
         successorLaneText.MaxWidth = double.PositiveInfinity;
@@ -279,7 +265,7 @@ internal sealed partial class SuggestionOverlay : WpfWindow
         successorLaneViewport.Height = double.NaN;
         successorLaneViewport.MaxHeight = double.PositiveInfinity;
         successorLaneViewport.ScrollToTop();
-        popup.MinWidth = memoryStyle ? 360 : MinimumPopupWidth;
+        popup.MinWidth = memoryStyle ? MemoryDropdownVisuals.MinimumWidth : MinimumPopupWidth;
         popup.MaxWidth = memoryStyle ? MemoryPopupMaximumWidth : MaximumPopupWidth;
         // While the source card fades out it keeps its current width limits, so it does not jump
         // in size mid-fade. They are reset only on the immediate path.
@@ -302,7 +288,7 @@ internal sealed partial class SuggestionOverlay : WpfWindow
                     // later exit bumps sourceTransitionGeneration or clears sourceClosing before
                     // the 75 ms fade ends, the callback leaves the card tree alone.
                     var version = ++sourceTransitionGeneration;
-                    OverlayMotion.Fade(recallSourcePopup, recallSourcePopup.Opacity, 0, 75, () =>
+                    OverlayMotion.Fade(recallSourcePopup, recallSourcePopup.Opacity, 0, OverlayMotion.CloseMilliseconds, () =>
                     {
                         if (version != sourceTransitionGeneration || !sourceClosing)
                         {
@@ -322,13 +308,13 @@ internal sealed partial class SuggestionOverlay : WpfWindow
                         {
                             // TranslatePoint yields DIPs relative to the window. The scale factors
                             // below convert them to the physical pixels that motion.Place expects.
-                            var top = popup.TranslatePoint(new WpfPoint(0, 0), this);
+                            var offset = popup.TranslatePoint(new WpfPoint(0, 0), this);
                             // Move the window origin so the popup lands on its old screen
                             // position. Its DIP offset inside the window is converted to physical
                             // pixels first. For example, a target left of 1000 with a popup offset
                             // of 200 at ScaleX 1.5 gives 1000 - 300 = 700.
-                            motion.Place(target.Left - (int)Math.Round(top.X * placement.ScaleX),
-                                         target.Top - (int)Math.Round(top.Y * placement.ScaleY),
+                            motion.Place(target.Left - (int)Math.Round(offset.X * placement.ScaleX),
+                                         target.Top - (int)Math.Round(offset.Y * placement.ScaleY),
                                          (int)Math.Ceiling(ContentSize.Width * placement.ScaleX),
                                          (int)Math.Ceiling(ContentSize.Height * placement.ScaleY),
                                          placement.Work, false);
