@@ -164,8 +164,8 @@ internal sealed partial class SuggestionOverlay : Window
         // hit testing.
         if (memoryStyle == enabled) return;
         memoryStyle = enabled;
-        ((FrameworkElement)popup).MinWidth = enabled ? 360 : MinimumPopupWidth;
-        ((FrameworkElement)popup).MaxWidth = enabled ? MemoryPopupMaximumWidth : MaximumPopupWidth;
+        popup.MinWidth = enabled ? MemoryDropdownVisuals.MinimumWidth : MinimumPopupWidth;
+        popup.MaxWidth = enabled ? MemoryPopupMaximumWidth : MaximumPopupWidth;
         popup.Background = enabled ? memoryVisuals.Background : Brush(theme.Surface);
         popup.BorderBrush = enabled ? memoryVisuals.Border : Brush(theme.Border);
         popup.Padding = enabled ? new Thickness(7) : new Thickness(3);
@@ -173,7 +173,7 @@ internal sealed partial class SuggestionOverlay : Window
         // Ears are never shown in high contrast. When they are shown, the 17-unit top margin
         // leaves room above the card for them.
         popup.ShowMemoryEars = enabled && theme.Name != "HIGH_CONTRAST";
-        ((FrameworkElement)popup).Margin = new Thickness(0, popup.ShowMemoryEars ? 17 : 0, 0, 0);
+        popup.Margin = new Thickness(0, popup.ShowMemoryEars ? 17 : 0, 0, 0);
         navigationText.Foreground = countText.Foreground = enabled ? memoryVisuals.MutedText : Brush(theme.MutedText);
         footer.BorderBrush = enabled ? memoryVisuals.Border : Brush(theme.Border);
         footer.Padding = enabled ? new Thickness(10, 7, 10, 3) : new Thickness(9, 3, 7, 3);
