@@ -212,11 +212,11 @@ internal sealed partial class SuggestionOverlay : Window
             return true;
         }
 
-        if (key is 0x26 or 0x28)
+        if (key is NativeMethods.VK_UP or NativeMethods.VK_DOWN)
         {
             // Adding Count − 1 steps back one without a negative remainder: with three items,
             // index 0 moves to 2.
-            menuIndex = (menuIndex + (key == 0x26 ? menuButtons.Count - 1 : 1)) % menuButtons.Count;
+            menuIndex = (menuIndex + (key == NativeMethods.VK_UP ? menuButtons.Count - 1 : 1)) % menuButtons.Count;
             PaintMenuSelection();
             return true;
         }
