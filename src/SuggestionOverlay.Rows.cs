@@ -51,13 +51,13 @@ internal sealed partial class SuggestionOverlay : Window
     {
         var grid = (Grid)row.Child;
         // The first Border child is the selection rail that BuildRow adds in column 0.
-        var numeral = grid.Children.OfType<Border>().First();
+        var rail = grid.Children.OfType<Border>().First();
         var candidateColumn = grid.Children.OfType<Grid>().First();
         var primary = candidateColumn.Children.OfType<TextBlock>().First();
         // SingleOrDefault relies on the successor mark being the grid's only direct TextBlock
         // child; a second one would throw.
         var suffix = grid.Children.OfType<TextBlock>().SingleOrDefault();
-        return new(primary.Text, primary.FontWeight, primary.Foreground, row.Background, numeral.Background, suffix?.Text ?? "", suffix?.FontWeight ?? FontWeights.Normal, suffix?.Foreground ?? System.Windows.Media.Brushes.Transparent);
+        return new(primary.Text, primary.FontWeight, primary.Foreground, row.Background, rail.Background, suffix?.Text ?? "", suffix?.FontWeight ?? FontWeights.Normal, suffix?.Foreground ?? System.Windows.Media.Brushes.Transparent);
     }
 
     private bool VisualHoldMatchesForSelfTest(HoldVisualStateForSelfTest before)
