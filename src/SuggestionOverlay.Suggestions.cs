@@ -116,7 +116,7 @@ internal sealed partial class SuggestionOverlay : Window
             return false;
         }
 
-        var layout = Stopwatch.GetElapsedTime(placementStart).TotalMilliseconds;
+        var placementPreparationMs = Stopwatch.GetElapsedTime(placementStart).TotalMilliseconds;
         // When geometry is preserved, row order follows the side the popup is already painted on.
         var placementAbove = preserveTransitionGeometry ? lastPlacementAbove : placement!.Above;
         var totalCount = suggestion.EffectiveTotalDisplayCandidateCount;
@@ -126,7 +126,7 @@ internal sealed partial class SuggestionOverlay : Window
             ? new ViewportProjection(0, Math.Min(Math.Clamp(visibleRowCount, 1, 6), displayIndices.Count), -1,
                 totalCount)
             : ProjectViewport(displayIndices.Count, viewportSelectedIndex, visibleRowCount, totalCount);
-        var compositorStart = Stopwatch.GetTimestamp();
+        var rowsStart = Stopwatch.GetTimestamp();
         rows.Children.Clear();
         // The order of the visual indexes depends on placementAbove, so rows are added in
         // on-screen order rather than catalog order.
@@ -191,14 +191,14 @@ internal sealed partial class SuggestionOverlay : Window
         lastViewportStart = viewport.Start;
         lastTotalCount = totalCount;
         nonActionableShell = false;
-        var compositor = Stopwatch.GetElapsedTime(compositorStart).TotalMilliseconds;
+        var rowsMs = Stopwatch.GetElapsedTime(rowsStart).TotalMilliseconds;
         var placed = preserveTransitionGeometry
             ? RefreshVisibleContentAtPaintedAnchor(canPresent)
             : ApplyPlacement(placement!, canPresent);
         lastPresentationTiming = new PresentationTiming(
             Stopwatch.GetElapsedTime(stopwatch).TotalMilliseconds,
-            layout,
-            compositor,
+            placementPreparationMs,
+            rowsMs,
             presentationLayoutMs,
             presentationCaptureMs,
             presentationCompositorMs);
@@ -343,13 +343,9 @@ internal sealed partial class SuggestionOverlay : Window
         (string WritingText, string MemoryText, string WritingKey, string MemoryKey,
         bool WritingNearestCaret) TypingStateForSelfTest()
     {
-        var writing = typingWriting.Text;
-        var memory = typingMemory.Text;
-        var writingKey = this.writingKey.Text;
-        var memoryKey = this.memoryKey.Text;
         // The writing row is coloured with the accent only when a prediction exists outside the
         // memory shell.
-        return (writing, memory, writingKey, memoryKey,
+        return (typingWriting.Text, typingMemory.Text, writingKey.Text, memoryKey.Text,
             typingWriting.Foreground is SolidColorBrush brush && brush.Color == theme.Accent);
     }
 
@@ -409,11 +405,11 @@ internal sealed partial class SuggestionOverlay : Window
         var placement = lastPlacement;
         var widthLimits = SuccessorLaneWidthLimits(
             placement.Work.Right - placement.Work.Left, placement.ScaleX);
-        var maximumBodyWidth = widthLimits.Item1;
-        popup.MinWidth = maximumBodyWidth;
-        popup.MaxWidth = maximumBodyWidth;
+        var bodyWidth = widthLimits.Preferred;
+        popup.MinWidth = bodyWidth;
+        popup.MaxWidth = bodyWidth;
         var minimumHostWidth = 254d;
-        var maximumHostWidth = maximumBodyWidth - popup.Padding.Left - popup.Padding.Right;
+        var maximumHostWidth = bodyWidth - popup.Padding.Left - popup.Padding.Right;
         // The host never narrows below 254, even when the work area leaves less body width.
         var hostWidth = Math.Max(minimumHostWidth, maximumHostWidth);
         successorLaneHost.Width = hostWidth;
