@@ -260,7 +260,7 @@ internal static class OverlayMotionSelfTest
     internal static void Run()
     {
         var h = new Holder();
-        var work = NativeMethods.MonitorMetrics(0, 0).Item1;
+        var work = NativeMethods.MonitorMetrics(0, 0).work;
         var prepared = HybridCompletionSelfTest.Suggestion();
         // Ordinary-word bundle: caret adjacent to the typed text, like in a
         // browser field, so the native popup sits directly under the word.
