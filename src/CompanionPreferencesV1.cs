@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-
 namespace Galdeto.IntelliSense.Host;
 
 internal sealed record CompanionPreferencesV1(

@@ -1,6 +1,3 @@
-using System;
-using System.Linq;
-
 namespace Galdeto.IntelliSense.Host;
 
 internal sealed record HotkeyChord(int Key, bool Control, bool Alt, bool Shift, bool Windows)

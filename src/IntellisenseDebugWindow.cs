@@ -1,11 +1,9 @@
 using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using WpfControls = System.Windows.Controls;
-using WpfAutomation = System.Windows.Automation;
 
 namespace Galdeto.IntelliSense.Host;
 

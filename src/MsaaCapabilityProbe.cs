@@ -1,5 +1,3 @@
-using Accessibility;
-
 namespace Galdeto.IntelliSense.Host;
 
 internal sealed record MsaaCapabilityProbeResult(

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace Galdeto.IntelliSense.Host;
 
 internal static class StaOperation

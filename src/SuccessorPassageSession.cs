@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-
 namespace Galdeto.IntelliSense.Host;
 
 sealed record SuccessorPassageSegment(

@@ -1,10 +1,7 @@
-using System.Runtime.InteropServices;
 using System.Text.Json;
-using System.Drawing.Drawing2D;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 

@@ -1,11 +1,7 @@
-using System.Buffers;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using System.Windows.Media.Animation;
-using System.Windows.Interop;
 using System.Windows.Threading;
 using System.Windows.Automation;
 namespace Galdeto.IntelliSense.Host;

@@ -1,6 +1,4 @@
-using System.Collections.Generic;
 using System.Windows;
-using System.Windows.Media;
 using Brush = System.Windows.Media.Brush;
 
 namespace Galdeto.IntelliSense.Host;

@@ -2,11 +2,7 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using System.Windows.Interop;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
-using WpfApplication = System.Windows.Application;
 
 namespace Galdeto.IntelliSense.Host;
 

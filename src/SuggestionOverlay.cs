@@ -1,13 +1,8 @@
-using System;
-using System.Collections.Concurrent;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Automation;
 using System.Windows.Documents;
 using System.Windows.Media;
-using System.Windows.Media.Effects;
 
 namespace Galdeto.IntelliSense.Host;
 

@@ -1,5 +1,3 @@
-using System.Windows.Automation;
-
 namespace Galdeto.IntelliSense.Host;
 
 internal sealed record UiaSnapshot(

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Security.Cryptography;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Windows.Automation;
 

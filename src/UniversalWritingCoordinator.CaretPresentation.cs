@@ -1,7 +1,4 @@
 using System.Globalization;
-using System.IO;
-using System.Text.Json;
-using System.Windows.Threading;
 
 namespace Galdeto.IntelliSense.Host;
 

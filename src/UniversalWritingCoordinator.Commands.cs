@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Text.Json;
-using System.Windows.Automation;
 
 namespace Galdeto.IntelliSense.Host;
 

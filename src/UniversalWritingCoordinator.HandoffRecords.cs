@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Windows;
-
 namespace Galdeto.IntelliSense.Host;
 
 internal sealed partial class UniversalWritingCoordinator : IDisposable

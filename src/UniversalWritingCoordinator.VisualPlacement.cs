@@ -1,10 +1,5 @@
-using System;
-using System.Collections.Concurrent;
 using System.Globalization;
-using System.Linq;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows.Threading;
 
 namespace Galdeto.IntelliSense.Host;

@@ -1,7 +1,4 @@
-using System.Runtime.InteropServices;
 using System.Text.Json;
-using System.Windows;
-using System.Windows.Automation;
 using System.Windows.Threading;
 
 namespace Galdeto.IntelliSense.Host;

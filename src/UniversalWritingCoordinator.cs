@@ -1,17 +1,4 @@
-using System.Collections.Concurrent;
-using System.Linq;
-using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
 using System.Text.Json;
-using System.Threading;
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
-using System.Windows.Interop;
-using System.Windows.Media.Effects;
-using System.Windows.Threading;
-using Microsoft.Win32;
-using Forms = System.Windows.Forms;
 
 namespace Galdeto.IntelliSense.Host;
 
