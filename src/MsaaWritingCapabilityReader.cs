@@ -229,7 +229,7 @@ internal static class MsaaWritingCapabilityReader
             }
             // The IA2 caret wins only when it lies within the field and passes ExactCaretGeometry.
             // Otherwise the OS caret is used only if it passed its ownership checks, or none at
-            // all. Line 212 uses the same rule so the mechanism name always matches the chosen
+            // all. The mechanism name below uses the same rule, so it always matches the chosen
             // geometry.
             var selectedCaret = observation.Ia2CaretOwned && caret is CaretGeometry ia2
                 && ExactCaretGeometry(ia2)

@@ -34,7 +34,7 @@ internal sealed partial class SuggestionOverlay : Window
     private Button PopupButton(string text, string description, Action action)
     {
         // The button is not focusable, so clicking it leaves keyboard focus where it was.
-        var button = new Button { Content = text, ToolTip = description, Focusable = false, IsTabStop = false, Cursor = Cursors.Hand, Padding = new Thickness(7, 4, 7, 4), Margin = new Thickness(1), Background = Brushes.Transparent, Foreground = memoryVisuals.MutedText, BorderBrush = Brushes.Transparent, HorizontalContentAlignment = HorizontalAlignment.Left, FontFamily = new FontFamily("Segoe UI Variable Text, Segoe UI"), FontSize = PopupCornerRadius };
+        var button = new Button { Content = text, ToolTip = description, Focusable = false, IsTabStop = false, Cursor = Cursors.Hand, Padding = new Thickness(7, 4, 7, 4), Margin = new Thickness(1), Background = Brushes.Transparent, Foreground = memoryVisuals.MutedText, BorderBrush = Brushes.Transparent, HorizontalContentAlignment = HorizontalAlignment.Left, FontFamily = new FontFamily("Segoe UI Variable Text, Segoe UI"), FontSize = 12 };
         AutomationProperties.SetName(button, description);
         // The click is marked handled so it does not bubble to the enclosing row.
         button.Click += (_, e) => { e.Handled = true; action(); };
@@ -291,7 +291,7 @@ internal sealed partial class SuggestionOverlay : Window
         {
             Text = status == "HIDDEN" ? "Suggestion hidden" : status == "RESTORED" ? "Suggestion restored" : "Couldn’t save this preference. Try again.",
             Foreground = memoryVisuals.MutedText,
-            FontSize = PopupCornerRadius,
+            FontSize = 12,
             Margin = new Thickness(8, 5, 8, 5)
         });
         if (status == "HIDDEN" && !string.IsNullOrEmpty(undoId))

@@ -290,7 +290,7 @@ internal sealed partial class SuggestionOverlay : Window
     {
         var content = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
         content.Children.Add(new System.Windows.Shapes.Path { Data = System.Windows.Media.Geometry.Parse("M1,14 L2,2 L8,6 Q12,4 16,6 L22,2 L23,14 Q12,22 1,14 Z"), Fill = memoryVisuals.MutedText, Width = 14, Height = 14, Stretch = System.Windows.Media.Stretch.Uniform, Margin = new Thickness(0,0,6,0), VerticalAlignment = System.Windows.VerticalAlignment.Center, IsHitTestVisible = false });
-        content.Children.Add(new TextBlock { Text = value.Label, FontSize = PopupCornerRadius, FontWeight = FontWeights.Medium, Foreground = memoryVisuals.MutedText, VerticalAlignment = System.Windows.VerticalAlignment.Center });
+        content.Children.Add(new TextBlock { Text = value.Label, FontSize = 12, FontWeight = FontWeights.Medium, Foreground = memoryVisuals.MutedText, VerticalAlignment = System.Windows.VerticalAlignment.Center });
         content.Children.Add(new System.Windows.Shapes.Path { Data = System.Windows.Media.Geometry.Parse("M1,2 L4,5 L7,2"), Stroke = memoryVisuals.MutedText, StrokeThickness = 1.2, Width = 8, Height = 6, Stretch = System.Windows.Media.Stretch.Uniform, Margin = new Thickness(6,0,0,0), VerticalAlignment = System.Windows.VerticalAlignment.Center, IsHitTestVisible = false });
         var button = PopupButton("", "", () => FieldRecallActionRequested?.Invoke("open", value.Id)); button.Content = content; button.Padding = new Thickness(6,4,6,4); button.Margin = new Thickness(0); button.MinHeight = 26;
         // "URLs" keeps its case and other labels are lower-cased; the tooltip and the
@@ -319,7 +319,7 @@ internal sealed partial class SuggestionOverlay : Window
         if (empty)
         {
             var header = new DockPanel(); var close = PopupButton("×", "Close remembered values", () => FieldRecallActionRequested?.Invoke("close", value.Id)); DockPanel.SetDock(close, System.Windows.Controls.Dock.Right); header.Children.Add(close); header.Children.Add(FieldRecallButton(value)); rows.Children.Add(header);
-            rows.Children.Add(new TextBlock { Text = "No " + (value.Label == "URLs" ? value.Label : value.Label.ToLowerInvariant()) + " seen yet.", Foreground = memoryVisuals.MutedText, FontSize = PopupCornerRadius, Margin = new Thickness(7, 8, 7, 10), TextWrapping = TextWrapping.Wrap, MaxWidth = 270 });
+            rows.Children.Add(new TextBlock { Text = "No " + (value.Label == "URLs" ? value.Label : value.Label.ToLowerInvariant()) + " seen yet.", Foreground = memoryVisuals.MutedText, FontSize = 12, Margin = new Thickness(7, 8, 7, 10), TextWrapping = TextWrapping.Wrap, MaxWidth = 270 });
         }
         else rows.Children.Add(FieldRecallButton(value));
         RebuildCatalogBody(false);

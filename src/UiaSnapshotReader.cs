@@ -691,8 +691,8 @@ static class UiaSnapshotReader
             var moved = replacement.MoveEndpointByUnit(
                 System.Windows.Automation.Text.TextPatternRangeEndpoint.Start,
                 System.Windows.Automation.Text.TextUnit.Character,
-                start - 0);
-            if (moved != start - 0) return null;
+                start);
+            if (moved != start) return null;
             // Collapses the end onto the new start so that the next move sets the word's length
             // from zero.
             replacement.MoveEndpointByRange(
