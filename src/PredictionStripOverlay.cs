@@ -24,7 +24,7 @@ internal sealed class PredictionStripOverlay : IDisposable
     internal const double LogicalStatusHeight = 44;
     internal const double CellFontSize = 14;
     internal const double CornerRadius = 10;
-    private const int GWL_EXSTYLE = -20;
+    private const int GwlExStyle = -20;
     /// <summary>
     /// WS_EX_TOOLWINDOW with WS_EX_NOACTIVATE: the window gets no taskbar or Alt+Tab entry, and
     /// clicks on it do not take focus.
@@ -33,7 +33,7 @@ internal sealed class PredictionStripOverlay : IDisposable
     /// <summary>
     /// WS_EX_TRANSPARENT lets mouse input pass through to the windows beneath.
     /// </summary>
-    private const long WS_EX_TRANSPARENT = 0x20;
+    private const long WsExTransparent = 0x20;
     /// <summary>
     /// SWP_NOACTIVATE with SWP_SHOWWINDOW: repositioning shows the window but never takes focus
     /// from the user's app.
@@ -1333,11 +1333,11 @@ internal sealed class PredictionStripOverlay : IDisposable
     private void ConfigureWindow(IntPtr hwnd, bool transparent)
     {
         if (hwnd == IntPtr.Zero) return;
-        var style = NativeMethods.GetWindowLongPtr(hwnd, GWL_EXSTYLE).ToInt64();
+        var style = NativeMethods.GetWindowLongPtr(hwnd, GwlExStyle).ToInt64();
         style |= WsExToolWindowNoActivate;
-        if (transparent) style |= WS_EX_TRANSPARENT;
-        else style &= ~WS_EX_TRANSPARENT;
-        NativeMethods.SetWindowLongPtr(hwnd, GWL_EXSTYLE, new IntPtr(style));
+        if (transparent) style |= WsExTransparent;
+        else style &= ~WsExTransparent;
+        NativeMethods.SetWindowLongPtr(hwnd, GwlExStyle, new IntPtr(style));
         NativeMethods.ApplyImmersiveDarkMode(hwnd, theme.IsDark);
     }
 
