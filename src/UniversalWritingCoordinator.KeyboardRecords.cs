@@ -2,8 +2,6 @@ namespace Galdeto.IntelliSense.Host;
 
 internal sealed partial class UniversalWritingCoordinator : IDisposable
 {
-    internal readonly partial record struct CaretPopupPlacement : IEquatable<CaretPopupPlacement>;
-
     /// <summary>
     /// Evidence about one field, tied to the keyboard epoch it was gathered in. As a positional
     /// record it compares by value across all three members, so the same evidence recorded under a
